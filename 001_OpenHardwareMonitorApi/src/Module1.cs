@@ -1,0 +1,1601 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Threading;
+using LibreHardwareMonitor.Hardware;
+
+internal partial class Module1
+{
+	[SuppressUnmanagedCodeSecurity]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	[DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
+	public static extern unsafe void* DecodePointer(void* _Ptr);
+
+	[SuppressUnmanagedCodeSecurity]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	[DllImport("KERNEL32.dll", EntryPoint = "EncodePointer")]
+	public static extern unsafe void* EncodePointer(void* _Ptr);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe AssemblyResolver* CreateAssemblyResolver(AssemblyResolver* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void* __std_find_last_trivial_2(void* p0, void* p1, ushort p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void* AllocateNativeBlock(uint p0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe int _wtoi(char* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void FreeNativeBlock(void* p0);
+
+	[DllImport("KERNEL32.dll", EntryPoint = "WideCharToMultiByte", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void FreeNarrowString(sbyte* p0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void DestroyNarrowString(sbyte* p0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern void _invalid_parameter_noinfo_noreturn();
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void* @new(uint p0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void FreeNativeBlock(void* p0, uint p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void delete(void* p0, uint p1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void __std_exception_destroy(__std_exception_data* p0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void* memmove(void* p0, void* p1, uint p2);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void* _getFiberPtrId();
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern void _cexit();
+
+	[DllImport("KERNEL32.dll", EntryPoint = "Sleep", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern void Sleep(uint p0);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern void abort();
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern void __security_init_cookie();
+
+	internal static unsafe void DisposeRefCount(std._Ref_count_base* refCount)
+	{
+	}
+
+	/// <summary>
+	/// String layout used throughout: length at offset 16 and capacity at offset 20, both in UTF-16
+	/// code units. Lengths above INT_MAX are rejected because the string constructor takes an int.
+	/// </summary>
+	internal static unsafe string ReadStringFromNative(NativeStorage* str)
+	{
+		uint num = (uint)(*(int*)((nint)str + 16));
+		char* ptr = iv((std.aj*)str);
+		if (num > 2147483647U)
+		{
+			throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
+		}
+		return new string(ptr, 0, (int)num);
+	}
+
+	/// <summary>
+	/// Monitor layout read by these helpers: CPU, memory and network load at 4, 8 and 12, and GPU
+	/// load at 28. A GpuInfo list sits at 16 and map structures at 32, 40 and 56. All offsets
+	/// assume 4-byte pointers, as the 32-bit casts in this class do.
+	/// </summary>
+	internal static unsafe float ReadCpuLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	{
+		return *(float*)((nint)monitor + 4);
+	}
+
+	internal static unsafe float ReadMemoryLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	{
+		return *(float*)((nint)monitor + 8);
+	}
+
+	internal static unsafe float ReadNetworkLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	{
+		return *(float*)((nint)monitor + 12);
+	}
+
+	internal static unsafe float ReadGpuLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	{
+		return *(float*)((nint)monitor + 28);
+	}
+
+	internal static unsafe std.aa* GetCpuSensors(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	{
+		return (std.aa*)((nint)monitor + 32);
+	}
+
+	internal static unsafe std.aa* GetGpuSensors(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	{
+		return (std.aa*)((nint)monitor + 40);
+	}
+
+	internal static unsafe std.aa* GetStorageSensors(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	{
+		return (std.aa*)((nint)monitor + 56);
+	}
+
+	/// <summary>
+	/// These set flags on the computer from MonitorGlobal.Instance(), not on the monitor passed in.
+	/// </summary>
+	internal static unsafe void SetCpuEnabled(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, [MarshalAs(UnmanagedType.U1)] bool enable)
+	{
+		OpenHardwareMonitorApi.MonitorGlobal.Instance().computer.IsCpuEnabled = enable;
+	}
+
+	internal static unsafe void SetGpuEnabled(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, [MarshalAs(UnmanagedType.U1)] bool enable)
+	{
+		OpenHardwareMonitorApi.MonitorGlobal.Instance().computer.IsGpuEnabled = enable;
+	}
+
+	internal static unsafe void SetStorageEnabled(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, [MarshalAs(UnmanagedType.U1)] bool enable)
+	{
+		OpenHardwareMonitorApi.MonitorGlobal.Instance().computer.IsStorageEnabled = enable;
+	}
+
+	internal static unsafe void SetMotherboardEnabled(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, [MarshalAs(UnmanagedType.U1)] bool enable)
+	{
+		OpenHardwareMonitorApi.MonitorGlobal.Instance().computer.IsMotherboardEnabled = enable;
+	}
+
+	/// <summary>
+	/// A load sensor named "GPU Core" wins as soon as it is reached; until then the highest load
+	/// seen so far is kept. With no load sensor the result is 0. A null sensor value converts to 0.
+	/// Always returns true.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool GetMaxGpuCoreLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* gpumem_usage)
+	{
+		float num2 = 0f;
+		for (int num = 0; num < hardware.Sensors.Length; num++)
+		{
+			if (hardware.Sensors[num].SensorType == SensorType.Load)
+			{
+				float value = (float)Convert.ToDouble(hardware.Sensors[num].Value);
+				if (hardware.Sensors[num].Name == "GPU Core")
+				{
+					*gpumem_usage = value;
+					return true;
+				}
+				if (value > num2)
+				{
+					num2 = value;
+				}
+			}
+		}
+		*gpumem_usage = num2;
+		return true;
+	}
+
+	/// <summary>
+	/// Stores 0 and still returns true when no "GPU Memory" load sensor exists.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool GetGpuMemoryLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* gpu_usage)
+	{
+		for (int num = 0; num < hardware.Sensors.Length; num++)
+		{
+			if (hardware.Sensors[num].SensorType == SensorType.Load)
+			{
+				float value = (float)Convert.ToDouble(hardware.Sensors[num].Value);
+				if (hardware.Sensors[num].Name == "GPU Memory")
+				{
+					*gpu_usage = value;
+					return true;
+				}
+			}
+		}
+		*gpu_usage = 0f;
+		return true;
+	}
+
+	/// <summary>
+	/// Returns false and leaves *hdd_usage unchanged when no "Total Activity" load sensor exists.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool GetHddActivity(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* hdd_usage)
+	{
+		for (int num = 0; num < hardware.Sensors.Length; num++)
+		{
+			if (hardware.Sensors[num].SensorType == SensorType.Load && hardware.Sensors[num].Name == "Total Activity")
+			{
+				*hdd_usage = (float)Convert.ToDouble(hardware.Sensors[num].Value);
+				return true;
+			}
+		}
+		return false;
+	}
+
+	internal static unsafe void ClearMap(std.aa* map)
+	{
+		ClearTreeRoot((std.ah*)map);
+	}
+
+	/// <summary>
+	/// Loads start at -1, so they read as -1 until a value is stored. The GpuInfo list is emptied
+	/// without freeing its buffer. The trees at 32 and 56 lose all their nodes.
+	/// </summary>
+	internal static unsafe void InitializeHardwareMonitor(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	{
+		*(float*)((nint)monitor + 4) = -1f;
+		*(float*)((nint)monitor + 8) = -1f;
+		*(float*)((nint)monitor + 12) = -1f;
+		SyncSizeFromStart((std.z*)((nint)monitor + 16));
+		ClearTreeNodes((std.ah*)((nint)monitor + 32));
+		ClearTreeNodes((std.ah*)((nint)monitor + 56));
+		*(float*)((nint)monitor + 28) = -1f;
+	}
+
+	internal static unsafe void FreeFloatVector(std.ad* vector)
+	{
+		FreeFloatVectorBuffer(vector);
+	}
+
+	internal static unsafe void FreeBufferA(std.ag* holder)
+	{
+		uint num = (uint)(*(int*)((nint)holder + 4));
+		if (num != 0U)
+		{
+			fy(num);
+		}
+	}
+
+	internal static unsafe void FreeBufferB(std.x* holder)
+	{
+		uint num = (uint)(*(int*)((nint)holder + 4));
+		if (num != 0U)
+		{
+			fy(num);
+		}
+	}
+
+	internal static unsafe void ReleaseInteropHandle(msclr.interop.details.w* handle)
+	{
+		FreeNativeBlock((void*)*(int*)handle);
+	}
+
+	internal static unsafe std.aa* ConstructEmptyTree(std.aa* tree)
+	{
+		*(int*)tree = 0;
+		*(int*)((nint)tree + 4) = 0;
+		InitTreeHeader((std.ah*)tree);
+		return tree;
+	}
+
+	/// <summary>
+	/// A nonzero byte at offset 13 marks the head node, and the head's offset 4 holds the starting
+	/// node. Emptying points all three head links back at the head and sets the count at tree + 4
+	/// to 0.
+	/// </summary>
+	internal static unsafe void ClearTreeNodes(std.ah* tree)
+	{
+		std.ak* ptr = (std.ak*)*(int*)tree;
+		std.ak* ptr2 = (std.ak*)*(int*)((nint)ptr + 4);
+		if (*(sbyte*)((nint)ptr2 + 13) == 0)
+		{
+			do
+			{
+				EraseSubtree((std.al*)tree, (std.am*)tree, (std.ak*)*(int*)((nint)ptr2 + 8));
+				std.ak* right = ptr2;
+				ptr2 = (std.ak*)*(int*)ptr2;
+				kx((std.am*)tree, right);
+			}
+			while (*(sbyte*)((nint)ptr2 + 13) == 0);
+		}
+		*(int*)((nint)ptr + 4) = (int)ptr;
+		*(int*)ptr = (int)ptr;
+		*(int*)((nint)ptr + 8) = (int)ptr;
+		*(int*)((nint)tree + 4) = 0;
+	}
+
+	internal static unsafe void ClearTreeRoot(std.ah* tree)
+	{
+		jm((std.al*)tree, (std.am*)tree);
+	}
+
+	/// <summary>
+	/// Empties the list by moving last back to first; the buffer is kept.
+	/// </summary>
+	internal static unsafe void SyncSizeFromStart(std.z* vector)
+	{
+		uint num = (uint)(*(int*)vector);
+		if ((int)num != *(int*)((nint)vector + 4))
+		{
+			*(int*)((nint)vector + 4) = (int)num;
+		}
+	}
+
+	internal static unsafe void FreeGpuInfoList(std.z* vector)
+	{
+		FreeGpuInfoBuffer(vector);
+	}
+
+	/// <summary>
+	/// The target is zeroed first, so it is a valid empty list before jn runs. The source entry
+	/// count is (last - first) / 12.
+	/// </summary>
+	[SpecialName]
+	internal static unsafe std.z* CopyGpuInfoVector(std.z* vector, std.z* _Right)
+	{
+		*(int*)vector = 0;
+		*(int*)((nint)vector + 4) = 0;
+		*(int*)((nint)vector + 8) = 0;
+		std.z* last = (std.z*)((nint)_Right + 4);
+		jn(vector, (uint)((*(int*)last - *(int*)_Right) / 12), (OpenHardwareMonitorApi.GpuInfo**)_Right, (OpenHardwareMonitorApi.GpuInfo**)last);
+		return vector;
+	}
+
+	internal static unsafe uint FindCharInString(NativeStorage* str, [MarshalAs(UnmanagedType.U2)] char _Ch, uint _Off)
+	{
+		uint num = (uint)(*(int*)((nint)str + 16));
+		return jo(iv((std.aj*)str), num, _Off, _Ch);
+	}
+
+	/// <summary>
+	/// Shrinking only moves the length and the terminator; growing appends copies of _Ch.
+	/// </summary>
+	internal static unsafe void ResizeString(NativeStorage* str, uint _New_size, [MarshalAs(UnmanagedType.U2)] char _Ch)
+	{
+		uint num = (uint)(*(int*)((nint)str + 16));
+		if (_New_size <= num)
+		{
+			*(int*)((nint)str + 16) = (int)_New_size;
+			*(short*)((int)(_New_size * 2U) + (nint)ox((std.aj*)str)) = 0;
+			return;
+		}
+		AppendFillChars(str, _New_size - num, _Ch);
+	}
+
+	internal static unsafe uint GetStringLength(NativeStorage* str)
+	{
+		return (uint)(*(int*)((nint)str + 16));
+	}
+
+	internal static unsafe char* GetStringData(NativeStorage* str)
+	{
+		return ox((std.aj*)str);
+	}
+
+	internal static unsafe NativeStorage* AssignString(NativeStorage* str, NativeStorage* _Right)
+	{
+		if (str == _Right)
+		{
+			return str;
+		}
+		uint num = (uint)(*(int*)((nint)_Right + 16));
+		char* ptr = iv((std.aj*)_Right);
+		AssignFromChars(str, ptr, num);
+		return str;
+	}
+
+	internal static unsafe void InitializeCompressedPair(std.ai* pair)
+	{
+	}
+
+	/// <summary>
+	/// The self-assignment check must come first, since resetting str would otherwise also wipe
+	/// _Right.
+	/// </summary>
+	internal static unsafe NativeStorage* AssignStringValue(NativeStorage* str, NativeStorage* _Right)
+	{
+		if (str == _Right)
+		{
+			return str;
+		}
+		ResetStringStorage(str);
+		ir(str, _Right);
+		return str;
+	}
+
+	/// <summary>
+	/// The buffer's byte size is end minus begin, in whole floats. All three pointers are zeroed,
+	/// so a second call does nothing.
+	/// </summary>
+	internal static unsafe void FreeFloatVectorBuffer(std.ad* vector)
+	{
+		uint num = (uint)(*(int*)vector);
+		if (num != 0U)
+		{
+			ju(num, (uint)((int)((uint)(*(int*)((nint)vector + 8)) - num) >> 2 << 2));
+			*(int*)vector = 0;
+			*(int*)((nint)vector + 4) = 0;
+			*(int*)((nint)vector + 8) = 0;
+		}
+	}
+
+	internal static unsafe std.af* InitTreeIterator(std.af* iterator, std.ak* _Pnode, std.al* _Plist)
+	{
+		*(int*)iterator = (int)_Pnode;
+		return iterator;
+	}
+
+	/// <summary>
+	/// Same rule for 12-byte entries; for example, end minus begin of 36 releases 36 bytes.
+	/// </summary>
+	internal static unsafe void FreeGpuInfoBuffer(std.z* vector)
+	{
+		uint num = (uint)(*(int*)vector);
+		if (num != 0U)
+		{
+			ju(num, (uint)((*(int*)((nint)vector + 8) - (int)num) / 12 * 12));
+			*(int*)vector = 0;
+			*(int*)((nint)vector + 4) = 0;
+			*(int*)((nint)vector + 8) = 0;
+		}
+	}
+
+	/// <summary>
+	/// A capacity above 7 means the characters live in a separate block whose address is at offset
+	/// 0. That block is capacity * 2 + 2 bytes; the extra 2 are for the terminator. Afterwards the
+	/// string is empty, with capacity 7 and no block.
+	/// </summary>
+	internal static unsafe void ResetStringStorage(NativeStorage* str)
+	{
+		uint num = (uint)(*(int*)((nint)str + 20));
+		if (num > 7U)
+		{
+			ju((uint)(*(int*)str), num * 2U + 2U);
+		}
+		*(int*)((nint)str + 16) = 0;
+		*(int*)((nint)str + 20) = 7;
+		*(short*)str = 0;
+	}
+
+	internal static unsafe void SetStringLengthUnchecked(NativeStorage* str, uint _New_size)
+	{
+		*(int*)((nint)str + 16) = (int)_New_size;
+		*(short*)((int)(_New_size * 2U) + (nint)ox((std.aj*)str)) = 0;
+	}
+
+	/// <summary>
+	/// When _Count fits the capacity, the copy is done in place. CopyChars uses memmove, so source
+	/// and destination may overlap.
+	/// </summary>
+	internal static unsafe NativeStorage* AssignFromChars(NativeStorage* str, char* _Ptr, uint _Count)
+	{
+		if (_Count <= (uint)(*(int*)((nint)str + 20)))
+		{
+			char* ptr = ox((std.aj*)str);
+			*(int*)((nint)str + 16) = (int)_Count;
+			CopyChars(ptr, _Ptr, _Count);
+			*(short*)((int)(_Count * 2U) + (nint)ptr) = 0;
+			return str;
+		}
+		std.e.__l2.o tag = default;
+		return js(str, _Count, tag, _Ptr);
+	}
+
+	/// <summary>
+	/// Writes in place when _Count fits in capacity minus length. The terminator goes after the new
+	/// last char.
+	/// </summary>
+	internal static unsafe NativeStorage* AppendFillChars(NativeStorage* str, uint _Count, [MarshalAs(UnmanagedType.U2)] char _Ch)
+	{
+		uint num = (uint)(*(int*)((nint)str + 16));
+		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)num))
+		{
+			*(int*)((nint)str + 16) = (int)(_Count + num);
+			char* ptr = ox((std.aj*)str);
+			FillChars((char*)((int)(num * 2U) + (nint)ptr), _Count, _Ch);
+			*(short*)((int)((_Count + num) * 2U) + (nint)ptr) = 0;
+			return str;
+		}
+		std.c.__l2.p tag = default;
+		return jt(str, _Count, tag, _Count, _Ch);
+	}
+
+	internal static unsafe void ResetStringState(NativeStorage* str)
+	{
+		*(int*)((nint)str + 16) = 0;
+		*(int*)((nint)str + 20) = 7;
+		*(short*)str = 0;
+	}
+
+	internal static unsafe void DestroyStringBuffer(std.aj._Bxty* buffer)
+	{
+	}
+
+	/// <summary>
+	/// Counts chars before the first 0; an empty string gives 0.
+	/// </summary>
+	internal static unsafe uint GetWideStringLength(char* _First)
+	{
+		char* ptr = _First;
+		if (*(short*)_First != 0)
+		{
+			do
+			{
+				ptr++;
+			}
+			while (*(short*)ptr != 0);
+		}
+		return (uint)(ptr - _First);
+	}
+
+	internal static unsafe void InitTreeHeader(std.ah* tree)
+	{
+		*(int*)tree = (int)jv((std.am*)tree);
+	}
+
+	internal static unsafe NativeStorage* AppendChars(NativeStorage* str, char* _Ptr, uint _Count)
+	{
+		uint num = (uint)(*(int*)((nint)str + 16));
+		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)num))
+		{
+			*(int*)((nint)str + 16) = (int)(_Count + num);
+			char* ptr = ox((std.aj*)str);
+			CopyChars((char*)((int)(num * 2U) + (nint)ptr), _Ptr, _Count);
+			*(short*)((int)((_Count + num) * 2U) + (nint)ptr) = 0;
+			return str;
+		}
+		std.d.__l2.r tag = default;
+		return jw(str, _Count, tag, _Ptr, _Count);
+	}
+
+	internal static unsafe char* FillChars(char* _First, uint _Count, [MarshalAs(UnmanagedType.U2)] char _Ch)
+	{
+		char* ptr = _First;
+		uint num = _Count;
+		if (0U < _Count)
+		{
+			do
+			{
+				*ptr = _Ch;
+				ptr++;
+				num -= 1U;
+			}
+			while (num > 0U);
+		}
+		return _First;
+	}
+
+	/// <summary>
+	/// The count is in chars; shifting left by 1 turns it into bytes, 2 per char.
+	/// </summary>
+	internal static unsafe char* CopyChars(char* _First1, char* _First2, uint _Count)
+	{
+		memmove(_First1, _First2, _Count << 1);
+		return _First1;
+	}
+
+	/// <summary>
+	/// Compares unsigned UTF-16 code units and returns -1 or 1 at the first difference. Returns 0
+	/// when all _Count units match or _Count is 0.
+	/// </summary>
+	internal static unsafe int CompareChars(char* _First1, char* _First2, uint _Count)
+	{
+		char* ptr = _First1;
+		char* ptr2 = _First2;
+		uint num = _Count;
+		if (0U < _Count)
+		{
+			do
+			{
+				if (*(ushort*)ptr != *(ushort*)ptr2)
+				{
+					int num3 = -1;
+					if ((uint)(*(ushort*)ptr) >= (uint)(*(ushort*)ptr2))
+					{
+						num3 = -num3;
+					}
+					return num3;
+				}
+				ptr++;
+				ptr2++;
+				num -= 1U;
+			}
+			while (0U < num);
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// When last has not reached end, the value is stored at last and last moves forward by one
+	/// float. Returns the address of the new element.
+	/// </summary>
+	internal static unsafe float* AppendFloat(std.ad* vector, float* _Newvec)
+	{
+		std.ad* ptr = (std.ad*)((nint)vector + 4);
+		uint num = (uint)(*(int*)ptr);
+		if ((int)num != *(int*)((nint)vector + 8))
+		{
+			float** ptr2 = (float**)ptr;
+			AssignFloat(*ptr2, _Newvec);
+			float* ptr3 = *ptr2;
+			*ptr2 = ptr3 + 1;
+			return ptr3;
+		}
+		return ks(vector, (int)num, _Newvec);
+	}
+
+	/// <summary>
+	/// Recurses into the child at offset 8 and loops down the one at offset 0, so recursion depth
+	/// grows only along offset-8 links. It stops at a node whose byte 13 is nonzero.
+	/// </summary>
+	internal static unsafe void EraseSubtree(std.al* tree, std.am* _Al, std.ak* _Rootnode)
+	{
+		if (*(sbyte*)((nint)_Rootnode + 13) == 0)
+		{
+			do
+			{
+				EraseSubtree(tree, _Al, (std.ak*)*(int*)((nint)_Rootnode + 8));
+				std.ak* right = _Rootnode;
+				_Rootnode = (std.ak*)*(int*)_Rootnode;
+				kx(_Al, right);
+			}
+			while (*(sbyte*)((nint)_Rootnode + 13) == 0);
+		}
+	}
+
+	internal static unsafe void FreeGpuInfoHolder(std.au* holder)
+	{
+		uint num = (uint)(*(int*)holder);
+		if (num != 0U)
+		{
+			FreeGpuInfoBuffer((std.z*)num);
+		}
+	}
+
+	/// <summary>
+	/// One below INT_MAX, so capacity plus terminator still passes the INT_MAX check in
+	/// AllocateStringBuffer.
+	/// </summary>
+	internal static unsafe uint GetStringMaxSize(NativeStorage* str)
+	{
+		return 2147483646U;
+	}
+
+	internal static unsafe void FreeLockObject(std.ay* lockObject)
+	{
+		uint num = (uint)(*(int*)((nint)lockObject + 4));
+		if (num != 0U)
+		{
+			ju(num, 44U);
+		}
+	}
+
+	internal static unsafe void FreeSyncBlock(std.aw* syncBlock)
+	{
+		uint num = (uint)(*(int*)((nint)syncBlock + 4));
+		if (num != 0U)
+		{
+			ju(num, 44U);
+		}
+	}
+
+	/// <summary>
+	/// Swaps both words, the object pointer and its count block; no count changes.
+	/// </summary>
+	internal static unsafe void SwapRefCounts(std.y* pointer, std.y* _Right)
+	{
+		OpenHardwareMonitorApi.IOpenHardwareMonitor* ptr = (OpenHardwareMonitorApi.IOpenHardwareMonitor*)*(int*)pointer;
+		*(int*)pointer = *(int*)_Right;
+		*(int*)_Right = (int)ptr;
+		std._Ref_count_base* ptr2 = (std._Ref_count_base*)*(int*)((nint)pointer + 4);
+		*(int*)((nint)pointer + 4) = *(int*)((nint)_Right + 4);
+		*(int*)((nint)_Right + 4) = (int)ptr2;
+	}
+
+	internal static unsafe uint GetHashSeed(std.ah* tree)
+	{
+		return 97612893U;
+	}
+
+	internal static unsafe void ReserveGpuInfo(std.z* vector, uint _Newcapacity)
+	{
+		// Checked before multiplying by 12, so the byte count cannot wrap.
+		if (_Newcapacity > 357913941U)
+		{
+			ft();
+		}
+		int num = (int)_Newcapacity * 12;
+		// Begin and last both start at ptr and end at ptr + num, which leaves the list empty with
+		// room for _Newcapacity entries.
+		OpenHardwareMonitorApi.GpuInfo* ptr = (OpenHardwareMonitorApi.GpuInfo*)AllocateBytes((uint)num);
+		*(int*)vector = (int)ptr;
+		*(int*)((nint)vector + 4) = (int)ptr;
+		*(int*)((nint)vector + 8) = (int)(num + (nint)ptr);
+	}
+
+	/// <summary>
+	/// 357913941 entries at 12 bytes each make 4294967292 bytes, the largest whole-entry byte count
+	/// that fits in 32 bits.
+	/// </summary>
+	internal static unsafe uint GetGpuInfoMaxSize(std.z* vector)
+	{
+		return 357913941U;
+	}
+
+	/// <summary>
+	/// Same fast path, with last advancing by 12 bytes.
+	/// </summary>
+	internal static unsafe OpenHardwareMonitorApi.GpuInfo* AppendGpuInfo(std.z* vector, OpenHardwareMonitorApi.GpuInfo* _Newvec)
+	{
+		std.z* ptr = (std.z*)((nint)vector + 4);
+		uint num = (uint)(*(int*)ptr);
+		if ((int)num != *(int*)((nint)vector + 8))
+		{
+			OpenHardwareMonitorApi.GpuInfo** ptr2 = (OpenHardwareMonitorApi.GpuInfo**)ptr;
+			lw(*ptr2, _Newvec);
+			OpenHardwareMonitorApi.GpuInfo* ptr3 = *ptr2;
+			*(int*)ptr2 = (int)((nint)ptr3 + 12);
+			return ptr3;
+		}
+		return lm(vector, (int)num, _Newvec);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool TreeBoundNotLess(std.ah* tree, std.ak* _Bound, NativeStorage* _Keyval)
+	{
+		// The head node never counts as a match. For any other node, the result depends on li
+		// comparing _Keyval with the key stored at offset 16.
+		return *(sbyte*)((nint)_Bound + 13) == 0 && !li((std.an*)tree, _Keyval, (NativeStorage*)((nint)_Bound + 16));
+	}
+
+	internal static unsafe OpenHardwareMonitorApi.GpuInfo* CopyGpuInfoRange(OpenHardwareMonitorApi.GpuInfo* _First, OpenHardwareMonitorApi.GpuInfo* _Last, OpenHardwareMonitorApi.GpuInfo* _Dest, std.ao* _Al)
+	{
+		CopyGpuInfoBytes(_First, _Last, _Dest);
+		return (OpenHardwareMonitorApi.GpuInfo*)(((nint)_Last - (nint)_First) / 12 * 12 + (nint)_Dest);
+	}
+
+	/// <summary>
+	/// Capacity is raised by one for the terminator before the size check and the byte count, then
+	/// lowered back, so callers see the usable length. Example: capacity 15 allocates 16 chars, 32
+	/// bytes, and returns with capacity still 15.
+	/// </summary>
+	internal static unsafe char* AllocateStringBuffer(std.ap* _Al, uint* _Capacity)
+	{
+		*(int*)_Capacity = *(int*)_Capacity + 1;
+		uint num = (uint)(*(int*)_Capacity);
+		if (num > 2147483647U)
+		{
+			ft();
+		}
+		void* ptr = AllocateBytes(num << 1);
+		*(int*)_Capacity = *(int*)_Capacity + -1;
+		return (char*)ptr;
+	}
+
+	internal static unsafe void AssignCharPointer(char** _Obj, char** value)
+	{
+		*(int*)_Obj = *(int*)value;
+	}
+
+	internal static unsafe void AssignTreeNodePointer(std.ak** _Obj, std.ak** value)
+	{
+		*(int*)_Obj = *(int*)value;
+	}
+
+	internal static unsafe void* AllocateBytes(uint _Bytes)
+	{
+		if (_Bytes == 0U)
+		{
+			return null;
+		}
+		if (_Bytes >= 4096U)
+		{
+			return AllocateAlignedBytes(_Bytes);
+		}
+		return @new(_Bytes);
+	}
+
+	/// <summary>
+	/// The guard holds a pointer at offset 4 and a float count at offset 8; bytes are count * 4.
+	/// </summary>
+	internal static unsafe void ReleaseFloatGuard(std.ad._Reallocation_guard* guard)
+	{
+		uint num = (uint)(*(int*)((nint)guard + 4));
+		if (num != 0U)
+		{
+			ju(num, (uint)(*(int*)((nint)guard + 8) << 2));
+		}
+	}
+
+	/// <summary>
+	/// The old buffer is released first. Last and end are then set from element counts at 4 bytes
+	/// each.
+	/// </summary>
+	internal static unsafe void AssignFloatVectorBuffer(std.ad* vector, float* _Newvec, uint _Newsize, uint _Newcapacity)
+	{
+		nint ptr = (nint)vector + 4;
+		uint num = (uint)(*(int*)vector);
+		if (num != 0U)
+		{
+			ju(num, (uint)((int)((uint)(*(int*)((nint)vector + 8)) - num) >> 2 << 2));
+		}
+		*(int*)vector = (int)_Newvec;
+		*(int*)ptr = (int)((int)_Newsize * 4 + (nint)_Newvec);
+		*(int*)((nint)vector + 8) = (int)((int)_Newcapacity * 4 + (nint)_Newvec);
+	}
+
+	/// <summary>
+	/// Grows capacity by half, capped at the maximum element count and never below _Newsize.
+	/// Example: capacity 10 gives 15; a request for 20 gives 20. The test num &gt; max - num/2
+	/// stops num + num/2 from overflowing.
+	/// </summary>
+	internal static unsafe uint GetFloatVectorGrowth(std.ad* vector, uint _Newsize)
+	{
+		uint num = (uint)(*(int*)((nint)vector + 8) - *(int*)vector >> 2);
+		uint num2 = GetFloatVectorMaxSize(vector);
+		uint num3 = num >> 1;
+		if (num > num2 - num3)
+		{
+			return num2;
+		}
+		uint num4 = num3 + num;
+		if (num4 >= _Newsize)
+		{
+			return num4;
+		}
+		return _Newsize;
+	}
+
+	/// <summary>
+	/// 1073741823 floats at 4 bytes each make 4294967292 bytes, the largest whole-float byte count
+	/// that fits in 32 bits.
+	/// </summary>
+	internal static unsafe uint GetFloatVectorMaxSize(std.ad* vector)
+	{
+		return 1073741823U;
+	}
+
+	/// <summary>
+	/// The word is zeroed before allocating, so it holds 0 rather than a stale value if
+	/// AllocateBytes throws.
+	/// </summary>
+	internal static unsafe void InitLockObject(std.aw* syncBlock)
+	{
+		*(int*)((nint)syncBlock + 4) = 0;
+		*(int*)((nint)syncBlock + 4) = (int)AllocateBytes(44U);
+	}
+
+	internal static unsafe void DisposeMonitor(OpenHardwareMonitorApi.COpenHardwareMonitor* _Obj)
+	{
+		hg(_Obj);
+	}
+
+	internal static unsafe void AssignFloat(float* _Obj, float* value)
+	{
+		*_Obj = *value;
+	}
+
+	internal static unsafe float* CopyFloatRange(float* _First, float* _Last, float* _Dest, std.aq* _Al)
+	{
+		CopyFloatBytes(_First, _Last, _Dest);
+		return (float*)((((nint)_Last - (nint)_First) >> 2) * 4 + (nint)_Dest);
+	}
+
+	internal static unsafe void AssignTreePointerRef(std.ak** _Obj, std.ak** value)
+	{
+		*(int*)_Obj = *(int*)value;
+	}
+
+	internal static unsafe OpenHardwareMonitorApi.GpuInfo* CopyGpuInfoBytes(OpenHardwareMonitorApi.GpuInfo* _First, OpenHardwareMonitorApi.GpuInfo* _Last, OpenHardwareMonitorApi.GpuInfo* _Dest)
+	{
+		uint num = (uint)(int)((nint)_Last - (nint)_First);
+		memmove(_Dest, _First, num);
+		return (OpenHardwareMonitorApi.GpuInfo*)((int)num + (nint)_Dest);
+	}
+
+	/// <summary>
+	/// Over-allocates by 35 bytes: up to 31 to reach a 32-byte boundary, plus 4 for the slot that
+	/// keeps the raw pointer.
+	/// </summary>
+	internal static unsafe void* AllocateAlignedBytes(uint _Bytes)
+	{
+		// If _Bytes + 35 wraps past 32 bits, the sum is not larger than _Bytes, so the wrap is
+		// caught before any allocation.
+		uint num = _Bytes + 35U;
+		if (num <= _Bytes)
+		{
+			ft();
+		}
+		uint num2 = (uint)@new(num);
+		if (num2 != 0U)
+		{
+			// Rounds up to the next multiple of 32 and stores the raw address in the 4 bytes just
+			// below. Example: @new returns 0x1004; 0x1004 + 35 = 0x1027, masked to 0x1020, and
+			// 0x1004 is written at 0x101C, which is still inside the block.
+			uint num3 = num2 + 35U & 4294967264U;
+			*(int*)((nint)num3 - 4) = (int)num2;
+			return (void*)num3;
+		}
+		_invalid_parameter_noinfo_noreturn();
+		return null;
+	}
+
+	/// <summary>
+	/// Same guard layout with 12-byte entries.
+	/// </summary>
+	internal static unsafe void ReleaseGpuGuard(std.z._Reallocation_guard* guard)
+	{
+		uint num = (uint)(*(int*)((nint)guard + 4));
+		if (num != 0U)
+		{
+			ju(num, (uint)(*(int*)((nint)guard + 8) * 12));
+		}
+	}
+
+	/// <summary>
+	/// Same with 12-byte entries: size 2 and capacity 4 give last = new + 24 and end = new + 48.
+	/// </summary>
+	internal static unsafe void AssignGpuInfoVector(std.z* vector, OpenHardwareMonitorApi.GpuInfo* _Newvec, uint _Newsize, uint _Newcapacity)
+	{
+		nint num = (nint)vector + 4;
+		uint num2 = (uint)(*(int*)vector);
+		if (num2 != 0U)
+		{
+			ju(num2, (uint)((*(int*)((nint)vector + 8) - (int)num2) / 12 * 12));
+		}
+		*(int*)vector = (int)_Newvec;
+		*(int*)num = (int)((int)_Newsize * 12 + (nint)_Newvec);
+		*(int*)((nint)vector + 8) = (int)((int)_Newcapacity * 12 + (nint)_Newvec);
+	}
+
+	/// <summary>
+	/// Same growth rule as the float vector, applied to 12-byte GpuInfo entries counted from end
+	/// minus begin.
+	/// </summary>
+	internal static unsafe uint GetGpuInfoGrowth(std.z* vector, uint _Newsize)
+	{
+		uint num = (uint)((*(int*)((nint)vector + 8) - *(int*)vector) / 12);
+		uint num2 = GetGpuInfoMaxSize(vector);
+		uint num3 = num >> 1;
+		if (num > num2 - num3)
+		{
+			return num2;
+		}
+		uint num4 = num3 + num;
+		if (num4 >= _Newsize)
+		{
+			return num4;
+		}
+		return _Newsize;
+	}
+
+	internal static unsafe OpenHardwareMonitorApi.GpuInfo* CopyGpuInfoRangeWithAlloc(OpenHardwareMonitorApi.GpuInfo* _First, OpenHardwareMonitorApi.GpuInfo* _Last, OpenHardwareMonitorApi.GpuInfo* _Dest, std.ao* _Al)
+	{
+		CopyGpuInfoBytes(_First, _Last, _Dest);
+		return (OpenHardwareMonitorApi.GpuInfo*)(((nint)_Last - (nint)_First) / 12 * 12 + (nint)_Dest);
+	}
+
+	internal static unsafe float* CopyFloatBytes(float* _First, float* _Last, float* _Dest)
+	{
+		uint num = (uint)(int)((nint)_Last - (nint)_First);
+		memmove(_Dest, _First, num);
+		return (float*)((int)num + (nint)_Dest);
+	}
+
+	/// <summary>
+	/// Returns the GCHandle itself, boxed, not its target. Returns null when no handle is stored.
+	/// </summary>
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static unsafe ValueType GetManagedHandleTarget()
+	{
+		if (ManagedStateHandle != null)
+		{
+			nint handle = new IntPtr(ManagedStateHandle);
+			return (ValueType)GCHandle.FromIntPtr(handle);
+		}
+		return null;
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static unsafe void SetManagedHandle(object value)
+	{
+		ManagedStateHandle = null;
+		mf(value);
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	[SecurityCritical]
+	internal static bool HasManagedHandle()
+	{
+		return mg() != null;
+	}
+
+	/// <summary>
+	/// The first acquire creates the lock object and starts the count at 0, so it leaves
+	/// InitCounter at 1. Every acquire needs a matching ReleaseInitCounter; mh runs when the count
+	/// drops back to 0.
+	/// </summary>
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static void AcquireInitCounter()
+	{
+		if (!HasManagedHandle())
+		{
+			SetManagedHandle(new object());
+			InitCounter = 0;
+		}
+		InitCounter++;
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static void ReleaseInitCounter()
+	{
+		int num = InitCounter - 1;
+		InitCounter = num;
+		if (num == 0)
+		{
+			mh();
+		}
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static void EnterManagedMonitor()
+	{
+		Monitor.Enter(mg());
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static void ExitManagedMonitor()
+	{
+		Monitor.Exit(mg());
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static bool TryEnterManagedMonitor()
+	{
+		bool result = false;
+		if (HasManagedHandle())
+		{
+			EnterManagedMonitor();
+			result = true;
+		}
+		return result;
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool TryExitManagedMonitor()
+	{
+		bool result = false;
+		if (HasManagedHandle())
+		{
+			ExitManagedMonitor();
+			result = true;
+		}
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static bool BeginInitAcquire()
+	{
+		AcquireInitCounter();
+		return HasManagedHandle();
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static void EndInitRelease()
+	{
+		ReleaseInitCounter();
+	}
+
+	/// <summary>
+	/// The exit list is kept as encoded pointers. It is decoded, appended to and re-encoded while
+	/// the managed lock is held. Returns 0 only when func was stored. Returns -1 for a null func,
+	/// when no lock object exists, or when memory runs out.
+	/// </summary>
+	[SecurityCritical]
+	internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
+	{
+		bool flag = true;
+		delegate*<void> registered = null;
+		if (func == null)
+		{
+			return -1;
+		}
+		if (TryEnterManagedMonitor() == flag)
+		{
+			try
+			{
+				try
+				{
+					delegate*<void>* ptr = (delegate*<void>*)DecodePointer(*__ponexitbegin_e);
+					delegate*<void>* ptr2 = (delegate*<void>*)DecodePointer(*__ponexitend_e);
+					int num = (int)((nint)ptr2 - (nint)ptr);
+					// Capacity and used entries are both counted in 4-byte slots. The list is full
+					// once the used entries reach *__pexit_list_size.
+					if (*__pexit_list_size - 1U < (uint)num >> 2)
+					{
+						try
+						{
+							// Grows by the current byte size, up to 2048 bytes, so it doubles but
+							// adds at most 512 entries. Example: 32 entries (128 bytes) become 64;
+							// 1024 entries (4096 bytes) become 1536.
+							uint bytes = *__pexit_list_size * 4U;
+							uint grow = bytes >= 2048U ? 2048U : bytes;
+							IntPtr intPtr = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(bytes + grow)));
+							// The block can move, so the end pointer is rebuilt from its byte
+							// offset num.
+							ptr2 = (delegate*<void>*)((nint)intPtr.ToPointer() + num);
+							ptr = (delegate*<void>*)intPtr.ToPointer();
+							uint size = *__pexit_list_size;
+							uint added = 512U >= size ? size : 512U;
+							*__pexit_list_size = size + added;
+						}
+						catch (OutOfMemoryException)
+						{
+							// If the larger growth fails, a smaller one is tried. A second failure
+							// reaches the outer catch, and the call returns -1.
+							IntPtr intPtr2 = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(*__pexit_list_size * 4U + 8U)));
+							ptr2 = (delegate*<void>*)((nint)intPtr2.ToPointer() - (nint)ptr + (nint)ptr2);
+							ptr = (delegate*<void>*)intPtr2.ToPointer();
+							*__pexit_list_size = *__pexit_list_size + 4U;
+						}
+					}
+					*ptr2 = func;
+					ptr2++;
+					registered = func;
+					*__ponexitbegin_e = (delegate*<void>*)EncodePointer(ptr);
+					*__ponexitend_e = (delegate*<void>*)EncodePointer(ptr2);
+				}
+				catch (OutOfMemoryException)
+				{
+				}
+			}
+			finally
+			{
+				// Released in finally so the lock is dropped even when growth throws.
+				TryExitManagedMonitor();
+			}
+			if (registered != null)
+			{
+				return 0;
+			}
+		}
+		return -1;
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static unsafe int _initatexit_m()
+	{
+		bool flag = true;
+		int result = 0;
+		if (BeginInitAcquire() == flag)
+		{
+			// 128 bytes hold 32 four-byte entries, matching the size recorded below. Begin equal
+			// to end means the list is empty.
+			IntPtr intPtr = Marshal.AllocHGlobal(128);
+			delegate*<void>* ptr = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			ek = ptr;
+			eo = ptr;
+			el = 32U;
+			result = 1;
+		}
+		return result;
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static unsafe int _initatexit_app_domain()
+	{
+		bool flag = true;
+		if (BeginInitAcquire() == flag)
+		{
+			IntPtr intPtr = Marshal.AllocHGlobal(128);
+			delegate*<void>* ptr = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitbegin_app_domain = ptr;
+			__onexitend_app_domain = ptr;
+			__exit_list_size_app_domain = 32U;
+		}
+		return 1;
+	}
+
+	internal static void ThrowNestedException(Exception innerException, Exception nestedException)
+	{
+		throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+	}
+
+	internal static void ThrowModuleLoadError(string errorMessage)
+	{
+		throw new b.ModuleLoadException(errorMessage);
+	}
+
+	internal static void ThrowModuleLoadErrorWithInner(string errorMessage, Exception innerException)
+	{
+		throw new b.ModuleLoadException(errorMessage, innerException);
+	}
+
+	internal static void RegisterUnloadHandler(EventHandler handler)
+	{
+		b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+	}
+
+	/// <summary>
+	/// Reads the Windows GUID layout: one 4-byte field, two 2-byte fields, then 8 single bytes.
+	/// </summary>
+	[SecuritySafeCritical]
+	internal static unsafe Guid ToGuid(_GUID* guid)
+	{
+		Guid result = new Guid((uint)(*(int*)guid), *(ushort*)((nint)guid + 4), *(ushort*)((nint)guid + 6), *(byte*)((nint)guid + 8), *(byte*)((nint)guid + 9), *(byte*)((nint)guid + 10), *(byte*)((nint)guid + 11), *(byte*)((nint)guid + 12), *(byte*)((nint)guid + 13), *(byte*)((nint)guid + 14), *(byte*)((nint)guid + 15));
+		return result;
+	}
+
+	/// <summary>
+	/// Reasons 0 and 1 are process detach and attach in DllMain terms; only other values give true.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool __scrt_is_safe_for_managed_code()
+	{
+		uint num = __scrt_native_dllmain_reason;
+		switch (num)
+		{
+		case 0U:
+		case 1U:
+			return false;
+		default:
+			return true;
+		}
+	}
+
+	[SecuritySafeCritical]
+	internal static unsafe int KeepAliveCookie(void* cookie)
+	{
+		GC.KeepAlive(int.MaxValue);
+		return 0;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	[SecuritySafeCritical]
+	internal static bool IsNativeStartupPending()
+	{
+		return (my() && !ev) || (mz() && !fc && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsStartupComplete()
+	{
+		return et;
+	}
+
+	internal static void ResetExitCounter()
+	{
+		ExitRegistered = 0;
+	}
+
+	internal static void ResetExitRunning()
+	{
+		ExitRunning = 0;
+	}
+
+	internal static void ResetUnloadPending()
+	{
+		UnloadPending = false;
+	}
+
+	internal static void ResetRegistrationProgress()
+	{
+		RegistrationProgress = b.Progress.None;
+	}
+
+	internal static void ResetUnloadProgress()
+	{
+		UnloadProgress = b.Progress.None;
+	}
+
+	internal static void ResetStartupProgress()
+	{
+		StartupProgress = b.Progress.None;
+	}
+
+	internal static void ResetShutdownProgress()
+	{
+		ShutdownProgress = b.Progress.None;
+	}
+
+	[SecuritySafeCritical]
+	internal static unsafe void FailOnAppDomainInit(b.LanguageSupport* blob)
+	{
+		// The message is set first, so a load error read from the handle afterwards names this
+		// stage.
+		SetHandleMessage((HandleSlot*)blob, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		nc();
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static unsafe void FailOnUnloadRegistration(b.LanguageSupport* blob)
+	{
+		SetHandleMessage((HandleSlot*)blob, "The C++ module failed to load during registration for the unload events.\n");
+		RegisterUnloadHandler(new EventHandler(OnDomainUnload));
+	}
+
+	[SecurityCritical]
+	internal static void RunAppExitCallback()
+	{
+		_app_exit_callback();
+	}
+
+	/// <summary>
+	/// _cexit runs only when ez is set. The startup state is reset, so a later load starts from
+	/// uninitialized.
+	/// </summary>
+	[SecurityCritical]
+	internal static unsafe int RunExitCallbackAndCleanup(void* cookie)
+	{
+		_exit_callback();
+		ev = false;
+		if (ez)
+		{
+			_cexit();
+			__scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
+			ez = false;
+		}
+		fc = false;
+		return 0;
+	}
+
+	[SecurityCritical]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[PrePrepareMethod]
+	internal static void OnDomainUnload(object A_0, EventArgs A_1)
+	{
+		// Runs only once exit work has been registered. The exchange lets only the first caller
+		// through, even if unload is raised more than once or from several threads. Only the
+		// caller that brings ew to 0 goes on to nt.
+		if (ExitRegistered != 0 && Interlocked.Exchange(ref ExitRunning, 1) == 0)
+		{
+			bool flag = Interlocked.Decrement(ref ew) == 0;
+			RunAppExitCallback();
+			if (flag)
+			{
+				nt();
+			}
+		}
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	internal static unsafe void HandleUnloadException(b.LanguageSupport* blob, Exception innerException)
+	{
+		try
+		{
+			// An exception from this cleanup is rethrown wrapped together with the load failure
+			// that led here, so neither one is lost.
+			bool flag = Interlocked.Decrement(ref ew) == 0;
+			RunAppExitCallback();
+			if (flag)
+			{
+				nt();
+			}
+		}
+		catch (Exception nestedException)
+		{
+			ThrowNestedException(innerException, nestedException);
+		}
+	}
+
+	[SecurityCritical]
+	internal static unsafe b.LanguageSupport* AllocateHandleSlot(b.LanguageSupport* blob)
+	{
+		AllocateHandle((HandleSlot*)blob);
+		return blob;
+	}
+
+	[SecurityCritical]
+	internal static unsafe void FreeHandleSlot(b.LanguageSupport* blob)
+	{
+		FreeHandle((HandleSlot*)blob);
+	}
+
+	[SecurityCritical]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[DebuggerStepThrough]
+	internal static unsafe void InitializeLanguageSupport(b.LanguageSupport* blob)
+	{
+		bool flag = false;
+		RuntimeHelpers.PrepareConstrainedRegions();
+		try
+		{
+			SetHandleMessage((HandleSlot*)blob, "The C++ module failed to load.\n");
+			RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+			}
+			finally
+			{
+				// Done in the finally of an empty try inside a constrained region, so a thread
+				// abort cannot fall between the increment and setting flag. The catch uses flag to
+				// decide whether ew has to be undone through HandleUnloadException.
+				Interlocked.Increment(ref ew);
+				flag = true;
+			}
+			nq(blob);
+		}
+		catch (Exception ex)
+		{
+			if (flag)
+			{
+				HandleUnloadException(blob, ex);
+			}
+			// The message is read back from the handle rather than fixed here, so the error names
+			// whichever stage last called SetHandleMessage.
+			ThrowModuleLoadErrorWithInner(GetHandleMessage((HandleSlot*)blob), ex);
+		}
+	}
+
+	/// <summary>
+	/// The slot holds a GCHandle as a 32-bit int, and its target must be a string.
+	/// </summary>
+	[SecuritySafeCritical]
+	internal static unsafe string GetHandleMessage(HandleSlot* blob)
+	{
+		nint nint = new IntPtr(*(int*)blob);
+		GCHandle gcHandle = (GCHandle)nint;
+		return (string)gcHandle.Target;
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static unsafe HandleSlot* SetHandleMessage(HandleSlot* blob, string message)
+	{
+		nint nint = new IntPtr(*(int*)blob);
+		GCHandle gcHandle = (GCHandle)nint;
+		gcHandle.Target = message;
+		return blob;
+	}
+
+	/// <summary>
+	/// The slot is zeroed after Free, so the freed handle value is not left behind.
+	/// </summary>
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static unsafe void FreeHandle(HandleSlot* blob)
+	{
+		nint nint = new IntPtr(*(int*)blob);
+		GCHandle gcHandle = (GCHandle)nint;
+		gcHandle.Free();
+		*(int*)blob = 0;
+	}
+
+	/// <summary>
+	/// The handle starts with a null target, which SetHandleMessage fills later. The slot keeps it
+	/// as a 32-bit int.
+	/// </summary>
+	[SecuritySafeCritical]
+	[DebuggerStepThrough]
+	internal static unsafe HandleSlot* AllocateHandle(HandleSlot* blob)
+	{
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+		*(int*)blob = (int)intPtr.ToPointer();
+		return blob;
+	}
+
+	[DebuggerStepThrough]
+	internal static ModuleHandle GetThisModuleHandle()
+	{
+		return typeof(b.ThisModule).Module.ModuleHandle;
+	}
+
+	/// <summary>
+	/// The argument carries a method metadata token, which is resolved in this module to an entry
+	/// address.
+	/// </summary>
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static unsafe delegate*<void*> ResolveMethodFunctionPointer(delegate*<void*> methodToken)
+	{
+		ModuleHandle moduleHandle = GetThisModuleHandle();
+		RuntimeMethodHandle runtimeMethodHandle = moduleHandle.ResolveMethodHandle((int)(nint)(void*)methodToken);
+		IntPtr functionPointer = runtimeMethodHandle.GetFunctionPointer();
+		return (delegate*<void*>)functionPointer.ToPointer();
+	}
+
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitend_app_domain;
+
+	[FixedAddressValueType]
+	internal static unsafe void* ManagedStateHandle;
+
+	[FixedAddressValueType]
+	internal static int InitCounter;
+
+	[FixedAddressValueType]
+	internal static uint __exit_list_size_app_domain;
+
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+
+	[FixedAddressValueType]
+	internal static b.Progress StartupProgress;
+
+	[FixedAddressValueType]
+	internal static int ExitRunning;
+
+	[FixedAddressValueType]
+	internal static b.Progress ShutdownProgress;
+
+	[FixedAddressValueType]
+	internal static int ExitRegistered;
+
+	[FixedAddressValueType]
+	internal static b.Progress UnloadProgress;
+
+	[FixedAddressValueType]
+	internal static bool UnloadPending;
+
+	[FixedAddressValueType]
+	internal static b.Progress RegistrationProgress;
+}
