@@ -6,20 +6,19 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 using LibreHardwareMonitor.Hardware;
+using NativeStorage = std.NativeStorage;
 
 internal partial class Module1
 {
 	[SuppressUnmanagedCodeSecurity]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
-	[DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
-	public static extern unsafe void* DecodePointer(void* _Ptr);
+	public static unsafe void* DecodePointer(void* _Ptr) => Kernel32.DecodePointer(_Ptr);
 
 	[SuppressUnmanagedCodeSecurity]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
-	[DllImport("KERNEL32.dll", EntryPoint = "EncodePointer")]
-	public static extern unsafe void* EncodePointer(void* _Ptr);
+	public static unsafe void* EncodePointer(void* _Ptr) => Kernel32.EncodePointer(_Ptr);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
@@ -29,15 +28,17 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* __std_find_last_trivial_2(void* p0, void* p1, ushort p2);
 
+	[DllImport("msvcrt.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* AllocateNativeBlock(uint p0);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "_wtoi", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int _wtoi(char* p0);
 
+	[DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void FreeNativeBlock(void* p0);
@@ -47,54 +48,57 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void FreeNarrowString(sbyte* p0);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void DestroyNarrowString(sbyte* p0);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "_invalid_parameter_noinfo_noreturn", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void _invalid_parameter_noinfo_noreturn();
 
+	[DllImport("msvcrt.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* @new(uint p0);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport("msvcrt.dll", EntryPoint = "_CxxThrowException", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
 
+	[DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void FreeNativeBlock(void* p0, uint p1);
 
+	[DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void delete(void* p0, uint p1);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "__std_exception_destroy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void __std_exception_destroy(__std_exception_data* p0);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "__std_exception_copy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "memmove", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* memmove(void* p0, void* p1, uint p2);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "__FrameUnwindFilter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
@@ -103,7 +107,7 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* _getFiberPtrId();
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "_cexit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void _cexit();
@@ -113,7 +117,7 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void Sleep(uint p0);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", EntryPoint = "abort", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void abort();
@@ -1153,10 +1157,11 @@ internal partial class Module1
 	/// <summary>
 	/// The exit list is kept as encoded pointers. It is decoded, appended to and re-encoded while
 	/// the managed lock is held. Returns 0 only when func was stored. Returns -1 for a null func,
-	/// when no lock object exists, or when memory runs out.
+	/// when no lock object exists, or when memory runs out. The list is typed void** rather than a
+	/// pointer to delegate*&lt;void&gt;, a type that Mono cannot load.
 	/// </summary>
 	[SecurityCritical]
-	internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
+	internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void*** __ponexitend_e, void*** __ponexitbegin_e)
 	{
 		bool flag = true;
 		delegate*<void> registered = null;
@@ -1170,8 +1175,8 @@ internal partial class Module1
 			{
 				try
 				{
-					delegate*<void>* ptr = (delegate*<void>*)DecodePointer(*__ponexitbegin_e);
-					delegate*<void>* ptr2 = (delegate*<void>*)DecodePointer(*__ponexitend_e);
+					void** ptr = (void**)DecodePointer(*__ponexitbegin_e);
+					void** ptr2 = (void**)DecodePointer(*__ponexitend_e);
 					int num = (int)((nint)ptr2 - (nint)ptr);
 					// Capacity and used entries are both counted in 4-byte slots. The list is full
 					// once the used entries reach *__pexit_list_size.
@@ -1187,8 +1192,8 @@ internal partial class Module1
 							IntPtr intPtr = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(bytes + grow)));
 							// The block can move, so the end pointer is rebuilt from its byte
 							// offset num.
-							ptr2 = (delegate*<void>*)((nint)intPtr.ToPointer() + num);
-							ptr = (delegate*<void>*)intPtr.ToPointer();
+							ptr2 = (void**)((nint)intPtr.ToPointer() + num);
+							ptr = (void**)intPtr.ToPointer();
 							uint size = *__pexit_list_size;
 							uint added = 512U >= size ? size : 512U;
 							*__pexit_list_size = size + added;
@@ -1198,16 +1203,16 @@ internal partial class Module1
 							// If the larger growth fails, a smaller one is tried. A second failure
 							// reaches the outer catch, and the call returns -1.
 							IntPtr intPtr2 = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(*__pexit_list_size * 4U + 8U)));
-							ptr2 = (delegate*<void>*)((nint)intPtr2.ToPointer() - (nint)ptr + (nint)ptr2);
-							ptr = (delegate*<void>*)intPtr2.ToPointer();
+							ptr2 = (void**)((nint)intPtr2.ToPointer() - (nint)ptr + (nint)ptr2);
+							ptr = (void**)intPtr2.ToPointer();
 							*__pexit_list_size = *__pexit_list_size + 4U;
 						}
 					}
-					*ptr2 = func;
+					*ptr2 = (void*)func;
 					ptr2++;
 					registered = func;
-					*__ponexitbegin_e = (delegate*<void>*)EncodePointer(ptr);
-					*__ponexitend_e = (delegate*<void>*)EncodePointer(ptr2);
+					*__ponexitbegin_e = (void**)EncodePointer(ptr);
+					*__ponexitend_e = (void**)EncodePointer(ptr2);
 				}
 				catch (OutOfMemoryException)
 				{
@@ -1237,7 +1242,7 @@ internal partial class Module1
 			// 128 bytes hold 32 four-byte entries, matching the size recorded below. Begin equal
 			// to end means the list is empty.
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			delegate*<void>* ptr = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			void** ptr = (void**)EncodePointer(intPtr.ToPointer());
 			ek = ptr;
 			eo = ptr;
 			el = 32U;
@@ -1254,7 +1259,7 @@ internal partial class Module1
 		if (BeginInitAcquire() == flag)
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			delegate*<void>* ptr = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			void** ptr = (void**)EncodePointer(intPtr.ToPointer());
 			__onexitbegin_app_domain = ptr;
 			__onexitend_app_domain = ptr;
 			__exit_list_size_app_domain = 32U;
@@ -1564,7 +1569,7 @@ internal partial class Module1
 	}
 
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* __onexitend_app_domain;
+	internal static unsafe void** __onexitend_app_domain;
 
 	[FixedAddressValueType]
 	internal static unsafe void* ManagedStateHandle;
@@ -1576,7 +1581,7 @@ internal partial class Module1
 	internal static uint __exit_list_size_app_domain;
 
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+	internal static unsafe void** __onexitbegin_app_domain;
 
 	[FixedAddressValueType]
 	internal static b.Progress StartupProgress;

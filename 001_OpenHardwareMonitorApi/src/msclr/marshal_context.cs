@@ -7,7 +7,7 @@ namespace msclr
   namespace interop
   {
     /// <summary>
-    /// Owns a native byte array and releases it through NativeRuntime.DeleteArray.
+    /// Owns a native byte array and releases it through Module1.FreeNarrowString.
     /// </summary>
     internal class NativePointerHandle : context_node_base, IDisposable 
     {
@@ -15,7 +15,7 @@ namespace msclr
 
       unsafe void ReleasePointer()
       {
-        NativeRuntime.DeleteArray(_ptr);
+        Module1.FreeNarrowString(_ptr);
         GC.KeepAlive(this);
       }
 
@@ -26,7 +26,7 @@ namespace msclr
         // Both paths free _ptr, and _ptr is not reset, so Dispose must run only once.
         if (disposing)
         {
-          NativeRuntime.DeleteArray(_ptr);
+          Module1.FreeNarrowString(_ptr);
           GC.KeepAlive(this);
         }
         else

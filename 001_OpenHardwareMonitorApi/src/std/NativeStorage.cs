@@ -15,7 +15,7 @@ namespace std
     {
       // A null target makes this a no-op; source is passed on unchecked.
       if (target != null)
-        NativeRuntime.AssignStorage(target, source);
+        Module1.AssignString(target, source);
     }
   }
 }
