@@ -8,6 +8,7 @@ using Xunit;
 
 // Module1's start, exit lists, load errors and unload handlers, and the marshalling helpers. The
 // module started when this assembly first used it; a test that runs its exit lists makes them anew.
+// The exit lists count their entries in 4-byte slots.
 public unsafe class ModuleTests
 {
   static readonly List<int> Ran = new List<int>();
@@ -69,6 +70,7 @@ public unsafe class ModuleTests
   }
 
   [Fact]
+  [Trait("Pointers", "32-bit")]
   public void TheExitListStoresCallbacksGrowsPastThirtyTwoAndRunsLastToFirstOnce()
   {
     Ran.Clear();
@@ -102,6 +104,7 @@ public unsafe class ModuleTests
   }
 
   [Fact]
+  [Trait("Pointers", "32-bit")]
   public void DomainUnloadRunsTheDomainThenTheProcessExitListOnce()
   {
     Ran.Clear();
@@ -118,6 +121,7 @@ public unsafe class ModuleTests
   }
 
   [Fact]
+  [Trait("Pointers", "32-bit")]
   public void ACleanupFailureAfterALoadFailureKeepsBothExceptions()
   {
     AddDomainExit(&Throwing);
