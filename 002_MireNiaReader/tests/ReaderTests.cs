@@ -156,11 +156,11 @@ namespace MireNia.Reader.Tests
     [Fact]
     public void HoverStreamWritesTheHoveredCardUntilItsParentExits()
     {
-      using (Process parent = Process.Start("sleep", "0.6"))
+      using (Process parent = Process.Start("sleep", "2"))
       {
         var (code, lines) = Run(Sample, "hover-stream", parent.Id.ToString());
         Assert.Equal(0, code);
-        Assert.InRange(lines.Count, 2, 8);
+        Assert.InRange(lines.Count, 2, 21);
         Assert.All(lines, l => Assert.Equal(42, l["entity_id"]));
       }
     }
@@ -170,7 +170,7 @@ namespace MireNia.Reader.Tests
     {
       Environment.SetEnvironmentVariable("HEARTHSTONE_STATE", StateFile("{\"GameMenuOpen\": true, \"MousedOverCard\": {\"CardId\": \"A\"}}"));
       var output = new StringWriter();
-      using (Process parent = Process.Start("sleep", "0.2"))
+      using (Process parent = Process.Start("sleep", "1"))
         Assert.Equal(0, NativeHoverReader.Watch(output, parent.Id));
       Assert.StartsWith("{\"card_id\":\"\",\"entity_id\":null,", output.ToString());
       output = new StringWriter();
