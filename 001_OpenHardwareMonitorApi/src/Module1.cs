@@ -1202,7 +1202,7 @@ internal partial class Module1
 						{
 							// If the larger growth fails, a smaller one is tried. A second failure
 							// reaches the outer catch, and the call returns -1.
-							IntPtr intPtr2 = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(*__pexit_list_size * 4U + 8U)));
+							IntPtr intPtr2 = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(*__pexit_list_size * 4U + 16U)));
 							ptr2 = (void**)((nint)intPtr2.ToPointer() - (nint)ptr + (nint)ptr2);
 							ptr = (void**)intPtr2.ToPointer();
 							*__pexit_list_size = *__pexit_list_size + 4U;
