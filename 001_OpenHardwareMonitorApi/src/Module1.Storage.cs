@@ -9,7 +9,7 @@ using NativeStorage = std.NativeStorage;
 /// </summary>
 internal partial class Module1
 {
-	internal static unsafe char* iv(std.aj* str)
+	internal static unsafe char* iv(std.StringValue* str)
 	{
 		if ((uint)(*(int*)((nint)str + 20)) > 7U)
 		{
@@ -18,22 +18,22 @@ internal partial class Module1
 		return (char*)str;
 	}
 
-	internal static unsafe char* ox(std.aj* str)
+	internal static unsafe char* ox(std.StringValue* str)
 	{
 		return iv(str);
 	}
 
-	internal static unsafe NativeStorage* js(NativeStorage* str, uint _Count, std.e.__l2.o tag, char* _Ptr)
+	internal static unsafe NativeStorage* js(NativeStorage* str, uint _Count, std.AssignTag tag, char* _Ptr)
 	{
 		return ReallocateString(str, 0U, _Count, _Ptr, '\0');
 	}
 
-	internal static unsafe NativeStorage* jt(NativeStorage* str, uint _Size_increase, std.c.__l2.p tag, uint _Count, char _Ch)
+	internal static unsafe NativeStorage* jt(NativeStorage* str, uint _Size_increase, std.AppendFillTag tag, uint _Count, char _Ch)
 	{
 		return ReallocateString(str, GetStringLength(str), _Size_increase, null, _Ch);
 	}
 
-	internal static unsafe NativeStorage* jw(NativeStorage* str, uint _Size_increase, std.d.__l2.r tag, char* _Ptr, uint _Count)
+	internal static unsafe NativeStorage* jw(NativeStorage* str, uint _Size_increase, std.AppendTag tag, char* _Ptr, uint _Count)
 	{
 		return ReallocateString(str, GetStringLength(str), _Size_increase, _Ptr, '\0');
 	}
@@ -63,7 +63,7 @@ internal partial class Module1
 			capacity = old + (old >> 1);
 		}
 		char* block = AllocateStringBuffer(null, &capacity);
-		char* chars = iv((std.aj*)str);
+		char* chars = iv((std.StringValue*)str);
 		CopyChars(block, chars, _Keep);
 		if (_Ptr != null)
 		{
@@ -112,11 +112,11 @@ internal partial class Module1
 	/// <summary>
 	/// Key order: the chars both share, then the shorter first.
 	/// </summary>
-	internal static unsafe bool li(std.an* tree, NativeStorage* _Left, NativeStorage* _Right)
+	internal static unsafe bool li(std.TreeCompare* tree, NativeStorage* _Left, NativeStorage* _Right)
 	{
 		uint left = GetStringLength(_Left);
 		uint right = GetStringLength(_Right);
-		int order = CompareChars(iv((std.aj*)_Left), iv((std.aj*)_Right), left < right ? left : right);
+		int order = CompareChars(iv((std.StringValue*)_Left), iv((std.StringValue*)_Right), left < right ? left : right);
 		return order != 0 ? order < 0 : left < right;
 	}
 
@@ -150,7 +150,7 @@ internal partial class Module1
 	/// Appends when the list is full: the new buffer grows by GetFloatVectorGrowth, takes the
 	/// elements before _Whereptr and then the value.
 	/// </summary>
-	internal static unsafe float* ks(std.ad* vector, int _Whereptr, float* _Val)
+	internal static unsafe float* ks(std.FloatVector* vector, int _Whereptr, float* _Val)
 	{
 		uint size = (uint)(*(int*)((nint)vector + 4) - *(int*)vector) >> 2;
 		if (size == GetFloatVectorMaxSize(vector))
@@ -165,7 +165,7 @@ internal partial class Module1
 		return placed;
 	}
 
-	internal static unsafe OpenHardwareMonitorApi.GpuInfo* lm(std.z* vector, int _Whereptr, OpenHardwareMonitorApi.GpuInfo* _Val)
+	internal static unsafe OpenHardwareMonitorApi.GpuInfo* lm(std.GpuInfoVector* vector, int _Whereptr, OpenHardwareMonitorApi.GpuInfo* _Val)
 	{
 		uint size = (uint)((*(int*)((nint)vector + 4) - *(int*)vector) / 12);
 		if (size == GetGpuInfoMaxSize(vector))
@@ -189,7 +189,7 @@ internal partial class Module1
 	/// Makes the empty list a copy of _Count entries from the range whose begin and last are read
 	/// from _First and _Last.
 	/// </summary>
-	internal static unsafe void jn(std.z* vector, uint _Count, OpenHardwareMonitorApi.GpuInfo** _First, OpenHardwareMonitorApi.GpuInfo** _Last)
+	internal static unsafe void jn(std.GpuInfoVector* vector, uint _Count, OpenHardwareMonitorApi.GpuInfo** _First, OpenHardwareMonitorApi.GpuInfo** _Last)
 	{
 		if (_Count != 0U)
 		{
@@ -203,9 +203,9 @@ internal partial class Module1
 	/// <summary>
 	/// A map's head node: all three links point back at it, it is black and marked as the head.
 	/// </summary>
-	internal static unsafe std.ak* jv(std.am* _Al)
+	internal static unsafe std.TreeNode* jv(std.TreeNodeAllocator* _Al)
 	{
-		std.ak* head = (std.ak*)AllocateBytes(44U);
+		std.TreeNode* head = (std.TreeNode*)AllocateBytes(44U);
 		*(int*)head = (int)head;
 		*(int*)((nint)head + 4) = (int)head;
 		*(int*)((nint)head + 8) = (int)head;
@@ -214,7 +214,7 @@ internal partial class Module1
 		return head;
 	}
 
-	internal static unsafe void kx(std.am* _Al, std.ak* _Pnode)
+	internal static unsafe void kx(std.TreeNodeAllocator* _Al, std.TreeNode* _Pnode)
 	{
 		ResetStringStorage((NativeStorage*)((nint)_Pnode + 16));
 		ju((uint)_Pnode, 44U);
@@ -223,10 +223,10 @@ internal partial class Module1
 	/// <summary>
 	/// Frees every node from the root at the head's offset 4 down, then the head itself.
 	/// </summary>
-	internal static unsafe void jm(std.al* tree, std.am* _Al)
+	internal static unsafe void jm(std.TreeValue* tree, std.TreeNodeAllocator* _Al)
 	{
-		std.ak* head = (std.ak*)*(int*)tree;
-		EraseSubtree(tree, _Al, (std.ak*)*(int*)((nint)head + 4));
+		std.TreeNode* head = (std.TreeNode*)*(int*)tree;
+		EraseSubtree(tree, _Al, (std.TreeNode*)*(int*)((nint)head + 4));
 		ju((uint)head, 44U);
 	}
 
@@ -235,7 +235,7 @@ internal partial class Module1
 		ClearMap(GetStorageSensors(monitor));
 		ClearMap(GetGpuSensors(monitor));
 		ClearMap(GetCpuSensors(monitor));
-		FreeGpuInfoList((std.z*)((nint)monitor + 16));
+		FreeGpuInfoList((std.GpuInfoVector*)((nint)monitor + 16));
 		ju((uint)monitor, 64U);
 	}
 }

@@ -137,7 +137,7 @@ internal partial class Module1
 	internal static unsafe string ReadStringFromNative(NativeStorage* str)
 	{
 		uint num = (uint)(*(int*)((nint)str + 16));
-		char* ptr = iv((std.aj*)str);
+		char* ptr = iv((std.StringValue*)str);
 		if (num > 2147483647U)
 		{
 			throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
@@ -170,19 +170,19 @@ internal partial class Module1
 		return *(float*)((nint)monitor + 28);
 	}
 
-	internal static unsafe std.aa* GetCpuSensors(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	internal static unsafe std.SensorMap* GetCpuSensors(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
 	{
-		return (std.aa*)((nint)monitor + 32);
+		return (std.SensorMap*)((nint)monitor + 32);
 	}
 
-	internal static unsafe std.aa* GetGpuSensors(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	internal static unsafe std.SensorMap* GetGpuSensors(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
 	{
-		return (std.aa*)((nint)monitor + 40);
+		return (std.SensorMap*)((nint)monitor + 40);
 	}
 
-	internal static unsafe std.aa* GetStorageSensors(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	internal static unsafe std.SensorMap* GetStorageSensors(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
 	{
-		return (std.aa*)((nint)monitor + 56);
+		return (std.SensorMap*)((nint)monitor + 56);
 	}
 
 	/// <summary>
@@ -276,9 +276,9 @@ internal partial class Module1
 		return false;
 	}
 
-	internal static unsafe void ClearMap(std.aa* map)
+	internal static unsafe void ClearMap(std.SensorMap* map)
 	{
-		ClearTreeRoot((std.ah*)map);
+		ClearTreeRoot((std.SensorTree*)map);
 	}
 
 	/// <summary>
@@ -290,18 +290,18 @@ internal partial class Module1
 		*(float*)((nint)monitor + 4) = -1f;
 		*(float*)((nint)monitor + 8) = -1f;
 		*(float*)((nint)monitor + 12) = -1f;
-		SyncSizeFromStart((std.z*)((nint)monitor + 16));
-		ClearTreeNodes((std.ah*)((nint)monitor + 32));
-		ClearTreeNodes((std.ah*)((nint)monitor + 56));
+		SyncSizeFromStart((std.GpuInfoVector*)((nint)monitor + 16));
+		ClearTreeNodes((std.SensorTree*)((nint)monitor + 32));
+		ClearTreeNodes((std.SensorTree*)((nint)monitor + 56));
 		*(float*)((nint)monitor + 28) = -1f;
 	}
 
-	internal static unsafe void FreeFloatVector(std.ad* vector)
+	internal static unsafe void FreeFloatVector(std.FloatVector* vector)
 	{
 		FreeFloatVectorBuffer(vector);
 	}
 
-	internal static unsafe void FreeBufferA(std.ag* holder)
+	internal static unsafe void FreeBufferA(std.BufferHolderA* holder)
 	{
 		uint num = (uint)(*(int*)((nint)holder + 4));
 		if (num != 0U)
@@ -310,7 +310,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void FreeBufferB(std.x* holder)
+	internal static unsafe void FreeBufferB(std.BufferHolderB* holder)
 	{
 		uint num = (uint)(*(int*)((nint)holder + 4));
 		if (num != 0U)
@@ -324,11 +324,11 @@ internal partial class Module1
 		FreeNativeBlock((void*)*(int*)handle);
 	}
 
-	internal static unsafe std.aa* ConstructEmptyTree(std.aa* tree)
+	internal static unsafe std.SensorMap* ConstructEmptyTree(std.SensorMap* tree)
 	{
 		*(int*)tree = 0;
 		*(int*)((nint)tree + 4) = 0;
-		InitTreeHeader((std.ah*)tree);
+		InitTreeHeader((std.SensorTree*)tree);
 		return tree;
 	}
 
@@ -337,18 +337,18 @@ internal partial class Module1
 	/// node. Emptying points all three head links back at the head and sets the count at tree + 4
 	/// to 0.
 	/// </summary>
-	internal static unsafe void ClearTreeNodes(std.ah* tree)
+	internal static unsafe void ClearTreeNodes(std.SensorTree* tree)
 	{
-		std.ak* ptr = (std.ak*)*(int*)tree;
-		std.ak* ptr2 = (std.ak*)*(int*)((nint)ptr + 4);
+		std.TreeNode* ptr = (std.TreeNode*)*(int*)tree;
+		std.TreeNode* ptr2 = (std.TreeNode*)*(int*)((nint)ptr + 4);
 		if (*(sbyte*)((nint)ptr2 + 13) == 0)
 		{
 			do
 			{
-				EraseSubtree((std.al*)tree, (std.am*)tree, (std.ak*)*(int*)((nint)ptr2 + 8));
-				std.ak* right = ptr2;
-				ptr2 = (std.ak*)*(int*)ptr2;
-				kx((std.am*)tree, right);
+				EraseSubtree((std.TreeValue*)tree, (std.TreeNodeAllocator*)tree, (std.TreeNode*)*(int*)((nint)ptr2 + 8));
+				std.TreeNode* right = ptr2;
+				ptr2 = (std.TreeNode*)*(int*)ptr2;
+				kx((std.TreeNodeAllocator*)tree, right);
 			}
 			while (*(sbyte*)((nint)ptr2 + 13) == 0);
 		}
@@ -358,15 +358,15 @@ internal partial class Module1
 		*(int*)((nint)tree + 4) = 0;
 	}
 
-	internal static unsafe void ClearTreeRoot(std.ah* tree)
+	internal static unsafe void ClearTreeRoot(std.SensorTree* tree)
 	{
-		jm((std.al*)tree, (std.am*)tree);
+		jm((std.TreeValue*)tree, (std.TreeNodeAllocator*)tree);
 	}
 
 	/// <summary>
 	/// Empties the list by moving last back to first; the buffer is kept.
 	/// </summary>
-	internal static unsafe void SyncSizeFromStart(std.z* vector)
+	internal static unsafe void SyncSizeFromStart(std.GpuInfoVector* vector)
 	{
 		uint num = (uint)(*(int*)vector);
 		if ((int)num != *(int*)((nint)vector + 4))
@@ -375,7 +375,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void FreeGpuInfoList(std.z* vector)
+	internal static unsafe void FreeGpuInfoList(std.GpuInfoVector* vector)
 	{
 		FreeGpuInfoBuffer(vector);
 	}
@@ -385,12 +385,12 @@ internal partial class Module1
 	/// count is (last - first) / 12.
 	/// </summary>
 	[SpecialName]
-	internal static unsafe std.z* CopyGpuInfoVector(std.z* vector, std.z* _Right)
+	internal static unsafe std.GpuInfoVector* CopyGpuInfoVector(std.GpuInfoVector* vector, std.GpuInfoVector* _Right)
 	{
 		*(int*)vector = 0;
 		*(int*)((nint)vector + 4) = 0;
 		*(int*)((nint)vector + 8) = 0;
-		std.z* last = (std.z*)((nint)_Right + 4);
+		std.GpuInfoVector* last = (std.GpuInfoVector*)((nint)_Right + 4);
 		jn(vector, (uint)((*(int*)last - *(int*)_Right) / 12), (OpenHardwareMonitorApi.GpuInfo**)_Right, (OpenHardwareMonitorApi.GpuInfo**)last);
 		return vector;
 	}
@@ -398,7 +398,7 @@ internal partial class Module1
 	internal static unsafe uint FindCharInString(NativeStorage* str, [MarshalAs(UnmanagedType.U2)] char _Ch, uint _Off)
 	{
 		uint num = (uint)(*(int*)((nint)str + 16));
-		return jo(iv((std.aj*)str), num, _Off, _Ch);
+		return jo(iv((std.StringValue*)str), num, _Off, _Ch);
 	}
 
 	/// <summary>
@@ -410,7 +410,7 @@ internal partial class Module1
 		if (_New_size <= num)
 		{
 			*(int*)((nint)str + 16) = (int)_New_size;
-			*(short*)((int)(_New_size * 2U) + (nint)ox((std.aj*)str)) = 0;
+			*(short*)((int)(_New_size * 2U) + (nint)ox((std.StringValue*)str)) = 0;
 			return;
 		}
 		AppendFillChars(str, _New_size - num, _Ch);
@@ -423,7 +423,7 @@ internal partial class Module1
 
 	internal static unsafe char* GetStringData(NativeStorage* str)
 	{
-		return ox((std.aj*)str);
+		return ox((std.StringValue*)str);
 	}
 
 	internal static unsafe NativeStorage* AssignString(NativeStorage* str, NativeStorage* _Right)
@@ -433,12 +433,12 @@ internal partial class Module1
 			return str;
 		}
 		uint num = (uint)(*(int*)((nint)_Right + 16));
-		char* ptr = iv((std.aj*)_Right);
+		char* ptr = iv((std.StringValue*)_Right);
 		AssignFromChars(str, ptr, num);
 		return str;
 	}
 
-	internal static unsafe void InitializeCompressedPair(std.ai* pair)
+	internal static unsafe void InitializeCompressedPair(std.StringPair* pair)
 	{
 	}
 
@@ -461,7 +461,7 @@ internal partial class Module1
 	/// The buffer's byte size is end minus begin, in whole floats. All three pointers are zeroed,
 	/// so a second call does nothing.
 	/// </summary>
-	internal static unsafe void FreeFloatVectorBuffer(std.ad* vector)
+	internal static unsafe void FreeFloatVectorBuffer(std.FloatVector* vector)
 	{
 		uint num = (uint)(*(int*)vector);
 		if (num != 0U)
@@ -473,7 +473,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe std.af* InitTreeIterator(std.af* iterator, std.ak* _Pnode, std.al* _Plist)
+	internal static unsafe std.TreeIterator* InitTreeIterator(std.TreeIterator* iterator, std.TreeNode* _Pnode, std.TreeValue* _Plist)
 	{
 		*(int*)iterator = (int)_Pnode;
 		return iterator;
@@ -482,7 +482,7 @@ internal partial class Module1
 	/// <summary>
 	/// Same rule for 12-byte entries; for example, end minus begin of 36 releases 36 bytes.
 	/// </summary>
-	internal static unsafe void FreeGpuInfoBuffer(std.z* vector)
+	internal static unsafe void FreeGpuInfoBuffer(std.GpuInfoVector* vector)
 	{
 		uint num = (uint)(*(int*)vector);
 		if (num != 0U)
@@ -514,7 +514,7 @@ internal partial class Module1
 	internal static unsafe void SetStringLengthUnchecked(NativeStorage* str, uint _New_size)
 	{
 		*(int*)((nint)str + 16) = (int)_New_size;
-		*(short*)((int)(_New_size * 2U) + (nint)ox((std.aj*)str)) = 0;
+		*(short*)((int)(_New_size * 2U) + (nint)ox((std.StringValue*)str)) = 0;
 	}
 
 	/// <summary>
@@ -525,13 +525,13 @@ internal partial class Module1
 	{
 		if (_Count <= (uint)(*(int*)((nint)str + 20)))
 		{
-			char* ptr = ox((std.aj*)str);
+			char* ptr = ox((std.StringValue*)str);
 			*(int*)((nint)str + 16) = (int)_Count;
 			CopyChars(ptr, _Ptr, _Count);
 			*(short*)((int)(_Count * 2U) + (nint)ptr) = 0;
 			return str;
 		}
-		std.e.__l2.o tag = default;
+		std.AssignTag tag = default;
 		return js(str, _Count, tag, _Ptr);
 	}
 
@@ -545,12 +545,12 @@ internal partial class Module1
 		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)num))
 		{
 			*(int*)((nint)str + 16) = (int)(_Count + num);
-			char* ptr = ox((std.aj*)str);
+			char* ptr = ox((std.StringValue*)str);
 			FillChars((char*)((int)(num * 2U) + (nint)ptr), _Count, _Ch);
 			*(short*)((int)((_Count + num) * 2U) + (nint)ptr) = 0;
 			return str;
 		}
-		std.c.__l2.p tag = default;
+		std.AppendFillTag tag = default;
 		return jt(str, _Count, tag, _Count, _Ch);
 	}
 
@@ -561,7 +561,7 @@ internal partial class Module1
 		*(short*)str = 0;
 	}
 
-	internal static unsafe void DestroyStringBuffer(std.aj._Bxty* buffer)
+	internal static unsafe void DestroyStringBuffer(std.StringValue._Bxty* buffer)
 	{
 	}
 
@@ -582,9 +582,9 @@ internal partial class Module1
 		return (uint)(ptr - _First);
 	}
 
-	internal static unsafe void InitTreeHeader(std.ah* tree)
+	internal static unsafe void InitTreeHeader(std.SensorTree* tree)
 	{
-		*(int*)tree = (int)jv((std.am*)tree);
+		*(int*)tree = (int)jv((std.TreeNodeAllocator*)tree);
 	}
 
 	internal static unsafe NativeStorage* AppendChars(NativeStorage* str, char* _Ptr, uint _Count)
@@ -593,12 +593,12 @@ internal partial class Module1
 		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)num))
 		{
 			*(int*)((nint)str + 16) = (int)(_Count + num);
-			char* ptr = ox((std.aj*)str);
+			char* ptr = ox((std.StringValue*)str);
 			CopyChars((char*)((int)(num * 2U) + (nint)ptr), _Ptr, _Count);
 			*(short*)((int)((_Count + num) * 2U) + (nint)ptr) = 0;
 			return str;
 		}
-		std.d.__l2.r tag = default;
+		std.AppendTag tag = default;
 		return jw(str, _Count, tag, _Ptr, _Count);
 	}
 
@@ -663,9 +663,9 @@ internal partial class Module1
 	/// When last has not reached end, the value is stored at last and last moves forward by one
 	/// float. Returns the address of the new element.
 	/// </summary>
-	internal static unsafe float* AppendFloat(std.ad* vector, float* _Newvec)
+	internal static unsafe float* AppendFloat(std.FloatVector* vector, float* _Newvec)
 	{
-		std.ad* ptr = (std.ad*)((nint)vector + 4);
+		std.FloatVector* ptr = (std.FloatVector*)((nint)vector + 4);
 		uint num = (uint)(*(int*)ptr);
 		if ((int)num != *(int*)((nint)vector + 8))
 		{
@@ -682,27 +682,27 @@ internal partial class Module1
 	/// Recurses into the child at offset 8 and loops down the one at offset 0, so recursion depth
 	/// grows only along offset-8 links. It stops at a node whose byte 13 is nonzero.
 	/// </summary>
-	internal static unsafe void EraseSubtree(std.al* tree, std.am* _Al, std.ak* _Rootnode)
+	internal static unsafe void EraseSubtree(std.TreeValue* tree, std.TreeNodeAllocator* _Al, std.TreeNode* _Rootnode)
 	{
 		if (*(sbyte*)((nint)_Rootnode + 13) == 0)
 		{
 			do
 			{
-				EraseSubtree(tree, _Al, (std.ak*)*(int*)((nint)_Rootnode + 8));
-				std.ak* right = _Rootnode;
-				_Rootnode = (std.ak*)*(int*)_Rootnode;
+				EraseSubtree(tree, _Al, (std.TreeNode*)*(int*)((nint)_Rootnode + 8));
+				std.TreeNode* right = _Rootnode;
+				_Rootnode = (std.TreeNode*)*(int*)_Rootnode;
 				kx(_Al, right);
 			}
 			while (*(sbyte*)((nint)_Rootnode + 13) == 0);
 		}
 	}
 
-	internal static unsafe void FreeGpuInfoHolder(std.au* holder)
+	internal static unsafe void FreeGpuInfoHolder(std.GpuInfoVectorHolder* holder)
 	{
 		uint num = (uint)(*(int*)holder);
 		if (num != 0U)
 		{
-			FreeGpuInfoBuffer((std.z*)num);
+			FreeGpuInfoBuffer((std.GpuInfoVector*)num);
 		}
 	}
 
@@ -715,7 +715,7 @@ internal partial class Module1
 		return 2147483646U;
 	}
 
-	internal static unsafe void FreeLockObject(std.ay* lockObject)
+	internal static unsafe void FreeLockObject(std.TreeTempNode* lockObject)
 	{
 		uint num = (uint)(*(int*)((nint)lockObject + 4));
 		if (num != 0U)
@@ -724,7 +724,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void FreeSyncBlock(std.aw* syncBlock)
+	internal static unsafe void FreeSyncBlock(std.TreeNodeHolder* syncBlock)
 	{
 		uint num = (uint)(*(int*)((nint)syncBlock + 4));
 		if (num != 0U)
@@ -736,7 +736,7 @@ internal partial class Module1
 	/// <summary>
 	/// Swaps both words, the object pointer and its count block; no count changes.
 	/// </summary>
-	internal static unsafe void SwapRefCounts(std.y* pointer, std.y* _Right)
+	internal static unsafe void SwapRefCounts(std.MonitorSharedPointer* pointer, std.MonitorSharedPointer* _Right)
 	{
 		OpenHardwareMonitorApi.IOpenHardwareMonitor* ptr = (OpenHardwareMonitorApi.IOpenHardwareMonitor*)*(int*)pointer;
 		*(int*)pointer = *(int*)_Right;
@@ -746,12 +746,12 @@ internal partial class Module1
 		*(int*)((nint)_Right + 4) = (int)ptr2;
 	}
 
-	internal static unsafe uint GetHashSeed(std.ah* tree)
+	internal static unsafe uint GetHashSeed(std.SensorTree* tree)
 	{
 		return 97612893U;
 	}
 
-	internal static unsafe void ReserveGpuInfo(std.z* vector, uint _Newcapacity)
+	internal static unsafe void ReserveGpuInfo(std.GpuInfoVector* vector, uint _Newcapacity)
 	{
 		// Checked before multiplying by 12, so the byte count cannot wrap.
 		if (_Newcapacity > 357913941U)
@@ -771,7 +771,7 @@ internal partial class Module1
 	/// 357913941 entries at 12 bytes each make 4294967292 bytes, the largest whole-entry byte count
 	/// that fits in 32 bits.
 	/// </summary>
-	internal static unsafe uint GetGpuInfoMaxSize(std.z* vector)
+	internal static unsafe uint GetGpuInfoMaxSize(std.GpuInfoVector* vector)
 	{
 		return 357913941U;
 	}
@@ -779,9 +779,9 @@ internal partial class Module1
 	/// <summary>
 	/// Same fast path, with last advancing by 12 bytes.
 	/// </summary>
-	internal static unsafe OpenHardwareMonitorApi.GpuInfo* AppendGpuInfo(std.z* vector, OpenHardwareMonitorApi.GpuInfo* _Newvec)
+	internal static unsafe OpenHardwareMonitorApi.GpuInfo* AppendGpuInfo(std.GpuInfoVector* vector, OpenHardwareMonitorApi.GpuInfo* _Newvec)
 	{
-		std.z* ptr = (std.z*)((nint)vector + 4);
+		std.GpuInfoVector* ptr = (std.GpuInfoVector*)((nint)vector + 4);
 		uint num = (uint)(*(int*)ptr);
 		if ((int)num != *(int*)((nint)vector + 8))
 		{
@@ -795,14 +795,14 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool TreeBoundNotLess(std.ah* tree, std.ak* _Bound, NativeStorage* _Keyval)
+	internal static unsafe bool TreeBoundNotLess(std.SensorTree* tree, std.TreeNode* _Bound, NativeStorage* _Keyval)
 	{
 		// The head node never counts as a match. For any other node, the result depends on li
 		// comparing _Keyval with the key stored at offset 16.
-		return *(sbyte*)((nint)_Bound + 13) == 0 && !li((std.an*)tree, _Keyval, (NativeStorage*)((nint)_Bound + 16));
+		return *(sbyte*)((nint)_Bound + 13) == 0 && !li((std.TreeCompare*)tree, _Keyval, (NativeStorage*)((nint)_Bound + 16));
 	}
 
-	internal static unsafe OpenHardwareMonitorApi.GpuInfo* CopyGpuInfoRange(OpenHardwareMonitorApi.GpuInfo* _First, OpenHardwareMonitorApi.GpuInfo* _Last, OpenHardwareMonitorApi.GpuInfo* _Dest, std.ao* _Al)
+	internal static unsafe OpenHardwareMonitorApi.GpuInfo* CopyGpuInfoRange(OpenHardwareMonitorApi.GpuInfo* _First, OpenHardwareMonitorApi.GpuInfo* _Last, OpenHardwareMonitorApi.GpuInfo* _Dest, std.GpuInfoAllocator* _Al)
 	{
 		CopyGpuInfoBytes(_First, _Last, _Dest);
 		return (OpenHardwareMonitorApi.GpuInfo*)(((nint)_Last - (nint)_First) / 12 * 12 + (nint)_Dest);
@@ -813,7 +813,7 @@ internal partial class Module1
 	/// lowered back, so callers see the usable length. Example: capacity 15 allocates 16 chars, 32
 	/// bytes, and returns with capacity still 15.
 	/// </summary>
-	internal static unsafe char* AllocateStringBuffer(std.ap* _Al, uint* _Capacity)
+	internal static unsafe char* AllocateStringBuffer(std.CharAllocator* _Al, uint* _Capacity)
 	{
 		*(int*)_Capacity = *(int*)_Capacity + 1;
 		uint num = (uint)(*(int*)_Capacity);
@@ -831,7 +831,7 @@ internal partial class Module1
 		*(int*)_Obj = *(int*)value;
 	}
 
-	internal static unsafe void AssignTreeNodePointer(std.ak** _Obj, std.ak** value)
+	internal static unsafe void AssignTreeNodePointer(std.TreeNode** _Obj, std.TreeNode** value)
 	{
 		*(int*)_Obj = *(int*)value;
 	}
@@ -852,7 +852,7 @@ internal partial class Module1
 	/// <summary>
 	/// The guard holds a pointer at offset 4 and a float count at offset 8; bytes are count * 4.
 	/// </summary>
-	internal static unsafe void ReleaseFloatGuard(std.ad._Reallocation_guard* guard)
+	internal static unsafe void ReleaseFloatGuard(std.FloatVector._Reallocation_guard* guard)
 	{
 		uint num = (uint)(*(int*)((nint)guard + 4));
 		if (num != 0U)
@@ -865,7 +865,7 @@ internal partial class Module1
 	/// The old buffer is released first. Last and end are then set from element counts at 4 bytes
 	/// each.
 	/// </summary>
-	internal static unsafe void AssignFloatVectorBuffer(std.ad* vector, float* _Newvec, uint _Newsize, uint _Newcapacity)
+	internal static unsafe void AssignFloatVectorBuffer(std.FloatVector* vector, float* _Newvec, uint _Newsize, uint _Newcapacity)
 	{
 		nint ptr = (nint)vector + 4;
 		uint num = (uint)(*(int*)vector);
@@ -883,7 +883,7 @@ internal partial class Module1
 	/// Example: capacity 10 gives 15; a request for 20 gives 20. The test num &gt; max - num/2
 	/// stops num + num/2 from overflowing.
 	/// </summary>
-	internal static unsafe uint GetFloatVectorGrowth(std.ad* vector, uint _Newsize)
+	internal static unsafe uint GetFloatVectorGrowth(std.FloatVector* vector, uint _Newsize)
 	{
 		uint num = (uint)(*(int*)((nint)vector + 8) - *(int*)vector >> 2);
 		uint num2 = GetFloatVectorMaxSize(vector);
@@ -904,7 +904,7 @@ internal partial class Module1
 	/// 1073741823 floats at 4 bytes each make 4294967292 bytes, the largest whole-float byte count
 	/// that fits in 32 bits.
 	/// </summary>
-	internal static unsafe uint GetFloatVectorMaxSize(std.ad* vector)
+	internal static unsafe uint GetFloatVectorMaxSize(std.FloatVector* vector)
 	{
 		return 1073741823U;
 	}
@@ -913,7 +913,7 @@ internal partial class Module1
 	/// The word is zeroed before allocating, so it holds 0 rather than a stale value if
 	/// AllocateBytes throws.
 	/// </summary>
-	internal static unsafe void InitLockObject(std.aw* syncBlock)
+	internal static unsafe void InitLockObject(std.TreeNodeHolder* syncBlock)
 	{
 		*(int*)((nint)syncBlock + 4) = 0;
 		*(int*)((nint)syncBlock + 4) = (int)AllocateBytes(44U);
@@ -929,13 +929,13 @@ internal partial class Module1
 		*_Obj = *value;
 	}
 
-	internal static unsafe float* CopyFloatRange(float* _First, float* _Last, float* _Dest, std.aq* _Al)
+	internal static unsafe float* CopyFloatRange(float* _First, float* _Last, float* _Dest, std.FloatAllocator* _Al)
 	{
 		CopyFloatBytes(_First, _Last, _Dest);
 		return (float*)((((nint)_Last - (nint)_First) >> 2) * 4 + (nint)_Dest);
 	}
 
-	internal static unsafe void AssignTreePointerRef(std.ak** _Obj, std.ak** value)
+	internal static unsafe void AssignTreePointerRef(std.TreeNode** _Obj, std.TreeNode** value)
 	{
 		*(int*)_Obj = *(int*)value;
 	}
@@ -977,7 +977,7 @@ internal partial class Module1
 	/// <summary>
 	/// Same guard layout with 12-byte entries.
 	/// </summary>
-	internal static unsafe void ReleaseGpuGuard(std.z._Reallocation_guard* guard)
+	internal static unsafe void ReleaseGpuGuard(std.GpuInfoVector._Reallocation_guard* guard)
 	{
 		uint num = (uint)(*(int*)((nint)guard + 4));
 		if (num != 0U)
@@ -989,7 +989,7 @@ internal partial class Module1
 	/// <summary>
 	/// Same with 12-byte entries: size 2 and capacity 4 give last = new + 24 and end = new + 48.
 	/// </summary>
-	internal static unsafe void AssignGpuInfoVector(std.z* vector, OpenHardwareMonitorApi.GpuInfo* _Newvec, uint _Newsize, uint _Newcapacity)
+	internal static unsafe void AssignGpuInfoVector(std.GpuInfoVector* vector, OpenHardwareMonitorApi.GpuInfo* _Newvec, uint _Newsize, uint _Newcapacity)
 	{
 		nint num = (nint)vector + 4;
 		uint num2 = (uint)(*(int*)vector);
@@ -1006,7 +1006,7 @@ internal partial class Module1
 	/// Same growth rule as the float vector, applied to 12-byte GpuInfo entries counted from end
 	/// minus begin.
 	/// </summary>
-	internal static unsafe uint GetGpuInfoGrowth(std.z* vector, uint _Newsize)
+	internal static unsafe uint GetGpuInfoGrowth(std.GpuInfoVector* vector, uint _Newsize)
 	{
 		uint num = (uint)((*(int*)((nint)vector + 8) - *(int*)vector) / 12);
 		uint num2 = GetGpuInfoMaxSize(vector);
@@ -1023,7 +1023,7 @@ internal partial class Module1
 		return _Newsize;
 	}
 
-	internal static unsafe OpenHardwareMonitorApi.GpuInfo* CopyGpuInfoRangeWithAlloc(OpenHardwareMonitorApi.GpuInfo* _First, OpenHardwareMonitorApi.GpuInfo* _Last, OpenHardwareMonitorApi.GpuInfo* _Dest, std.ao* _Al)
+	internal static unsafe OpenHardwareMonitorApi.GpuInfo* CopyGpuInfoRangeWithAlloc(OpenHardwareMonitorApi.GpuInfo* _First, OpenHardwareMonitorApi.GpuInfo* _Last, OpenHardwareMonitorApi.GpuInfo* _Dest, std.GpuInfoAllocator* _Al)
 	{
 		CopyGpuInfoBytes(_First, _Last, _Dest);
 		return (OpenHardwareMonitorApi.GpuInfo*)(((nint)_Last - (nint)_First) / 12 * 12 + (nint)_Dest);

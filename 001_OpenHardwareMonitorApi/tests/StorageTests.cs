@@ -26,7 +26,7 @@ public unsafe class StorageTests
   }
 
   // Makes a root node with the given key in an empty map.
-  static std.ak* AddRoot(int* map, string key)
+  static std.TreeNode* AddRoot(int* map, string key)
   {
     int head = *map;
     int node = (int)Module1.AllocateBytes(44);
@@ -38,7 +38,7 @@ public unsafe class StorageTests
     Assign((NativeStorage*)(node + 16), key);
     *(int*)head = *(int*)(head + 4) = *(int*)(head + 8) = node;
     map[1] = 1;
-    return (std.ak*)node;
+    return (std.TreeNode*)node;
   }
 
   [Fact]
@@ -92,14 +92,14 @@ public unsafe class StorageTests
     for (int i = 0; i < 6; i++)
     {
       float value = i;
-      Module1.AppendFloat((std.ad*)list, &value);
+      Module1.AppendFloat((std.FloatVector*)list, &value);
       capacities[i] = (list[2] - list[0]) / 4;
     }
     Assert.Equal(new[] { 1, 2, 3, 4, 6, 6 }, capacities);
     var values = new float[6];
     Marshal.Copy((IntPtr)list[0], values, 0, 6);
     Assert.Equal(new[] { 0f, 1f, 2f, 3f, 4f, 5f }, values);
-    Module1.FreeFloatVector((std.ad*)list);
+    Module1.FreeFloatVector((std.FloatVector*)list);
     Assert.Equal(0, list[0] | list[1] | list[2]);
   }
 
@@ -107,44 +107,44 @@ public unsafe class StorageTests
   public void GpuInfoListsReserveAppendPastTheCapacityAndCopy()
   {
     int* list = stackalloc int[3];
-    Module1.ReserveGpuInfo((std.z*)list, 2);
+    Module1.ReserveGpuInfo((std.GpuInfoVector*)list, 2);
     for (int i = 0; i < 3; i++)
     {
       int* info = stackalloc int[3] { i, i * 10, i * 100 };
-      Module1.AppendGpuInfo((std.z*)list, (GpuInfo*)info);
+      Module1.AppendGpuInfo((std.GpuInfoVector*)list, (GpuInfo*)info);
     }
     Assert.Equal(36, list[1] - list[0]);
     Assert.Equal(36, list[2] - list[0]);
     int* copy = stackalloc int[3];
-    Module1.CopyGpuInfoVector((std.z*)copy, (std.z*)list);
+    Module1.CopyGpuInfoVector((std.GpuInfoVector*)copy, (std.GpuInfoVector*)list);
     Assert.NotEqual(list[0], copy[0]);
     Assert.Equal(new[] { 0, 0, 0, 1, 10, 100, 2, 20, 200 }, Ints(copy[0], 9));
-    Assert.Throws<ArgumentOutOfRangeException>(() => Module1.ReserveGpuInfo((std.z*)copy, 357913942));
-    Module1.FreeGpuInfoList((std.z*)list);
-    Module1.FreeGpuInfoList((std.z*)copy);
+    Assert.Throws<ArgumentOutOfRangeException>(() => Module1.ReserveGpuInfo((std.GpuInfoVector*)copy, 357913942));
+    Module1.FreeGpuInfoList((std.GpuInfoVector*)list);
+    Module1.FreeGpuInfoList((std.GpuInfoVector*)copy);
   }
 
   [Fact]
   public void MapsStartEmptyFindTheBoundByKeyAndLoseTheirNodes()
   {
     int* map = stackalloc int[2];
-    Module1.ConstructEmptyTree((std.aa*)map);
+    Module1.ConstructEmptyTree((std.SensorMap*)map);
     int head = *map;
     Assert.Equal(new[] { head, head, head }, Ints(head, 3));
     Assert.Equal(0x0101, *(short*)(head + 12));
-    std.ak* node = AddRoot(map, "apple tree");
+    std.TreeNode* node = AddRoot(map, "apple tree");
     NativeStorage key;
     Module1.ResetStringState(&key);
-    Assert.True(Module1.TreeBoundNotLess((std.ah*)map, node, Assign(&key, "apple tree")));
-    Assert.True(Module1.TreeBoundNotLess((std.ah*)map, node, Assign(&key, "b")));
-    Assert.False(Module1.TreeBoundNotLess((std.ah*)map, node, Assign(&key, "apple")));
-    Assert.False(Module1.TreeBoundNotLess((std.ah*)map, node, Assign(&key, "a")));
-    Assert.False(Module1.TreeBoundNotLess((std.ah*)map, (std.ak*)head, &key));
-    Module1.ClearTreeNodes((std.ah*)map);
+    Assert.True(Module1.TreeBoundNotLess((std.SensorTree*)map, node, Assign(&key, "apple tree")));
+    Assert.True(Module1.TreeBoundNotLess((std.SensorTree*)map, node, Assign(&key, "b")));
+    Assert.False(Module1.TreeBoundNotLess((std.SensorTree*)map, node, Assign(&key, "apple")));
+    Assert.False(Module1.TreeBoundNotLess((std.SensorTree*)map, node, Assign(&key, "a")));
+    Assert.False(Module1.TreeBoundNotLess((std.SensorTree*)map, (std.TreeNode*)head, &key));
+    Module1.ClearTreeNodes((std.SensorTree*)map);
     Assert.Equal(new[] { head, head, head }, Ints(head, 3));
     Assert.Equal(0, map[1]);
     AddRoot(map, "cpu");
-    Module1.ClearMap((std.aa*)map);
+    Module1.ClearMap((std.SensorMap*)map);
   }
 
   [Fact]
@@ -166,9 +166,9 @@ public unsafe class StorageTests
     int monitor = (int)Module1.AllocateBytes(64);
     *(int*)(monitor + 16) = *(int*)(monitor + 20) = *(int*)(monitor + 24) = 0;
     foreach (int map in new[] { 32, 40, 56 })
-      Module1.ConstructEmptyTree((std.aa*)(monitor + map));
+      Module1.ConstructEmptyTree((std.SensorMap*)(monitor + map));
     int* info = stackalloc int[3];
-    Module1.AppendGpuInfo((std.z*)(monitor + 16), (GpuInfo*)info);
+    Module1.AppendGpuInfo((std.GpuInfoVector*)(monitor + 16), (GpuInfo*)info);
     AddRoot((int*)(monitor + 32), "CPU Total");
     AddRoot((int*)(monitor + 56), "Total Activity");
     var record = (COpenHardwareMonitor*)monitor;

@@ -10,18 +10,18 @@ namespace std
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct aa { }
+  internal struct SensorMap { }
 
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct ah { }
+  internal struct SensorTree { }
 
   // The float list: begin, last, end.
   [StructLayout(LayoutKind.Sequential, Size = 12)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct ad
+  internal struct FloatVector
   {
     // Allocator slot, new buffer at 4, its count at 8.
     [StructLayout(LayoutKind.Sequential, Size = 12)]
@@ -34,7 +34,7 @@ namespace std
   [StructLayout(LayoutKind.Sequential, Size = 12)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct z
+  internal struct GpuInfoVector
   {
     [StructLayout(LayoutKind.Sequential, Size = 12)]
     [UnsafeValueType]
@@ -46,44 +46,45 @@ namespace std
   [StructLayout(LayoutKind.Sequential, Size = 4)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct af { }
+  internal struct TreeIterator { }
 
-  // Holders whose pointer sits at offset 4, or at 0 for au.
+  // Holders whose pointer sits at offset 4, or at 0 for GpuInfoVectorHolder; the last two hold a
+  // 44-byte map node.
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct ag { }
+  internal struct BufferHolderA { }
 
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct x { }
+  internal struct BufferHolderB { }
 
   [StructLayout(LayoutKind.Sequential, Size = 4)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct au { }
+  internal struct GpuInfoVectorHolder { }
 
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct aw { }
+  internal struct TreeNodeHolder { }
 
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct ay { }
+  internal struct TreeTempNode { }
 
   // A wide string's storage and its pair with the allocator: 24 bytes, as NativeStorage.
   [StructLayout(LayoutKind.Sequential, Size = 24)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct ai { }
+  internal struct StringPair { }
 
   [StructLayout(LayoutKind.Sequential, Size = 24)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct aj
+  internal struct StringValue
   {
     // Eight inline chars or the address of the block.
     [StructLayout(LayoutKind.Sequential, Size = 16)]
@@ -96,44 +97,44 @@ namespace std
   [StructLayout(LayoutKind.Sequential, Size = 44)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct ak { }
+  internal struct TreeNode { }
 
-  // The map seen as a tree (al, an) and the allocators (am, ao, ap, aq), which hold no state.
+  // The map seen as a tree (TreeValue, TreeCompare) and the allocators, which hold no state.
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct al { }
+  internal struct TreeValue { }
 
   [StructLayout(LayoutKind.Sequential, Size = 1)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct am { }
+  internal struct TreeNodeAllocator { }
 
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct an { }
+  internal struct TreeCompare { }
 
   [StructLayout(LayoutKind.Sequential, Size = 1)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct ao { }
+  internal struct GpuInfoAllocator { }
 
   [StructLayout(LayoutKind.Sequential, Size = 1)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct ap { }
+  internal struct CharAllocator { }
 
   [StructLayout(LayoutKind.Sequential, Size = 1)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct aq { }
+  internal struct FloatAllocator { }
 
   // A shared pointer: the object, then its count block.
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct y { }
+  internal struct MonitorSharedPointer { }
 
   // Its count block: table, uses, weak uses.
   [StructLayout(LayoutKind.Sequential, Size = 12)]
@@ -142,9 +143,9 @@ namespace std
   internal struct _Ref_count_base { }
 
   // Tags that pick the string growth paths.
-  internal struct e { internal struct __l2 { internal struct o { } } }
+  internal struct AssignTag { }
 
-  internal struct c { internal struct __l2 { internal struct p { } } }
+  internal struct AppendFillTag { }
 
-  internal struct d { internal struct __l2 { internal struct r { } } }
+  internal struct AppendTag { }
 }
