@@ -27,17 +27,17 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void mf(object value)
+	internal static unsafe void StoreManagedHandle(object value)
 	{
 		ManagedStateHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
-	internal static unsafe object mg()
+	internal static unsafe object GetLockObject()
 	{
 		return ManagedStateHandle == null ? null : GCHandle.FromIntPtr(new IntPtr(ManagedStateHandle)).Target;
 	}
 
-	internal static unsafe void mh()
+	internal static unsafe void FreeManagedHandle()
 	{
 		if (ManagedStateHandle != null)
 		{
@@ -46,12 +46,12 @@ internal partial class Module1
 		}
 	}
 
-	internal static bool my()
+	internal static bool IsDefaultDomain()
 	{
 		return AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
 
-	internal static bool mz()
+	internal static bool IsNonDefaultDomain()
 	{
 		return !AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
@@ -60,22 +60,22 @@ internal partial class Module1
 	/// The staged start: the default-domain stage, then the unload registration; each stage names
 	/// itself in the handle first, so a failure is reported with its stage.
 	/// </summary>
-	internal static unsafe void nq(b.LanguageSupport* blob)
+	internal static unsafe void RunStartupStages(b.LanguageSupport* blob)
 	{
 		FailOnAppDomainInit(blob);
 		FailOnUnloadRegistration(blob);
 		ExitRegistered = 1;
-		et = true;
+		StartupComplete = true;
 	}
 
-	internal static void nc()
+	internal static void StartDefaultDomain()
 	{
 		_initatexit_m();
 		_initatexit_app_domain();
-		ev = true;
+		DefaultDomainStarted = true;
 	}
 
-	internal static unsafe void nt()
+	internal static unsafe void CleanupAfterLastDomain()
 	{
 		RunExitCallbackAndCleanup(null);
 	}
@@ -87,7 +87,7 @@ internal partial class Module1
 
 	internal static unsafe void _exit_callback()
 	{
-		RunExitList(ref ek, ref eo);
+		RunExitList(ref __onexitbegin_m, ref __onexitend_m);
 	}
 
 	/// <summary>
@@ -121,33 +121,33 @@ internal partial class Module1
 
 	// The process exit list, encoded, and its capacity in entries.
 	[FixedAddressValueType]
-	internal static unsafe void** ek;
+	internal static unsafe void** __onexitbegin_m;
 
 	[FixedAddressValueType]
-	internal static unsafe void** eo;
+	internal static unsafe void** __onexitend_m;
 
 	[FixedAddressValueType]
-	internal static uint el;
+	internal static uint __exit_list_size;
 
 	// Per-process start done.
 	[FixedAddressValueType]
-	internal static bool ev;
+	internal static bool DefaultDomainStarted;
 
 	// The module's start is complete.
 	[FixedAddressValueType]
-	internal static bool et;
+	internal static bool StartupComplete;
 
 	// The native runtime was started from here and is to be stopped with _cexit.
 	[FixedAddressValueType]
-	internal static bool ez;
+	internal static bool NativeRuntimeOwned;
 
 	// Native start done.
 	[FixedAddressValueType]
-	internal static bool fc;
+	internal static bool NativeStartupDone;
 
 	// Domains that have started the module and not yet unloaded it.
 	[FixedAddressValueType]
-	internal static int ew;
+	internal static int ActiveDomainCount;
 
 	// No DllMain call is under way.
 	[FixedAddressValueType]

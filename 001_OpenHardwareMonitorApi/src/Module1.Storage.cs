@@ -9,7 +9,7 @@ using NativeStorage = std.NativeStorage;
 /// </summary>
 internal partial class Module1
 {
-	internal static unsafe char* iv(std.StringValue* str)
+	internal static unsafe char* GetStringChars(std.StringValue* str)
 	{
 		if ((uint)(*(int*)((nint)str + 20)) > 7U)
 		{
@@ -18,22 +18,22 @@ internal partial class Module1
 		return (char*)str;
 	}
 
-	internal static unsafe char* ox(std.StringValue* str)
+	internal static unsafe char* GetWritableStringChars(std.StringValue* str)
 	{
-		return iv(str);
+		return GetStringChars(str);
 	}
 
-	internal static unsafe NativeStorage* js(NativeStorage* str, uint _Count, std.AssignTag tag, char* _Ptr)
+	internal static unsafe NativeStorage* ReallocateForAssign(NativeStorage* str, uint _Count, std.AssignTag tag, char* _Ptr)
 	{
 		return ReallocateString(str, 0U, _Count, _Ptr, '\0');
 	}
 
-	internal static unsafe NativeStorage* jt(NativeStorage* str, uint _Size_increase, std.AppendFillTag tag, uint _Count, char _Ch)
+	internal static unsafe NativeStorage* ReallocateForAppendFill(NativeStorage* str, uint _Size_increase, std.AppendFillTag tag, uint _Count, char _Ch)
 	{
 		return ReallocateString(str, GetStringLength(str), _Size_increase, null, _Ch);
 	}
 
-	internal static unsafe NativeStorage* jw(NativeStorage* str, uint _Size_increase, std.AppendTag tag, char* _Ptr, uint _Count)
+	internal static unsafe NativeStorage* ReallocateForAppend(NativeStorage* str, uint _Size_increase, std.AppendTag tag, char* _Ptr, uint _Count)
 	{
 		return ReallocateString(str, GetStringLength(str), _Size_increase, _Ptr, '\0');
 	}
@@ -49,7 +49,7 @@ internal partial class Module1
 		uint max = GetStringMaxSize(str);
 		if (_Size_increase > max - _Keep)
 		{
-			ft();
+			ThrowLengthError();
 		}
 		uint size = _Keep + _Size_increase;
 		uint old = (uint)(*(int*)((nint)str + 20));
@@ -63,7 +63,7 @@ internal partial class Module1
 			capacity = old + (old >> 1);
 		}
 		char* block = AllocateStringBuffer(null, &capacity);
-		char* chars = iv((std.StringValue*)str);
+		char* chars = GetStringChars((std.StringValue*)str);
 		CopyChars(block, chars, _Keep);
 		if (_Ptr != null)
 		{
@@ -76,7 +76,7 @@ internal partial class Module1
 		block[size] = '\0';
 		if (old > 7U)
 		{
-			ju((uint)chars, old * 2U + 2U);
+			ReleaseBytes((uint)chars, old * 2U + 2U);
 		}
 		*(int*)str = (int)block;
 		*(int*)((nint)str + 16) = (int)size;
@@ -87,7 +87,7 @@ internal partial class Module1
 	/// <summary>
 	/// The first _Ch at or after _Start_at, or npos (0xFFFFFFFF).
 	/// </summary>
-	internal static unsafe uint jo(char* _Haystack, uint _Hay_size, uint _Start_at, char _Ch)
+	internal static unsafe uint FindChar(char* _Haystack, uint _Hay_size, uint _Start_at, char _Ch)
 	{
 		for (uint i = _Start_at; i < _Hay_size; i++)
 		{
@@ -103,7 +103,7 @@ internal partial class Module1
 	/// Takes all 24 bytes, inline chars or block address with length and capacity, and leaves
 	/// _Right empty.
 	/// </summary>
-	internal static unsafe void ir(NativeStorage* str, NativeStorage* _Right)
+	internal static unsafe void TakeString(NativeStorage* str, NativeStorage* _Right)
 	{
 		*str = *_Right;
 		ResetStringState(_Right);
@@ -112,11 +112,11 @@ internal partial class Module1
 	/// <summary>
 	/// Key order: the chars both share, then the shorter first.
 	/// </summary>
-	internal static unsafe bool li(std.TreeCompare* tree, NativeStorage* _Left, NativeStorage* _Right)
+	internal static unsafe bool KeyLess(std.TreeCompare* tree, NativeStorage* _Left, NativeStorage* _Right)
 	{
 		uint left = GetStringLength(_Left);
 		uint right = GetStringLength(_Right);
-		int order = CompareChars(iv((std.StringValue*)_Left), iv((std.StringValue*)_Right), left < right ? left : right);
+		int order = CompareChars(GetStringChars((std.StringValue*)_Left), GetStringChars((std.StringValue*)_Right), left < right ? left : right);
 		return order != 0 ? order < 0 : left < right;
 	}
 
@@ -124,7 +124,7 @@ internal partial class Module1
 	/// From 4096 bytes on, AllocateBytes aligned the block and kept its raw address in the int just
 	/// below it.
 	/// </summary>
-	internal static unsafe void ju(uint _Ptr, uint _Bytes)
+	internal static unsafe void ReleaseBytes(uint _Ptr, uint _Bytes)
 	{
 		if (_Bytes >= 4096U)
 		{
@@ -133,7 +133,7 @@ internal partial class Module1
 		delete((void*)_Ptr, _Bytes);
 	}
 
-	internal static unsafe void fy(uint _Ptr)
+	internal static unsafe void ReleaseObject(uint _Ptr)
 	{
 		FreeNativeBlock((void*)_Ptr);
 	}
@@ -141,7 +141,7 @@ internal partial class Module1
 	/// <summary>
 	/// The length error: a size past what a string, list or block can hold.
 	/// </summary>
-	internal static void ft()
+	internal static void ThrowLengthError()
 	{
 		throw new ArgumentOutOfRangeException(null, "The requested length exceeds the maximum size.");
 	}
@@ -150,12 +150,12 @@ internal partial class Module1
 	/// Appends when the list is full: the new buffer grows by GetFloatVectorGrowth, takes the
 	/// elements before _Whereptr and then the value.
 	/// </summary>
-	internal static unsafe float* ks(std.FloatVector* vector, int _Whereptr, float* _Val)
+	internal static unsafe float* AppendFloatReallocate(std.FloatVector* vector, int _Whereptr, float* _Val)
 	{
 		uint size = (uint)(*(int*)((nint)vector + 4) - *(int*)vector) >> 2;
 		if (size == GetFloatVectorMaxSize(vector))
 		{
-			ft();
+			ThrowLengthError();
 		}
 		uint capacity = GetFloatVectorGrowth(vector, size + 1U);
 		float* newvec = (float*)AllocateBytes(capacity << 2);
@@ -165,22 +165,22 @@ internal partial class Module1
 		return placed;
 	}
 
-	internal static unsafe OpenHardwareMonitorApi.GpuInfo* lm(std.GpuInfoVector* vector, int _Whereptr, OpenHardwareMonitorApi.GpuInfo* _Val)
+	internal static unsafe OpenHardwareMonitorApi.GpuInfo* AppendGpuInfoReallocate(std.GpuInfoVector* vector, int _Whereptr, OpenHardwareMonitorApi.GpuInfo* _Val)
 	{
 		uint size = (uint)((*(int*)((nint)vector + 4) - *(int*)vector) / 12);
 		if (size == GetGpuInfoMaxSize(vector))
 		{
-			ft();
+			ThrowLengthError();
 		}
 		uint capacity = GetGpuInfoGrowth(vector, size + 1U);
 		OpenHardwareMonitorApi.GpuInfo* newvec = (OpenHardwareMonitorApi.GpuInfo*)AllocateBytes(capacity * 12U);
 		OpenHardwareMonitorApi.GpuInfo* placed = CopyGpuInfoRange((OpenHardwareMonitorApi.GpuInfo*)*(int*)vector, (OpenHardwareMonitorApi.GpuInfo*)_Whereptr, newvec, null);
-		lw(placed, _Val);
+		AssignGpuInfo(placed, _Val);
 		AssignGpuInfoVector(vector, newvec, size + 1U, capacity);
 		return placed;
 	}
 
-	internal static unsafe void lw(OpenHardwareMonitorApi.GpuInfo* _Obj, OpenHardwareMonitorApi.GpuInfo* value)
+	internal static unsafe void AssignGpuInfo(OpenHardwareMonitorApi.GpuInfo* _Obj, OpenHardwareMonitorApi.GpuInfo* value)
 	{
 		*_Obj = *value;
 	}
@@ -189,7 +189,7 @@ internal partial class Module1
 	/// Makes the empty list a copy of _Count entries from the range whose begin and last are read
 	/// from _First and _Last.
 	/// </summary>
-	internal static unsafe void jn(std.GpuInfoVector* vector, uint _Count, OpenHardwareMonitorApi.GpuInfo** _First, OpenHardwareMonitorApi.GpuInfo** _Last)
+	internal static unsafe void ConstructGpuInfoVector(std.GpuInfoVector* vector, uint _Count, OpenHardwareMonitorApi.GpuInfo** _First, OpenHardwareMonitorApi.GpuInfo** _Last)
 	{
 		if (_Count != 0U)
 		{
@@ -203,7 +203,7 @@ internal partial class Module1
 	/// <summary>
 	/// A map's head node: all three links point back at it, it is black and marked as the head.
 	/// </summary>
-	internal static unsafe std.TreeNode* jv(std.TreeNodeAllocator* _Al)
+	internal static unsafe std.TreeNode* AllocateHeadNode(std.TreeNodeAllocator* _Al)
 	{
 		std.TreeNode* head = (std.TreeNode*)AllocateBytes(44U);
 		*(int*)head = (int)head;
@@ -214,28 +214,28 @@ internal partial class Module1
 		return head;
 	}
 
-	internal static unsafe void kx(std.TreeNodeAllocator* _Al, std.TreeNode* _Pnode)
+	internal static unsafe void FreeTreeNode(std.TreeNodeAllocator* _Al, std.TreeNode* _Pnode)
 	{
 		ResetStringStorage((NativeStorage*)((nint)_Pnode + 16));
-		ju((uint)_Pnode, 44U);
+		ReleaseBytes((uint)_Pnode, 44U);
 	}
 
 	/// <summary>
 	/// Frees every node from the root at the head's offset 4 down, then the head itself.
 	/// </summary>
-	internal static unsafe void jm(std.TreeValue* tree, std.TreeNodeAllocator* _Al)
+	internal static unsafe void EraseTree(std.TreeValue* tree, std.TreeNodeAllocator* _Al)
 	{
 		std.TreeNode* head = (std.TreeNode*)*(int*)tree;
 		EraseSubtree(tree, _Al, (std.TreeNode*)*(int*)((nint)head + 4));
-		ju((uint)head, 44U);
+		ReleaseBytes((uint)head, 44U);
 	}
 
-	internal static unsafe void hg(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
+	internal static unsafe void DestroyMonitor(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
 	{
 		ClearMap(GetStorageSensors(monitor));
 		ClearMap(GetGpuSensors(monitor));
 		ClearMap(GetCpuSensors(monitor));
 		FreeGpuInfoList((std.GpuInfoVector*)((nint)monitor + 16));
-		ju((uint)monitor, 64U);
+		ReleaseBytes((uint)monitor, 64U);
 	}
 }

@@ -137,7 +137,7 @@ internal partial class Module1
 	internal static unsafe string ReadStringFromNative(NativeStorage* str)
 	{
 		uint num = (uint)(*(int*)((nint)str + 16));
-		char* ptr = iv((std.StringValue*)str);
+		char* ptr = GetStringChars((std.StringValue*)str);
 		if (num > 2147483647U)
 		{
 			throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
@@ -306,7 +306,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)((nint)holder + 4));
 		if (num != 0U)
 		{
-			fy(num);
+			ReleaseObject(num);
 		}
 	}
 
@@ -315,7 +315,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)((nint)holder + 4));
 		if (num != 0U)
 		{
-			fy(num);
+			ReleaseObject(num);
 		}
 	}
 
@@ -348,7 +348,7 @@ internal partial class Module1
 				EraseSubtree((std.TreeValue*)tree, (std.TreeNodeAllocator*)tree, (std.TreeNode*)*(int*)((nint)ptr2 + 8));
 				std.TreeNode* right = ptr2;
 				ptr2 = (std.TreeNode*)*(int*)ptr2;
-				kx((std.TreeNodeAllocator*)tree, right);
+				FreeTreeNode((std.TreeNodeAllocator*)tree, right);
 			}
 			while (*(sbyte*)((nint)ptr2 + 13) == 0);
 		}
@@ -360,7 +360,7 @@ internal partial class Module1
 
 	internal static unsafe void ClearTreeRoot(std.SensorTree* tree)
 	{
-		jm((std.TreeValue*)tree, (std.TreeNodeAllocator*)tree);
+		EraseTree((std.TreeValue*)tree, (std.TreeNodeAllocator*)tree);
 	}
 
 	/// <summary>
@@ -381,8 +381,8 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// The target is zeroed first, so it is a valid empty list before jn runs. The source entry
-	/// count is (last - first) / 12.
+	/// The target is zeroed first, so it is a valid empty list before ConstructGpuInfoVector runs.
+	/// The source entry count is (last - first) / 12.
 	/// </summary>
 	[SpecialName]
 	internal static unsafe std.GpuInfoVector* CopyGpuInfoVector(std.GpuInfoVector* vector, std.GpuInfoVector* _Right)
@@ -391,14 +391,14 @@ internal partial class Module1
 		*(int*)((nint)vector + 4) = 0;
 		*(int*)((nint)vector + 8) = 0;
 		std.GpuInfoVector* last = (std.GpuInfoVector*)((nint)_Right + 4);
-		jn(vector, (uint)((*(int*)last - *(int*)_Right) / 12), (OpenHardwareMonitorApi.GpuInfo**)_Right, (OpenHardwareMonitorApi.GpuInfo**)last);
+		ConstructGpuInfoVector(vector, (uint)((*(int*)last - *(int*)_Right) / 12), (OpenHardwareMonitorApi.GpuInfo**)_Right, (OpenHardwareMonitorApi.GpuInfo**)last);
 		return vector;
 	}
 
 	internal static unsafe uint FindCharInString(NativeStorage* str, [MarshalAs(UnmanagedType.U2)] char _Ch, uint _Off)
 	{
 		uint num = (uint)(*(int*)((nint)str + 16));
-		return jo(iv((std.StringValue*)str), num, _Off, _Ch);
+		return FindChar(GetStringChars((std.StringValue*)str), num, _Off, _Ch);
 	}
 
 	/// <summary>
@@ -410,7 +410,7 @@ internal partial class Module1
 		if (_New_size <= num)
 		{
 			*(int*)((nint)str + 16) = (int)_New_size;
-			*(short*)((int)(_New_size * 2U) + (nint)ox((std.StringValue*)str)) = 0;
+			*(short*)((int)(_New_size * 2U) + (nint)GetWritableStringChars((std.StringValue*)str)) = 0;
 			return;
 		}
 		AppendFillChars(str, _New_size - num, _Ch);
@@ -423,7 +423,7 @@ internal partial class Module1
 
 	internal static unsafe char* GetStringData(NativeStorage* str)
 	{
-		return ox((std.StringValue*)str);
+		return GetWritableStringChars((std.StringValue*)str);
 	}
 
 	internal static unsafe NativeStorage* AssignString(NativeStorage* str, NativeStorage* _Right)
@@ -433,7 +433,7 @@ internal partial class Module1
 			return str;
 		}
 		uint num = (uint)(*(int*)((nint)_Right + 16));
-		char* ptr = iv((std.StringValue*)_Right);
+		char* ptr = GetStringChars((std.StringValue*)_Right);
 		AssignFromChars(str, ptr, num);
 		return str;
 	}
@@ -453,7 +453,7 @@ internal partial class Module1
 			return str;
 		}
 		ResetStringStorage(str);
-		ir(str, _Right);
+		TakeString(str, _Right);
 		return str;
 	}
 
@@ -466,7 +466,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)vector);
 		if (num != 0U)
 		{
-			ju(num, (uint)((int)((uint)(*(int*)((nint)vector + 8)) - num) >> 2 << 2));
+			ReleaseBytes(num, (uint)((int)((uint)(*(int*)((nint)vector + 8)) - num) >> 2 << 2));
 			*(int*)vector = 0;
 			*(int*)((nint)vector + 4) = 0;
 			*(int*)((nint)vector + 8) = 0;
@@ -487,7 +487,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)vector);
 		if (num != 0U)
 		{
-			ju(num, (uint)((*(int*)((nint)vector + 8) - (int)num) / 12 * 12));
+			ReleaseBytes(num, (uint)((*(int*)((nint)vector + 8) - (int)num) / 12 * 12));
 			*(int*)vector = 0;
 			*(int*)((nint)vector + 4) = 0;
 			*(int*)((nint)vector + 8) = 0;
@@ -504,7 +504,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)((nint)str + 20));
 		if (num > 7U)
 		{
-			ju((uint)(*(int*)str), num * 2U + 2U);
+			ReleaseBytes((uint)(*(int*)str), num * 2U + 2U);
 		}
 		*(int*)((nint)str + 16) = 0;
 		*(int*)((nint)str + 20) = 7;
@@ -514,7 +514,7 @@ internal partial class Module1
 	internal static unsafe void SetStringLengthUnchecked(NativeStorage* str, uint _New_size)
 	{
 		*(int*)((nint)str + 16) = (int)_New_size;
-		*(short*)((int)(_New_size * 2U) + (nint)ox((std.StringValue*)str)) = 0;
+		*(short*)((int)(_New_size * 2U) + (nint)GetWritableStringChars((std.StringValue*)str)) = 0;
 	}
 
 	/// <summary>
@@ -525,14 +525,14 @@ internal partial class Module1
 	{
 		if (_Count <= (uint)(*(int*)((nint)str + 20)))
 		{
-			char* ptr = ox((std.StringValue*)str);
+			char* ptr = GetWritableStringChars((std.StringValue*)str);
 			*(int*)((nint)str + 16) = (int)_Count;
 			CopyChars(ptr, _Ptr, _Count);
 			*(short*)((int)(_Count * 2U) + (nint)ptr) = 0;
 			return str;
 		}
 		std.AssignTag tag = default;
-		return js(str, _Count, tag, _Ptr);
+		return ReallocateForAssign(str, _Count, tag, _Ptr);
 	}
 
 	/// <summary>
@@ -545,13 +545,13 @@ internal partial class Module1
 		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)num))
 		{
 			*(int*)((nint)str + 16) = (int)(_Count + num);
-			char* ptr = ox((std.StringValue*)str);
+			char* ptr = GetWritableStringChars((std.StringValue*)str);
 			FillChars((char*)((int)(num * 2U) + (nint)ptr), _Count, _Ch);
 			*(short*)((int)((_Count + num) * 2U) + (nint)ptr) = 0;
 			return str;
 		}
 		std.AppendFillTag tag = default;
-		return jt(str, _Count, tag, _Count, _Ch);
+		return ReallocateForAppendFill(str, _Count, tag, _Count, _Ch);
 	}
 
 	internal static unsafe void ResetStringState(NativeStorage* str)
@@ -584,7 +584,7 @@ internal partial class Module1
 
 	internal static unsafe void InitTreeHeader(std.SensorTree* tree)
 	{
-		*(int*)tree = (int)jv((std.TreeNodeAllocator*)tree);
+		*(int*)tree = (int)AllocateHeadNode((std.TreeNodeAllocator*)tree);
 	}
 
 	internal static unsafe NativeStorage* AppendChars(NativeStorage* str, char* _Ptr, uint _Count)
@@ -593,13 +593,13 @@ internal partial class Module1
 		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)num))
 		{
 			*(int*)((nint)str + 16) = (int)(_Count + num);
-			char* ptr = ox((std.StringValue*)str);
+			char* ptr = GetWritableStringChars((std.StringValue*)str);
 			CopyChars((char*)((int)(num * 2U) + (nint)ptr), _Ptr, _Count);
 			*(short*)((int)((_Count + num) * 2U) + (nint)ptr) = 0;
 			return str;
 		}
 		std.AppendTag tag = default;
-		return jw(str, _Count, tag, _Ptr, _Count);
+		return ReallocateForAppend(str, _Count, tag, _Ptr, _Count);
 	}
 
 	internal static unsafe char* FillChars(char* _First, uint _Count, [MarshalAs(UnmanagedType.U2)] char _Ch)
@@ -675,7 +675,7 @@ internal partial class Module1
 			*ptr2 = ptr3 + 1;
 			return ptr3;
 		}
-		return ks(vector, (int)num, _Newvec);
+		return AppendFloatReallocate(vector, (int)num, _Newvec);
 	}
 
 	/// <summary>
@@ -691,7 +691,7 @@ internal partial class Module1
 				EraseSubtree(tree, _Al, (std.TreeNode*)*(int*)((nint)_Rootnode + 8));
 				std.TreeNode* right = _Rootnode;
 				_Rootnode = (std.TreeNode*)*(int*)_Rootnode;
-				kx(_Al, right);
+				FreeTreeNode(_Al, right);
 			}
 			while (*(sbyte*)((nint)_Rootnode + 13) == 0);
 		}
@@ -720,7 +720,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)((nint)lockObject + 4));
 		if (num != 0U)
 		{
-			ju(num, 44U);
+			ReleaseBytes(num, 44U);
 		}
 	}
 
@@ -729,7 +729,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)((nint)syncBlock + 4));
 		if (num != 0U)
 		{
-			ju(num, 44U);
+			ReleaseBytes(num, 44U);
 		}
 	}
 
@@ -756,7 +756,7 @@ internal partial class Module1
 		// Checked before multiplying by 12, so the byte count cannot wrap.
 		if (_Newcapacity > 357913941U)
 		{
-			ft();
+			ThrowLengthError();
 		}
 		int num = (int)_Newcapacity * 12;
 		// Begin and last both start at ptr and end at ptr + num, which leaves the list empty with
@@ -786,20 +786,20 @@ internal partial class Module1
 		if ((int)num != *(int*)((nint)vector + 8))
 		{
 			OpenHardwareMonitorApi.GpuInfo** ptr2 = (OpenHardwareMonitorApi.GpuInfo**)ptr;
-			lw(*ptr2, _Newvec);
+			AssignGpuInfo(*ptr2, _Newvec);
 			OpenHardwareMonitorApi.GpuInfo* ptr3 = *ptr2;
 			*(int*)ptr2 = (int)((nint)ptr3 + 12);
 			return ptr3;
 		}
-		return lm(vector, (int)num, _Newvec);
+		return AppendGpuInfoReallocate(vector, (int)num, _Newvec);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool TreeBoundNotLess(std.SensorTree* tree, std.TreeNode* _Bound, NativeStorage* _Keyval)
 	{
-		// The head node never counts as a match. For any other node, the result depends on li
+		// The head node never counts as a match. For any other node, the result depends on KeyLess
 		// comparing _Keyval with the key stored at offset 16.
-		return *(sbyte*)((nint)_Bound + 13) == 0 && !li((std.TreeCompare*)tree, _Keyval, (NativeStorage*)((nint)_Bound + 16));
+		return *(sbyte*)((nint)_Bound + 13) == 0 && !KeyLess((std.TreeCompare*)tree, _Keyval, (NativeStorage*)((nint)_Bound + 16));
 	}
 
 	internal static unsafe OpenHardwareMonitorApi.GpuInfo* CopyGpuInfoRange(OpenHardwareMonitorApi.GpuInfo* _First, OpenHardwareMonitorApi.GpuInfo* _Last, OpenHardwareMonitorApi.GpuInfo* _Dest, std.GpuInfoAllocator* _Al)
@@ -819,7 +819,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)_Capacity);
 		if (num > 2147483647U)
 		{
-			ft();
+			ThrowLengthError();
 		}
 		void* ptr = AllocateBytes(num << 1);
 		*(int*)_Capacity = *(int*)_Capacity + -1;
@@ -857,7 +857,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)((nint)guard + 4));
 		if (num != 0U)
 		{
-			ju(num, (uint)(*(int*)((nint)guard + 8) << 2));
+			ReleaseBytes(num, (uint)(*(int*)((nint)guard + 8) << 2));
 		}
 	}
 
@@ -871,7 +871,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)vector);
 		if (num != 0U)
 		{
-			ju(num, (uint)((int)((uint)(*(int*)((nint)vector + 8)) - num) >> 2 << 2));
+			ReleaseBytes(num, (uint)((int)((uint)(*(int*)((nint)vector + 8)) - num) >> 2 << 2));
 		}
 		*(int*)vector = (int)_Newvec;
 		*(int*)ptr = (int)((int)_Newsize * 4 + (nint)_Newvec);
@@ -921,7 +921,7 @@ internal partial class Module1
 
 	internal static unsafe void DisposeMonitor(OpenHardwareMonitorApi.COpenHardwareMonitor* _Obj)
 	{
-		hg(_Obj);
+		DestroyMonitor(_Obj);
 	}
 
 	internal static unsafe void AssignFloat(float* _Obj, float* value)
@@ -958,7 +958,7 @@ internal partial class Module1
 		uint num = _Bytes + 35U;
 		if (num <= _Bytes)
 		{
-			ft();
+			ThrowLengthError();
 		}
 		uint num2 = (uint)@new(num);
 		if (num2 != 0U)
@@ -982,7 +982,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)((nint)guard + 4));
 		if (num != 0U)
 		{
-			ju(num, (uint)(*(int*)((nint)guard + 8) * 12));
+			ReleaseBytes(num, (uint)(*(int*)((nint)guard + 8) * 12));
 		}
 	}
 
@@ -995,7 +995,7 @@ internal partial class Module1
 		uint num2 = (uint)(*(int*)vector);
 		if (num2 != 0U)
 		{
-			ju(num2, (uint)((*(int*)((nint)vector + 8) - (int)num2) / 12 * 12));
+			ReleaseBytes(num2, (uint)((*(int*)((nint)vector + 8) - (int)num2) / 12 * 12));
 		}
 		*(int*)vector = (int)_Newvec;
 		*(int*)num = (int)((int)_Newsize * 12 + (nint)_Newvec);
@@ -1056,7 +1056,7 @@ internal partial class Module1
 	internal static unsafe void SetManagedHandle(object value)
 	{
 		ManagedStateHandle = null;
-		mf(value);
+		StoreManagedHandle(value);
 	}
 
 	[DebuggerStepThrough]
@@ -1064,13 +1064,13 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static bool HasManagedHandle()
 	{
-		return mg() != null;
+		return GetLockObject() != null;
 	}
 
 	/// <summary>
 	/// The first acquire creates the lock object and starts the count at 0, so it leaves
-	/// InitCounter at 1. Every acquire needs a matching ReleaseInitCounter; mh runs when the count
-	/// drops back to 0.
+	/// InitCounter at 1. Every acquire needs a matching ReleaseInitCounter; FreeManagedHandle runs
+	/// when the count drops back to 0.
 	/// </summary>
 	[SecurityCritical]
 	[DebuggerStepThrough]
@@ -1092,7 +1092,7 @@ internal partial class Module1
 		InitCounter = num;
 		if (num == 0)
 		{
-			mh();
+			FreeManagedHandle();
 		}
 	}
 
@@ -1100,14 +1100,14 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static void EnterManagedMonitor()
 	{
-		Monitor.Enter(mg());
+		Monitor.Enter(GetLockObject());
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	internal static void ExitManagedMonitor()
 	{
-		Monitor.Exit(mg());
+		Monitor.Exit(GetLockObject());
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1243,9 +1243,9 @@ internal partial class Module1
 			// to end means the list is empty.
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			void** ptr = (void**)EncodePointer(intPtr.ToPointer());
-			ek = ptr;
-			eo = ptr;
-			el = 32U;
+			__onexitbegin_m = ptr;
+			__onexitend_m = ptr;
+			__exit_list_size = 32U;
 			result = 1;
 		}
 		return result;
@@ -1325,13 +1325,13 @@ internal partial class Module1
 	[SecuritySafeCritical]
 	internal static bool IsNativeStartupPending()
 	{
-		return (my() && !ev) || (mz() && !fc && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
+		return (IsDefaultDomain() && !DefaultDomainStarted) || (IsNonDefaultDomain() && !NativeStartupDone && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsStartupComplete()
 	{
-		return et;
+		return StartupComplete;
 	}
 
 	internal static void ResetExitCounter()
@@ -1375,7 +1375,7 @@ internal partial class Module1
 		// The message is set first, so a load error read from the handle afterwards names this
 		// stage.
 		SetHandleMessage((HandleSlot*)blob, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		nc();
+		StartDefaultDomain();
 	}
 
 	[DebuggerStepThrough]
@@ -1393,21 +1393,21 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// _cexit runs only when ez is set. The startup state is reset, so a later load starts from
-	/// uninitialized.
+	/// _cexit runs only when NativeRuntimeOwned is set. The startup state is reset, so a later load
+	/// starts from uninitialized.
 	/// </summary>
 	[SecurityCritical]
 	internal static unsafe int RunExitCallbackAndCleanup(void* cookie)
 	{
 		_exit_callback();
-		ev = false;
-		if (ez)
+		DefaultDomainStarted = false;
+		if (NativeRuntimeOwned)
 		{
 			_cexit();
 			__scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-			ez = false;
+			NativeRuntimeOwned = false;
 		}
-		fc = false;
+		NativeStartupDone = false;
 		return 0;
 	}
 
@@ -1418,14 +1418,14 @@ internal partial class Module1
 	{
 		// Runs only once exit work has been registered. The exchange lets only the first caller
 		// through, even if unload is raised more than once or from several threads. Only the
-		// caller that brings ew to 0 goes on to nt.
+		// caller that brings ActiveDomainCount to 0 goes on to CleanupAfterLastDomain.
 		if (ExitRegistered != 0 && Interlocked.Exchange(ref ExitRunning, 1) == 0)
 		{
-			bool flag = Interlocked.Decrement(ref ew) == 0;
+			bool flag = Interlocked.Decrement(ref ActiveDomainCount) == 0;
 			RunAppExitCallback();
 			if (flag)
 			{
-				nt();
+				CleanupAfterLastDomain();
 			}
 		}
 	}
@@ -1439,11 +1439,11 @@ internal partial class Module1
 		{
 			// An exception from this cleanup is rethrown wrapped together with the load failure
 			// that led here, so neither one is lost.
-			bool flag = Interlocked.Decrement(ref ew) == 0;
+			bool flag = Interlocked.Decrement(ref ActiveDomainCount) == 0;
 			RunAppExitCallback();
 			if (flag)
 			{
-				nt();
+				CleanupAfterLastDomain();
 			}
 		}
 		catch (Exception nestedException)
@@ -1483,11 +1483,11 @@ internal partial class Module1
 			{
 				// Done in the finally of an empty try inside a constrained region, so a thread
 				// abort cannot fall between the increment and setting flag. The catch uses flag to
-				// decide whether ew has to be undone through HandleUnloadException.
-				Interlocked.Increment(ref ew);
+				// decide whether ActiveDomainCount has to be undone through HandleUnloadException.
+				Interlocked.Increment(ref ActiveDomainCount);
 				flag = true;
 			}
-			nq(blob);
+			RunStartupStages(blob);
 		}
 		catch (Exception ex)
 		{

@@ -27,8 +27,8 @@ public unsafe class ModuleTests
   static void Restart()
   {
     Module1.ResetExitRunning();
-    Module1.ew = 1;
-    Module1.nc();
+    Module1.ActiveDomainCount = 1;
+    Module1.StartDefaultDomain();
   }
 
   sealed class Disposable : IDisposable
@@ -44,7 +44,7 @@ public unsafe class ModuleTests
   {
     Assert.True(Module1.IsStartupComplete());
     Assert.Equal(1, Module1.ExitRegistered);
-    Assert.True(Module1.ek != null && Module1.__onexitbegin_app_domain != null);
+    Assert.True(Module1.__onexitbegin_m != null && Module1.__onexitbegin_app_domain != null);
     Assert.Contains(b.ModuleUninitializer._ModuleUninitializer.Cast<EventHandler>(), h => h.Method.Name == "OnDomainUnload");
   }
 
@@ -74,9 +74,9 @@ public unsafe class ModuleTests
   public void TheExitListStoresCallbacksGrowsPastThirtyTwoAndRunsLastToFirstOnce()
   {
     Ran.Clear();
-    fixed (uint* size = &Module1.el)
-    fixed (void*** end = &Module1.eo)
-    fixed (void*** begin = &Module1.ek)
+    fixed (uint* size = &Module1.__exit_list_size)
+    fixed (void*** end = &Module1.__onexitend_m)
+    fixed (void*** begin = &Module1.__onexitbegin_m)
     {
       Assert.Equal(-1, Module1._atexit_helper(null, size, end, begin));
       Assert.Equal(0, Module1._atexit_helper(&First, size, end, begin));
@@ -109,14 +109,14 @@ public unsafe class ModuleTests
   {
     Ran.Clear();
     AddDomainExit(&First);
-    fixed (uint* size = &Module1.el)
-    fixed (void*** end = &Module1.eo)
-    fixed (void*** begin = &Module1.ek)
+    fixed (uint* size = &Module1.__exit_list_size)
+    fixed (void*** end = &Module1.__onexitend_m)
+    fixed (void*** begin = &Module1.__onexitbegin_m)
       Module1._atexit_helper(&Second, size, end, begin);
     Module1.OnDomainUnload(null, EventArgs.Empty);
     Module1.OnDomainUnload(null, EventArgs.Empty);
     Assert.Equal(new[] { 1, 2 }, Ran);
-    Assert.False(Module1.ev);
+    Assert.False(Module1.DefaultDomainStarted);
     Restart();
   }
 

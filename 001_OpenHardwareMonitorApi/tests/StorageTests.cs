@@ -155,8 +155,8 @@ public unsafe class StorageTests
     Assert.Equal(0U, large % 32);
     uint raw = (uint)*(int*)(large - 4);
     Assert.InRange(large - raw, 4U, 35U);
-    Module1.ju(small, 100);
-    Module1.ju(large, 5000);
+    Module1.ReleaseBytes(small, 100);
+    Module1.ReleaseBytes(large, 5000);
     Assert.True(Module1.AllocateBytes(0) == null);
   }
 
