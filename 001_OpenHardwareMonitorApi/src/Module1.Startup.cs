@@ -62,8 +62,8 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void RunStartupStages(b.LanguageSupport* blob)
 	{
-		FailOnAppDomainInit(blob);
-		FailOnUnloadRegistration(blob);
+		InitializeDefaultAppDomain(blob);
+		InitializeUninitializer(blob);
 		ExitRegistered = 1;
 		StartupComplete = true;
 	}

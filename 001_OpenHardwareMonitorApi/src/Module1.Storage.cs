@@ -232,9 +232,9 @@ internal partial class Module1
 
 	internal static unsafe void DestroyMonitor(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor)
 	{
-		ClearMap(GetStorageSensors(monitor));
-		ClearMap(GetGpuSensors(monitor));
-		ClearMap(GetCpuSensors(monitor));
+		DestroyMap(GetStorageSensors(monitor));
+		DestroyMap(GetGpuSensors(monitor));
+		DestroyMap(GetCpuSensors(monitor));
 		FreeGpuInfoList((std.GpuInfoVector*)((nint)monitor + 16));
 		ReleaseBytes((uint)monitor, 64U);
 	}

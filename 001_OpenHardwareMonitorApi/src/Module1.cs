@@ -276,9 +276,9 @@ internal partial class Module1
 		return false;
 	}
 
-	internal static unsafe void ClearMap(std.SensorMap* map)
+	internal static unsafe void DestroyMap(std.SensorMap* map)
 	{
-		ClearTreeRoot((std.SensorTree*)map);
+		DestroyTree((std.SensorTree*)map);
 	}
 
 	/// <summary>
@@ -290,7 +290,7 @@ internal partial class Module1
 		*(float*)((nint)monitor + 4) = -1f;
 		*(float*)((nint)monitor + 8) = -1f;
 		*(float*)((nint)monitor + 12) = -1f;
-		SyncSizeFromStart((std.GpuInfoVector*)((nint)monitor + 16));
+		ClearGpuInfoList((std.GpuInfoVector*)((nint)monitor + 16));
 		ClearTreeNodes((std.SensorTree*)((nint)monitor + 32));
 		ClearTreeNodes((std.SensorTree*)((nint)monitor + 56));
 		*(float*)((nint)monitor + 28) = -1f;
@@ -358,7 +358,7 @@ internal partial class Module1
 		*(int*)((nint)tree + 4) = 0;
 	}
 
-	internal static unsafe void ClearTreeRoot(std.SensorTree* tree)
+	internal static unsafe void DestroyTree(std.SensorTree* tree)
 	{
 		EraseTree((std.TreeValue*)tree, (std.TreeNodeAllocator*)tree);
 	}
@@ -366,7 +366,7 @@ internal partial class Module1
 	/// <summary>
 	/// Empties the list by moving last back to first; the buffer is kept.
 	/// </summary>
-	internal static unsafe void SyncSizeFromStart(std.GpuInfoVector* vector)
+	internal static unsafe void ClearGpuInfoList(std.GpuInfoVector* vector)
 	{
 		uint num = (uint)(*(int*)vector);
 		if ((int)num != *(int*)((nint)vector + 4))
@@ -715,18 +715,18 @@ internal partial class Module1
 		return 2147483646U;
 	}
 
-	internal static unsafe void FreeLockObject(std.TreeTempNode* lockObject)
+	internal static unsafe void FreeTreeTempNode(std.TreeTempNode* holder)
 	{
-		uint num = (uint)(*(int*)((nint)lockObject + 4));
+		uint num = (uint)(*(int*)((nint)holder + 4));
 		if (num != 0U)
 		{
 			ReleaseBytes(num, 44U);
 		}
 	}
 
-	internal static unsafe void FreeSyncBlock(std.TreeNodeHolder* syncBlock)
+	internal static unsafe void FreeTreeNodeHolder(std.TreeNodeHolder* holder)
 	{
-		uint num = (uint)(*(int*)((nint)syncBlock + 4));
+		uint num = (uint)(*(int*)((nint)holder + 4));
 		if (num != 0U)
 		{
 			ReleaseBytes(num, 44U);
@@ -913,10 +913,10 @@ internal partial class Module1
 	/// The word is zeroed before allocating, so it holds 0 rather than a stale value if
 	/// AllocateBytes throws.
 	/// </summary>
-	internal static unsafe void InitLockObject(std.TreeNodeHolder* syncBlock)
+	internal static unsafe void InitTreeNodeHolder(std.TreeNodeHolder* holder)
 	{
-		*(int*)((nint)syncBlock + 4) = 0;
-		*(int*)((nint)syncBlock + 4) = (int)AllocateBytes(44U);
+		*(int*)((nint)holder + 4) = 0;
+		*(int*)((nint)holder + 4) = (int)AllocateBytes(44U);
 	}
 
 	internal static unsafe void DisposeMonitor(OpenHardwareMonitorApi.COpenHardwareMonitor* _Obj)
@@ -1041,7 +1041,7 @@ internal partial class Module1
 	/// </summary>
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe ValueType GetManagedHandleTarget()
+	internal static unsafe ValueType GetManagedHandle()
 	{
 		if (ManagedStateHandle != null)
 		{
@@ -1370,7 +1370,7 @@ internal partial class Module1
 	}
 
 	[SecuritySafeCritical]
-	internal static unsafe void FailOnAppDomainInit(b.LanguageSupport* blob)
+	internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* blob)
 	{
 		// The message is set first, so a load error read from the handle afterwards names this
 		// stage.
@@ -1380,7 +1380,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe void FailOnUnloadRegistration(b.LanguageSupport* blob)
+	internal static unsafe void InitializeUninitializer(b.LanguageSupport* blob)
 	{
 		SetHandleMessage((HandleSlot*)blob, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterUnloadHandler(new EventHandler(OnDomainUnload));

@@ -144,7 +144,7 @@ public unsafe class StorageTests
     Assert.Equal(new[] { head, head, head }, Ints(head, 3));
     Assert.Equal(0, map[1]);
     AddRoot(map, "cpu");
-    Module1.ClearMap((std.SensorMap*)map);
+    Module1.DestroyMap((std.SensorMap*)map);
   }
 
   [Fact]
