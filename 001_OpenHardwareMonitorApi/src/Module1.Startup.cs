@@ -15,7 +15,7 @@ internal partial class Module1
 	[ModuleInitializer]
 	internal static unsafe void StartModule()
 	{
-		b.LanguageSupport blob;
+		CrtImplementationDetails.LanguageSupport blob;
 		AllocateHandleSlot(&blob);
 		try
 		{
@@ -60,7 +60,7 @@ internal partial class Module1
 	/// The staged start: the default-domain stage, then the unload registration; each stage names
 	/// itself in the handle first, so a failure is reported with its stage.
 	/// </summary>
-	internal static unsafe void RunStartupStages(b.LanguageSupport* blob)
+	internal static unsafe void RunStartupStages(CrtImplementationDetails.LanguageSupport* blob)
 	{
 		InitializeDefaultAppDomain(blob);
 		InitializeUninitializer(blob);

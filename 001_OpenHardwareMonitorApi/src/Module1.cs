@@ -319,7 +319,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void ReleaseInteropHandle(msclr.interop.details.w* handle)
+	internal static unsafe void ReleaseInteropHandle(msclr.interop.details.char_buffer* handle)
 	{
 		FreeNativeBlock((void*)*(int*)handle);
 	}
@@ -1269,22 +1269,22 @@ internal partial class Module1
 
 	internal static void ThrowNestedException(Exception innerException, Exception nestedException)
 	{
-		throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 	}
 
 	internal static void ThrowModuleLoadError(string errorMessage)
 	{
-		throw new b.ModuleLoadException(errorMessage);
+		throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
 	}
 
 	internal static void ThrowModuleLoadErrorWithInner(string errorMessage, Exception innerException)
 	{
-		throw new b.ModuleLoadException(errorMessage, innerException);
+		throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
 	}
 
 	internal static void RegisterUnloadHandler(EventHandler handler)
 	{
-		b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+		CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
 	}
 
 	/// <summary>
@@ -1351,26 +1351,26 @@ internal partial class Module1
 
 	internal static void ResetRegistrationProgress()
 	{
-		RegistrationProgress = b.Progress.None;
+		RegistrationProgress = CrtImplementationDetails.Progress.None;
 	}
 
 	internal static void ResetUnloadProgress()
 	{
-		UnloadProgress = b.Progress.None;
+		UnloadProgress = CrtImplementationDetails.Progress.None;
 	}
 
 	internal static void ResetStartupProgress()
 	{
-		StartupProgress = b.Progress.None;
+		StartupProgress = CrtImplementationDetails.Progress.None;
 	}
 
 	internal static void ResetShutdownProgress()
 	{
-		ShutdownProgress = b.Progress.None;
+		ShutdownProgress = CrtImplementationDetails.Progress.None;
 	}
 
 	[SecuritySafeCritical]
-	internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* blob)
+	internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* blob)
 	{
 		// The message is set first, so a load error read from the handle afterwards names this
 		// stage.
@@ -1380,7 +1380,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe void InitializeUninitializer(b.LanguageSupport* blob)
+	internal static unsafe void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* blob)
 	{
 		SetHandleMessage((HandleSlot*)blob, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterUnloadHandler(new EventHandler(OnDomainUnload));
@@ -1433,7 +1433,7 @@ internal partial class Module1
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal static unsafe void HandleUnloadException(b.LanguageSupport* blob, Exception innerException)
+	internal static unsafe void HandleUnloadException(CrtImplementationDetails.LanguageSupport* blob, Exception innerException)
 	{
 		try
 		{
@@ -1453,14 +1453,14 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal static unsafe b.LanguageSupport* AllocateHandleSlot(b.LanguageSupport* blob)
+	internal static unsafe CrtImplementationDetails.LanguageSupport* AllocateHandleSlot(CrtImplementationDetails.LanguageSupport* blob)
 	{
 		AllocateHandle((HandleSlot*)blob);
 		return blob;
 	}
 
 	[SecurityCritical]
-	internal static unsafe void FreeHandleSlot(b.LanguageSupport* blob)
+	internal static unsafe void FreeHandleSlot(CrtImplementationDetails.LanguageSupport* blob)
 	{
 		FreeHandle((HandleSlot*)blob);
 	}
@@ -1468,7 +1468,7 @@ internal partial class Module1
 	[SecurityCritical]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	internal static unsafe void InitializeLanguageSupport(b.LanguageSupport* blob)
+	internal static unsafe void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* blob)
 	{
 		bool flag = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
@@ -1551,7 +1551,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(b.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 	}
 
 	/// <summary>
@@ -1584,23 +1584,23 @@ internal partial class Module1
 	internal static unsafe void** __onexitbegin_app_domain;
 
 	[FixedAddressValueType]
-	internal static b.Progress StartupProgress;
+	internal static CrtImplementationDetails.Progress StartupProgress;
 
 	[FixedAddressValueType]
 	internal static int ExitRunning;
 
 	[FixedAddressValueType]
-	internal static b.Progress ShutdownProgress;
+	internal static CrtImplementationDetails.Progress ShutdownProgress;
 
 	[FixedAddressValueType]
 	internal static int ExitRegistered;
 
 	[FixedAddressValueType]
-	internal static b.Progress UnloadProgress;
+	internal static CrtImplementationDetails.Progress UnloadProgress;
 
 	[FixedAddressValueType]
 	internal static bool UnloadPending;
 
 	[FixedAddressValueType]
-	internal static b.Progress RegistrationProgress;
+	internal static CrtImplementationDetails.Progress RegistrationProgress;
 }

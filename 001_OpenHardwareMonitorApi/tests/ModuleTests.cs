@@ -45,25 +45,25 @@ public unsafe class ModuleTests
     Assert.True(Module1.IsStartupComplete());
     Assert.Equal(1, Module1.ExitRegistered);
     Assert.True(Module1.__onexitbegin_m != null && Module1.__onexitbegin_app_domain != null);
-    Assert.Contains(b.ModuleUninitializer._ModuleUninitializer.Cast<EventHandler>(), h => h.Method.Name == "OnDomainUnload");
+    Assert.Contains(CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.Cast<EventHandler>(), h => h.Method.Name == "OnDomainUnload");
   }
 
   [Fact]
   public void AFailingStageRaisesAModuleLoadErrorWithThatStagesMessage()
   {
-    b.ModuleUninitializer uninitializer = b.ModuleUninitializer._ModuleUninitializer;
-    b.ModuleUninitializer._ModuleUninitializer = null;
-    b.LanguageSupport blob;
-    b.LanguageSupport* slot = Module1.AllocateHandleSlot(&blob);
+    CrtImplementationDetails.ModuleUninitializer uninitializer = CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer;
+    CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer = null;
+    CrtImplementationDetails.LanguageSupport blob;
+    CrtImplementationDetails.LanguageSupport* slot = Module1.AllocateHandleSlot(&blob);
     try
     {
-      var error = Assert.Throws<b.ModuleLoadException>(() => Module1.InitializeLanguageSupport(slot));
+      var error = Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.InitializeLanguageSupport(slot));
       Assert.Equal("The C++ module failed to load during registration for the unload events.\n", error.Message);
       Assert.IsType<NullReferenceException>(error.InnerException);
     }
     finally
     {
-      b.ModuleUninitializer._ModuleUninitializer = uninitializer;
+      CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer = uninitializer;
       Module1.FreeHandleSlot(slot);
       Restart();
     }
@@ -126,7 +126,7 @@ public unsafe class ModuleTests
   {
     AddDomainExit(&Throwing);
     var primary = new InvalidOperationException("load failed");
-    var error = Assert.Throws<b.ModuleLoadExceptionHandlerException>(() => Module1.HandleUnloadException(null, primary));
+    var error = Assert.Throws<CrtImplementationDetails.ModuleLoadExceptionHandlerException>(() => Module1.HandleUnloadException(null, primary));
     Restart();
     Assert.Same(primary, error.InnerException);
     Assert.Contains("load failed", error.ToString());
@@ -134,7 +134,7 @@ public unsafe class ModuleTests
     var stream = new MemoryStream();
     new BinaryFormatter().Serialize(stream, error);
     stream.Position = 0;
-    var copy = (b.ModuleLoadExceptionHandlerException)new BinaryFormatter().Deserialize(stream);
+    var copy = (CrtImplementationDetails.ModuleLoadExceptionHandlerException)new BinaryFormatter().Deserialize(stream);
     Assert.Equal("cleanup failed", copy.NestedException.Message);
   }
 
@@ -142,10 +142,10 @@ public unsafe class ModuleTests
   public void TheUninitializerRunsItsHandlersLastAddedFirst()
   {
     var order = new List<int>();
-    b.ModuleUninitializer uninitializer = b.ModuleUninitializer._ModuleUninitializer;
+    CrtImplementationDetails.ModuleUninitializer uninitializer = CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer;
     uninitializer.AddHandler((source, e) => order.Add(1));
     uninitializer.AddHandler((source, e) => order.Add(2));
-    typeof(b.ModuleUninitializer).GetMethod("SingletonDomainUnload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(uninitializer, new object[] { null, EventArgs.Empty });
+    typeof(CrtImplementationDetails.ModuleUninitializer).GetMethod("SingletonDomainUnload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(uninitializer, new object[] { null, EventArgs.Empty });
     Restart();
     Assert.Equal(new[] { 2, 1 }, order.Take(2));
   }

@@ -7,5 +7,5 @@ namespace msclr.interop.details
   [StructLayout(LayoutKind.Sequential, Size = 4)]
   [UnsafeValueType]
   [NativeCppClass]
-  internal struct w { }
+  internal struct char_buffer { }
 }

@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-namespace b
+namespace CrtImplementationDetails
 {
   // Its first 4 bytes are the handle slot that holds the load error's message.
   [StructLayout(LayoutKind.Sequential, Size = 4)]
