@@ -11,7 +11,7 @@ internal partial class Module1
 {
 	internal static unsafe char* GetStringChars(std.StringValue* str)
 	{
-		if ((uint)(*(int*)((nint)str + 20)) > 7U)
+		if (*(uint*)((nint)str + 20) > 7U)
 		{
 			return (char*)*(int*)str;
 		}
@@ -52,7 +52,7 @@ internal partial class Module1
 			ThrowLengthError();
 		}
 		uint size = _Keep + _Size_increase;
-		uint old = (uint)(*(int*)((nint)str + 20));
+		uint old = *(uint*)((nint)str + 20);
 		uint capacity = size | 7U;
 		if (capacity > max || old > max - (old >> 1))
 		{
@@ -128,7 +128,7 @@ internal partial class Module1
 	{
 		if (_Bytes >= 4096U)
 		{
-			_Ptr = (uint)(*(int*)((nint)_Ptr - 4));
+			_Ptr = *(uint*)((nint)_Ptr - 4);
 		}
 		delete((void*)_Ptr, _Bytes);
 	}

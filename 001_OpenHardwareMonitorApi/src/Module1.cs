@@ -136,13 +136,13 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe string ReadStringFromNative(NativeStorage* str)
 	{
-		uint num = (uint)(*(int*)((nint)str + 16));
-		char* ptr = GetStringChars((std.StringValue*)str);
-		if (num > 2147483647U)
+		uint length = *(uint*)((nint)str + 16);
+		char* chars = GetStringChars((std.StringValue*)str);
+		if (length > int.MaxValue)
 		{
 			throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
 		}
-		return new string(ptr, 0, (int)num);
+		return new string(chars, 0, (int)length);
 	}
 
 	/// <summary>
@@ -216,24 +216,24 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool GetMaxGpuCoreLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* gpumem_usage)
 	{
-		float num2 = 0f;
-		for (int num = 0; num < hardware.Sensors.Length; num++)
+		float max = 0f;
+		for (int i = 0; i < hardware.Sensors.Length; i++)
 		{
-			if (hardware.Sensors[num].SensorType == SensorType.Load)
+			if (hardware.Sensors[i].SensorType == SensorType.Load)
 			{
-				float value = (float)Convert.ToDouble(hardware.Sensors[num].Value);
-				if (hardware.Sensors[num].Name == "GPU Core")
+				float value = (float)Convert.ToDouble(hardware.Sensors[i].Value);
+				if (hardware.Sensors[i].Name == "GPU Core")
 				{
 					*gpumem_usage = value;
 					return true;
 				}
-				if (value > num2)
+				if (value > max)
 				{
-					num2 = value;
+					max = value;
 				}
 			}
 		}
-		*gpumem_usage = num2;
+		*gpumem_usage = max;
 		return true;
 	}
 
@@ -243,12 +243,12 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool GetGpuMemoryLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* gpu_usage)
 	{
-		for (int num = 0; num < hardware.Sensors.Length; num++)
+		for (int i = 0; i < hardware.Sensors.Length; i++)
 		{
-			if (hardware.Sensors[num].SensorType == SensorType.Load)
+			if (hardware.Sensors[i].SensorType == SensorType.Load)
 			{
-				float value = (float)Convert.ToDouble(hardware.Sensors[num].Value);
-				if (hardware.Sensors[num].Name == "GPU Memory")
+				float value = (float)Convert.ToDouble(hardware.Sensors[i].Value);
+				if (hardware.Sensors[i].Name == "GPU Memory")
 				{
 					*gpu_usage = value;
 					return true;
@@ -265,11 +265,11 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool GetHddActivity(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* hdd_usage)
 	{
-		for (int num = 0; num < hardware.Sensors.Length; num++)
+		for (int i = 0; i < hardware.Sensors.Length; i++)
 		{
-			if (hardware.Sensors[num].SensorType == SensorType.Load && hardware.Sensors[num].Name == "Total Activity")
+			if (hardware.Sensors[i].SensorType == SensorType.Load && hardware.Sensors[i].Name == "Total Activity")
 			{
-				*hdd_usage = (float)Convert.ToDouble(hardware.Sensors[num].Value);
+				*hdd_usage = (float)Convert.ToDouble(hardware.Sensors[i].Value);
 				return true;
 			}
 		}
@@ -303,19 +303,19 @@ internal partial class Module1
 
 	internal static unsafe void FreeBufferA(std.BufferHolderA* holder)
 	{
-		uint num = (uint)(*(int*)((nint)holder + 4));
-		if (num != 0U)
+		uint block = *(uint*)((nint)holder + 4);
+		if (block != 0U)
 		{
-			ReleaseObject(num);
+			ReleaseObject(block);
 		}
 	}
 
 	internal static unsafe void FreeBufferB(std.BufferHolderB* holder)
 	{
-		uint num = (uint)(*(int*)((nint)holder + 4));
-		if (num != 0U)
+		uint block = *(uint*)((nint)holder + 4);
+		if (block != 0U)
 		{
-			ReleaseObject(num);
+			ReleaseObject(block);
 		}
 	}
 
@@ -339,22 +339,22 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void ClearTreeNodes(std.SensorTree* tree)
 	{
-		std.TreeNode* ptr = (std.TreeNode*)*(int*)tree;
-		std.TreeNode* ptr2 = (std.TreeNode*)*(int*)((nint)ptr + 4);
-		if (*(sbyte*)((nint)ptr2 + 13) == 0)
+		std.TreeNode* head = (std.TreeNode*)*(int*)tree;
+		std.TreeNode* node = (std.TreeNode*)*(int*)((nint)head + 4);
+		if (*(sbyte*)((nint)node + 13) == 0)
 		{
 			do
 			{
-				EraseSubtree((std.TreeValue*)tree, (std.TreeNodeAllocator*)tree, (std.TreeNode*)*(int*)((nint)ptr2 + 8));
-				std.TreeNode* right = ptr2;
-				ptr2 = (std.TreeNode*)*(int*)ptr2;
-				FreeTreeNode((std.TreeNodeAllocator*)tree, right);
+				EraseSubtree((std.TreeValue*)tree, (std.TreeNodeAllocator*)tree, (std.TreeNode*)*(int*)((nint)node + 8));
+				std.TreeNode* erased = node;
+				node = (std.TreeNode*)*(int*)node;
+				FreeTreeNode((std.TreeNodeAllocator*)tree, erased);
 			}
-			while (*(sbyte*)((nint)ptr2 + 13) == 0);
+			while (*(sbyte*)((nint)node + 13) == 0);
 		}
-		*(int*)((nint)ptr + 4) = (int)ptr;
-		*(int*)ptr = (int)ptr;
-		*(int*)((nint)ptr + 8) = (int)ptr;
+		*(int*)((nint)head + 4) = (int)head;
+		*(int*)head = (int)head;
+		*(int*)((nint)head + 8) = (int)head;
 		*(int*)((nint)tree + 4) = 0;
 	}
 
@@ -368,10 +368,10 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void ClearGpuInfoList(std.GpuInfoVector* vector)
 	{
-		uint num = (uint)(*(int*)vector);
-		if ((int)num != *(int*)((nint)vector + 4))
+		uint first = *(uint*)vector;
+		if ((int)first != *(int*)((nint)vector + 4))
 		{
-			*(int*)((nint)vector + 4) = (int)num;
+			*(int*)((nint)vector + 4) = (int)first;
 		}
 	}
 
@@ -397,8 +397,8 @@ internal partial class Module1
 
 	internal static unsafe uint FindCharInString(NativeStorage* str, [MarshalAs(UnmanagedType.U2)] char _Ch, uint _Off)
 	{
-		uint num = (uint)(*(int*)((nint)str + 16));
-		return FindChar(GetStringChars((std.StringValue*)str), num, _Off, _Ch);
+		uint length = *(uint*)((nint)str + 16);
+		return FindChar(GetStringChars((std.StringValue*)str), length, _Off, _Ch);
 	}
 
 	/// <summary>
@@ -406,19 +406,19 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void ResizeString(NativeStorage* str, uint _New_size, [MarshalAs(UnmanagedType.U2)] char _Ch)
 	{
-		uint num = (uint)(*(int*)((nint)str + 16));
-		if (_New_size <= num)
+		uint length = *(uint*)((nint)str + 16);
+		if (_New_size <= length)
 		{
 			*(int*)((nint)str + 16) = (int)_New_size;
 			*(short*)((int)(_New_size * 2U) + (nint)GetWritableStringChars((std.StringValue*)str)) = 0;
 			return;
 		}
-		AppendFillChars(str, _New_size - num, _Ch);
+		AppendFillChars(str, _New_size - length, _Ch);
 	}
 
 	internal static unsafe uint GetStringLength(NativeStorage* str)
 	{
-		return (uint)(*(int*)((nint)str + 16));
+		return *(uint*)((nint)str + 16);
 	}
 
 	internal static unsafe char* GetStringData(NativeStorage* str)
@@ -432,9 +432,9 @@ internal partial class Module1
 		{
 			return str;
 		}
-		uint num = (uint)(*(int*)((nint)_Right + 16));
-		char* ptr = GetStringChars((std.StringValue*)_Right);
-		AssignFromChars(str, ptr, num);
+		uint length = *(uint*)((nint)_Right + 16);
+		char* chars = GetStringChars((std.StringValue*)_Right);
+		AssignFromChars(str, chars, length);
 		return str;
 	}
 
@@ -463,10 +463,10 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void FreeFloatVectorBuffer(std.FloatVector* vector)
 	{
-		uint num = (uint)(*(int*)vector);
-		if (num != 0U)
+		uint first = *(uint*)vector;
+		if (first != 0U)
 		{
-			ReleaseBytes(num, (uint)((int)((uint)(*(int*)((nint)vector + 8)) - num) >> 2 << 2));
+			ReleaseBytes(first, (uint)((int)(*(uint*)((nint)vector + 8) - first) >> 2 << 2));
 			*(int*)vector = 0;
 			*(int*)((nint)vector + 4) = 0;
 			*(int*)((nint)vector + 8) = 0;
@@ -484,10 +484,10 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void FreeGpuInfoBuffer(std.GpuInfoVector* vector)
 	{
-		uint num = (uint)(*(int*)vector);
-		if (num != 0U)
+		uint first = *(uint*)vector;
+		if (first != 0U)
 		{
-			ReleaseBytes(num, (uint)((*(int*)((nint)vector + 8) - (int)num) / 12 * 12));
+			ReleaseBytes(first, (uint)((*(int*)((nint)vector + 8) - (int)first) / 12 * 12));
 			*(int*)vector = 0;
 			*(int*)((nint)vector + 4) = 0;
 			*(int*)((nint)vector + 8) = 0;
@@ -501,10 +501,10 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void ResetStringStorage(NativeStorage* str)
 	{
-		uint num = (uint)(*(int*)((nint)str + 20));
-		if (num > 7U)
+		uint capacity = *(uint*)((nint)str + 20);
+		if (capacity > 7U)
 		{
-			ReleaseBytes((uint)(*(int*)str), num * 2U + 2U);
+			ReleaseBytes(*(uint*)str, capacity * 2U + 2U);
 		}
 		*(int*)((nint)str + 16) = 0;
 		*(int*)((nint)str + 20) = 7;
@@ -523,12 +523,12 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe NativeStorage* AssignFromChars(NativeStorage* str, char* _Ptr, uint _Count)
 	{
-		if (_Count <= (uint)(*(int*)((nint)str + 20)))
+		if (_Count <= *(uint*)((nint)str + 20))
 		{
-			char* ptr = GetWritableStringChars((std.StringValue*)str);
+			char* chars = GetWritableStringChars((std.StringValue*)str);
 			*(int*)((nint)str + 16) = (int)_Count;
-			CopyChars(ptr, _Ptr, _Count);
-			*(short*)((int)(_Count * 2U) + (nint)ptr) = 0;
+			CopyChars(chars, _Ptr, _Count);
+			*(short*)((int)(_Count * 2U) + (nint)chars) = 0;
 			return str;
 		}
 		std.AssignTag tag = default;
@@ -541,13 +541,13 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe NativeStorage* AppendFillChars(NativeStorage* str, uint _Count, [MarshalAs(UnmanagedType.U2)] char _Ch)
 	{
-		uint num = (uint)(*(int*)((nint)str + 16));
-		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)num))
+		uint length = *(uint*)((nint)str + 16);
+		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)length))
 		{
-			*(int*)((nint)str + 16) = (int)(_Count + num);
-			char* ptr = GetWritableStringChars((std.StringValue*)str);
-			FillChars((char*)((int)(num * 2U) + (nint)ptr), _Count, _Ch);
-			*(short*)((int)((_Count + num) * 2U) + (nint)ptr) = 0;
+			*(int*)((nint)str + 16) = (int)(_Count + length);
+			char* chars = GetWritableStringChars((std.StringValue*)str);
+			FillChars((char*)((int)(length * 2U) + (nint)chars), _Count, _Ch);
+			*(short*)((int)((_Count + length) * 2U) + (nint)chars) = 0;
 			return str;
 		}
 		std.AppendFillTag tag = default;
@@ -570,16 +570,16 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe uint GetWideStringLength(char* _First)
 	{
-		char* ptr = _First;
+		char* end = _First;
 		if (*(short*)_First != 0)
 		{
 			do
 			{
-				ptr++;
+				end++;
 			}
-			while (*(short*)ptr != 0);
+			while (*(short*)end != 0);
 		}
-		return (uint)(ptr - _First);
+		return (uint)(end - _First);
 	}
 
 	internal static unsafe void InitTreeHeader(std.SensorTree* tree)
@@ -589,13 +589,13 @@ internal partial class Module1
 
 	internal static unsafe NativeStorage* AppendChars(NativeStorage* str, char* _Ptr, uint _Count)
 	{
-		uint num = (uint)(*(int*)((nint)str + 16));
-		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)num))
+		uint length = *(uint*)((nint)str + 16);
+		if (_Count <= (uint)(*(int*)((nint)str + 20) - (int)length))
 		{
-			*(int*)((nint)str + 16) = (int)(_Count + num);
-			char* ptr = GetWritableStringChars((std.StringValue*)str);
-			CopyChars((char*)((int)(num * 2U) + (nint)ptr), _Ptr, _Count);
-			*(short*)((int)((_Count + num) * 2U) + (nint)ptr) = 0;
+			*(int*)((nint)str + 16) = (int)(_Count + length);
+			char* chars = GetWritableStringChars((std.StringValue*)str);
+			CopyChars((char*)((int)(length * 2U) + (nint)chars), _Ptr, _Count);
+			*(short*)((int)((_Count + length) * 2U) + (nint)chars) = 0;
 			return str;
 		}
 		std.AppendTag tag = default;
@@ -604,17 +604,17 @@ internal partial class Module1
 
 	internal static unsafe char* FillChars(char* _First, uint _Count, [MarshalAs(UnmanagedType.U2)] char _Ch)
 	{
-		char* ptr = _First;
-		uint num = _Count;
+		char* dest = _First;
+		uint remaining = _Count;
 		if (0U < _Count)
 		{
 			do
 			{
-				*ptr = _Ch;
-				ptr++;
-				num -= 1U;
+				*dest = _Ch;
+				dest++;
+				remaining -= 1U;
 			}
-			while (num > 0U);
+			while (remaining > 0U);
 		}
 		return _First;
 	}
@@ -634,27 +634,27 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe int CompareChars(char* _First1, char* _First2, uint _Count)
 	{
-		char* ptr = _First1;
-		char* ptr2 = _First2;
-		uint num = _Count;
+		char* left = _First1;
+		char* right = _First2;
+		uint remaining = _Count;
 		if (0U < _Count)
 		{
 			do
 			{
-				if (*(ushort*)ptr != *(ushort*)ptr2)
+				if (*(ushort*)left != *(ushort*)right)
 				{
-					int num3 = -1;
-					if ((uint)(*(ushort*)ptr) >= (uint)(*(ushort*)ptr2))
+					int order = -1;
+					if ((uint)(*(ushort*)left) >= (uint)(*(ushort*)right))
 					{
-						num3 = -num3;
+						order = -order;
 					}
-					return num3;
+					return order;
 				}
-				ptr++;
-				ptr2++;
-				num -= 1U;
+				left++;
+				right++;
+				remaining -= 1U;
 			}
-			while (0U < num);
+			while (0U < remaining);
 		}
 		return 0;
 	}
@@ -665,17 +665,17 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe float* AppendFloat(std.FloatVector* vector, float* _Newvec)
 	{
-		std.FloatVector* ptr = (std.FloatVector*)((nint)vector + 4);
-		uint num = (uint)(*(int*)ptr);
-		if ((int)num != *(int*)((nint)vector + 8))
+		std.FloatVector* lastSlot = (std.FloatVector*)((nint)vector + 4);
+		uint last = *(uint*)lastSlot;
+		if ((int)last != *(int*)((nint)vector + 8))
 		{
-			float** ptr2 = (float**)ptr;
-			AssignFloat(*ptr2, _Newvec);
-			float* ptr3 = *ptr2;
-			*ptr2 = ptr3 + 1;
-			return ptr3;
+			float** lastPointer = (float**)lastSlot;
+			AssignFloat(*lastPointer, _Newvec);
+			float* placed = *lastPointer;
+			*lastPointer = placed + 1;
+			return placed;
 		}
-		return AppendFloatReallocate(vector, (int)num, _Newvec);
+		return AppendFloatReallocate(vector, (int)last, _Newvec);
 	}
 
 	/// <summary>
@@ -689,9 +689,9 @@ internal partial class Module1
 			do
 			{
 				EraseSubtree(tree, _Al, (std.TreeNode*)*(int*)((nint)_Rootnode + 8));
-				std.TreeNode* right = _Rootnode;
+				std.TreeNode* erased = _Rootnode;
 				_Rootnode = (std.TreeNode*)*(int*)_Rootnode;
-				FreeTreeNode(_Al, right);
+				FreeTreeNode(_Al, erased);
 			}
 			while (*(sbyte*)((nint)_Rootnode + 13) == 0);
 		}
@@ -699,10 +699,10 @@ internal partial class Module1
 
 	internal static unsafe void FreeGpuInfoHolder(std.GpuInfoVectorHolder* holder)
 	{
-		uint num = (uint)(*(int*)holder);
-		if (num != 0U)
+		uint list = *(uint*)holder;
+		if (list != 0U)
 		{
-			FreeGpuInfoBuffer((std.GpuInfoVector*)num);
+			FreeGpuInfoBuffer((std.GpuInfoVector*)list);
 		}
 	}
 
@@ -717,19 +717,19 @@ internal partial class Module1
 
 	internal static unsafe void FreeTreeTempNode(std.TreeTempNode* holder)
 	{
-		uint num = (uint)(*(int*)((nint)holder + 4));
-		if (num != 0U)
+		uint node = *(uint*)((nint)holder + 4);
+		if (node != 0U)
 		{
-			ReleaseBytes(num, 44U);
+			ReleaseBytes(node, 44U);
 		}
 	}
 
 	internal static unsafe void FreeTreeNodeHolder(std.TreeNodeHolder* holder)
 	{
-		uint num = (uint)(*(int*)((nint)holder + 4));
-		if (num != 0U)
+		uint node = *(uint*)((nint)holder + 4);
+		if (node != 0U)
 		{
-			ReleaseBytes(num, 44U);
+			ReleaseBytes(node, 44U);
 		}
 	}
 
@@ -738,12 +738,12 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void SwapRefCounts(std.MonitorSharedPointer* pointer, std.MonitorSharedPointer* _Right)
 	{
-		OpenHardwareMonitorApi.IOpenHardwareMonitor* ptr = (OpenHardwareMonitorApi.IOpenHardwareMonitor*)*(int*)pointer;
+		OpenHardwareMonitorApi.IOpenHardwareMonitor* monitor = (OpenHardwareMonitorApi.IOpenHardwareMonitor*)*(int*)pointer;
 		*(int*)pointer = *(int*)_Right;
-		*(int*)_Right = (int)ptr;
-		std._Ref_count_base* ptr2 = (std._Ref_count_base*)*(int*)((nint)pointer + 4);
+		*(int*)_Right = (int)monitor;
+		std._Ref_count_base* refCount = (std._Ref_count_base*)*(int*)((nint)pointer + 4);
 		*(int*)((nint)pointer + 4) = *(int*)((nint)_Right + 4);
-		*(int*)((nint)_Right + 4) = (int)ptr2;
+		*(int*)((nint)_Right + 4) = (int)refCount;
 	}
 
 	internal static unsafe uint GetHashSeed(std.SensorTree* tree)
@@ -754,17 +754,17 @@ internal partial class Module1
 	internal static unsafe void ReserveGpuInfo(std.GpuInfoVector* vector, uint _Newcapacity)
 	{
 		// Checked before multiplying by 12, so the byte count cannot wrap.
-		if (_Newcapacity > 357913941U)
+		if (_Newcapacity > GetGpuInfoMaxSize(vector))
 		{
 			ThrowLengthError();
 		}
-		int num = (int)_Newcapacity * 12;
-		// Begin and last both start at ptr and end at ptr + num, which leaves the list empty with
-		// room for _Newcapacity entries.
-		OpenHardwareMonitorApi.GpuInfo* ptr = (OpenHardwareMonitorApi.GpuInfo*)AllocateBytes((uint)num);
-		*(int*)vector = (int)ptr;
-		*(int*)((nint)vector + 4) = (int)ptr;
-		*(int*)((nint)vector + 8) = (int)(num + (nint)ptr);
+		int bytes = (int)_Newcapacity * 12;
+		// Begin and last both start at block and end at block + bytes, which leaves the list empty
+		// with room for _Newcapacity entries.
+		OpenHardwareMonitorApi.GpuInfo* block = (OpenHardwareMonitorApi.GpuInfo*)AllocateBytes((uint)bytes);
+		*(int*)vector = (int)block;
+		*(int*)((nint)vector + 4) = (int)block;
+		*(int*)((nint)vector + 8) = (int)(bytes + (nint)block);
 	}
 
 	/// <summary>
@@ -781,17 +781,17 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe OpenHardwareMonitorApi.GpuInfo* AppendGpuInfo(std.GpuInfoVector* vector, OpenHardwareMonitorApi.GpuInfo* _Newvec)
 	{
-		std.GpuInfoVector* ptr = (std.GpuInfoVector*)((nint)vector + 4);
-		uint num = (uint)(*(int*)ptr);
-		if ((int)num != *(int*)((nint)vector + 8))
+		std.GpuInfoVector* lastSlot = (std.GpuInfoVector*)((nint)vector + 4);
+		uint last = *(uint*)lastSlot;
+		if ((int)last != *(int*)((nint)vector + 8))
 		{
-			OpenHardwareMonitorApi.GpuInfo** ptr2 = (OpenHardwareMonitorApi.GpuInfo**)ptr;
-			AssignGpuInfo(*ptr2, _Newvec);
-			OpenHardwareMonitorApi.GpuInfo* ptr3 = *ptr2;
-			*(int*)ptr2 = (int)((nint)ptr3 + 12);
-			return ptr3;
+			OpenHardwareMonitorApi.GpuInfo** lastPointer = (OpenHardwareMonitorApi.GpuInfo**)lastSlot;
+			AssignGpuInfo(*lastPointer, _Newvec);
+			OpenHardwareMonitorApi.GpuInfo* placed = *lastPointer;
+			*(int*)lastPointer = (int)((nint)placed + 12);
+			return placed;
 		}
-		return AppendGpuInfoReallocate(vector, (int)num, _Newvec);
+		return AppendGpuInfoReallocate(vector, (int)last, _Newvec);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -815,15 +815,15 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe char* AllocateStringBuffer(std.CharAllocator* _Al, uint* _Capacity)
 	{
-		*(int*)_Capacity = *(int*)_Capacity + 1;
-		uint num = (uint)(*(int*)_Capacity);
-		if (num > 2147483647U)
+		*_Capacity += 1;
+		uint capacity = *_Capacity;
+		if (capacity > int.MaxValue)
 		{
 			ThrowLengthError();
 		}
-		void* ptr = AllocateBytes(num << 1);
-		*(int*)_Capacity = *(int*)_Capacity + -1;
-		return (char*)ptr;
+		void* block = AllocateBytes(capacity << 1);
+		*_Capacity -= 1;
+		return (char*)block;
 	}
 
 	internal static unsafe void AssignCharPointer(char** _Obj, char** value)
@@ -854,10 +854,10 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void ReleaseFloatGuard(std.FloatVector._Reallocation_guard* guard)
 	{
-		uint num = (uint)(*(int*)((nint)guard + 4));
-		if (num != 0U)
+		uint block = *(uint*)((nint)guard + 4);
+		if (block != 0U)
 		{
-			ReleaseBytes(num, (uint)(*(int*)((nint)guard + 8) << 2));
+			ReleaseBytes(block, (uint)(*(int*)((nint)guard + 8) << 2));
 		}
 	}
 
@@ -867,14 +867,14 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void AssignFloatVectorBuffer(std.FloatVector* vector, float* _Newvec, uint _Newsize, uint _Newcapacity)
 	{
-		nint ptr = (nint)vector + 4;
-		uint num = (uint)(*(int*)vector);
-		if (num != 0U)
+		nint last = (nint)vector + 4;
+		uint first = *(uint*)vector;
+		if (first != 0U)
 		{
-			ReleaseBytes(num, (uint)((int)((uint)(*(int*)((nint)vector + 8)) - num) >> 2 << 2));
+			ReleaseBytes(first, (uint)((int)(*(uint*)((nint)vector + 8) - first) >> 2 << 2));
 		}
 		*(int*)vector = (int)_Newvec;
-		*(int*)ptr = (int)((int)_Newsize * 4 + (nint)_Newvec);
+		*(int*)last = (int)((int)_Newsize * 4 + (nint)_Newvec);
 		*(int*)((nint)vector + 8) = (int)((int)_Newcapacity * 4 + (nint)_Newvec);
 	}
 
@@ -885,17 +885,17 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe uint GetFloatVectorGrowth(std.FloatVector* vector, uint _Newsize)
 	{
-		uint num = (uint)(*(int*)((nint)vector + 8) - *(int*)vector >> 2);
-		uint num2 = GetFloatVectorMaxSize(vector);
-		uint num3 = num >> 1;
-		if (num > num2 - num3)
+		uint capacity = (uint)(*(int*)((nint)vector + 8) - *(int*)vector >> 2);
+		uint max = GetFloatVectorMaxSize(vector);
+		uint half = capacity >> 1;
+		if (capacity > max - half)
 		{
-			return num2;
+			return max;
 		}
-		uint num4 = num3 + num;
-		if (num4 >= _Newsize)
+		uint grown = half + capacity;
+		if (grown >= _Newsize)
 		{
-			return num4;
+			return grown;
 		}
 		return _Newsize;
 	}
@@ -942,9 +942,9 @@ internal partial class Module1
 
 	internal static unsafe OpenHardwareMonitorApi.GpuInfo* CopyGpuInfoBytes(OpenHardwareMonitorApi.GpuInfo* _First, OpenHardwareMonitorApi.GpuInfo* _Last, OpenHardwareMonitorApi.GpuInfo* _Dest)
 	{
-		uint num = (uint)(int)((nint)_Last - (nint)_First);
-		memmove(_Dest, _First, num);
-		return (OpenHardwareMonitorApi.GpuInfo*)((int)num + (nint)_Dest);
+		uint bytes = (uint)((nint)_Last - (nint)_First);
+		memmove(_Dest, _First, bytes);
+		return (OpenHardwareMonitorApi.GpuInfo*)((int)bytes + (nint)_Dest);
 	}
 
 	/// <summary>
@@ -955,20 +955,20 @@ internal partial class Module1
 	{
 		// If _Bytes + 35 wraps past 32 bits, the sum is not larger than _Bytes, so the wrap is
 		// caught before any allocation.
-		uint num = _Bytes + 35U;
-		if (num <= _Bytes)
+		uint total = _Bytes + 35U;
+		if (total <= _Bytes)
 		{
 			ThrowLengthError();
 		}
-		uint num2 = (uint)@new(num);
-		if (num2 != 0U)
+		uint raw = (uint)@new(total);
+		if (raw != 0U)
 		{
 			// Rounds up to the next multiple of 32 and stores the raw address in the 4 bytes just
 			// below. Example: @new returns 0x1004; 0x1004 + 35 = 0x1027, masked to 0x1020, and
 			// 0x1004 is written at 0x101C, which is still inside the block.
-			uint num3 = num2 + 35U & 4294967264U;
-			*(int*)((nint)num3 - 4) = (int)num2;
-			return (void*)num3;
+			uint aligned = raw + 35U & 4294967264U;
+			*(int*)((nint)aligned - 4) = (int)raw;
+			return (void*)aligned;
 		}
 		_invalid_parameter_noinfo_noreturn();
 		return null;
@@ -979,10 +979,10 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void ReleaseGpuGuard(std.GpuInfoVector._Reallocation_guard* guard)
 	{
-		uint num = (uint)(*(int*)((nint)guard + 4));
-		if (num != 0U)
+		uint block = *(uint*)((nint)guard + 4);
+		if (block != 0U)
 		{
-			ReleaseBytes(num, (uint)(*(int*)((nint)guard + 8) * 12));
+			ReleaseBytes(block, (uint)(*(int*)((nint)guard + 8) * 12));
 		}
 	}
 
@@ -991,14 +991,14 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void AssignGpuInfoVector(std.GpuInfoVector* vector, OpenHardwareMonitorApi.GpuInfo* _Newvec, uint _Newsize, uint _Newcapacity)
 	{
-		nint num = (nint)vector + 4;
-		uint num2 = (uint)(*(int*)vector);
-		if (num2 != 0U)
+		nint last = (nint)vector + 4;
+		uint first = *(uint*)vector;
+		if (first != 0U)
 		{
-			ReleaseBytes(num2, (uint)((*(int*)((nint)vector + 8) - (int)num2) / 12 * 12));
+			ReleaseBytes(first, (uint)((*(int*)((nint)vector + 8) - (int)first) / 12 * 12));
 		}
 		*(int*)vector = (int)_Newvec;
-		*(int*)num = (int)((int)_Newsize * 12 + (nint)_Newvec);
+		*(int*)last = (int)((int)_Newsize * 12 + (nint)_Newvec);
 		*(int*)((nint)vector + 8) = (int)((int)_Newcapacity * 12 + (nint)_Newvec);
 	}
 
@@ -1008,17 +1008,17 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe uint GetGpuInfoGrowth(std.GpuInfoVector* vector, uint _Newsize)
 	{
-		uint num = (uint)((*(int*)((nint)vector + 8) - *(int*)vector) / 12);
-		uint num2 = GetGpuInfoMaxSize(vector);
-		uint num3 = num >> 1;
-		if (num > num2 - num3)
+		uint capacity = (uint)((*(int*)((nint)vector + 8) - *(int*)vector) / 12);
+		uint max = GetGpuInfoMaxSize(vector);
+		uint half = capacity >> 1;
+		if (capacity > max - half)
 		{
-			return num2;
+			return max;
 		}
-		uint num4 = num3 + num;
-		if (num4 >= _Newsize)
+		uint grown = half + capacity;
+		if (grown >= _Newsize)
 		{
-			return num4;
+			return grown;
 		}
 		return _Newsize;
 	}
@@ -1031,9 +1031,9 @@ internal partial class Module1
 
 	internal static unsafe float* CopyFloatBytes(float* _First, float* _Last, float* _Dest)
 	{
-		uint num = (uint)(int)((nint)_Last - (nint)_First);
-		memmove(_Dest, _First, num);
-		return (float*)((int)num + (nint)_Dest);
+		uint bytes = (uint)((nint)_Last - (nint)_First);
+		memmove(_Dest, _First, bytes);
+		return (float*)((int)bytes + (nint)_Dest);
 	}
 
 	/// <summary>
@@ -1088,9 +1088,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static void ReleaseInitCounter()
 	{
-		int num = InitCounter - 1;
-		InitCounter = num;
-		if (num == 0)
+		if (--InitCounter == 0)
 		{
 			FreeManagedHandle();
 		}
@@ -1163,24 +1161,23 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void*** __ponexitend_e, void*** __ponexitbegin_e)
 	{
-		bool flag = true;
 		delegate*<void> registered = null;
 		if (func == null)
 		{
 			return -1;
 		}
-		if (TryEnterManagedMonitor() == flag)
+		if (TryEnterManagedMonitor())
 		{
 			try
 			{
 				try
 				{
-					void** ptr = (void**)DecodePointer(*__ponexitbegin_e);
-					void** ptr2 = (void**)DecodePointer(*__ponexitend_e);
-					int num = (int)((nint)ptr2 - (nint)ptr);
+					void** begin = (void**)DecodePointer(*__ponexitbegin_e);
+					void** end = (void**)DecodePointer(*__ponexitend_e);
+					int used = (int)((nint)end - (nint)begin);
 					// Capacity and used entries are both counted in 4-byte slots. The list is full
 					// once the used entries reach *__pexit_list_size.
-					if (*__pexit_list_size - 1U < (uint)num >> 2)
+					if (*__pexit_list_size - 1U < (uint)used >> 2)
 					{
 						try
 						{
@@ -1189,11 +1186,11 @@ internal partial class Module1
 							// 1024 entries (4096 bytes) become 1536.
 							uint bytes = *__pexit_list_size * 4U;
 							uint grow = bytes >= 2048U ? 2048U : bytes;
-							IntPtr intPtr = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(bytes + grow)));
-							// The block can move, so the end pointer is rebuilt from its byte
-							// offset num.
-							ptr2 = (void**)((nint)intPtr.ToPointer() + num);
-							ptr = (void**)intPtr.ToPointer();
+							IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(bytes + grow)));
+							// The block can move, so the end pointer is rebuilt from the used
+							// byte count.
+							end = (void**)((nint)grown.ToPointer() + used);
+							begin = (void**)grown.ToPointer();
 							uint size = *__pexit_list_size;
 							uint added = 512U >= size ? size : 512U;
 							*__pexit_list_size = size + added;
@@ -1202,17 +1199,17 @@ internal partial class Module1
 						{
 							// If the larger growth fails, a smaller one is tried. A second failure
 							// reaches the outer catch, and the call returns -1.
-							IntPtr intPtr2 = Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((int)(*__pexit_list_size * 4U + 16U)));
-							ptr2 = (void**)((nint)intPtr2.ToPointer() - (nint)ptr + (nint)ptr2);
-							ptr = (void**)intPtr2.ToPointer();
+							IntPtr smaller = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4U + 16U)));
+							end = (void**)((nint)smaller.ToPointer() - (nint)begin + (nint)end);
+							begin = (void**)smaller.ToPointer();
 							*__pexit_list_size = *__pexit_list_size + 4U;
 						}
 					}
-					*ptr2 = (void*)func;
-					ptr2++;
+					*end = (void*)func;
+					end++;
 					registered = func;
-					*__ponexitbegin_e = (void**)EncodePointer(ptr);
-					*__ponexitend_e = (void**)EncodePointer(ptr2);
+					*__ponexitbegin_e = (void**)EncodePointer(begin);
+					*__ponexitend_e = (void**)EncodePointer(end);
 				}
 				catch (OutOfMemoryException)
 				{
@@ -1235,16 +1232,15 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (BeginInitAcquire() == flag)
+		if (BeginInitAcquire())
 		{
 			// 128 bytes hold 32 four-byte entries, matching the size recorded below. Begin equal
 			// to end means the list is empty.
-			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			void** ptr = (void**)EncodePointer(intPtr.ToPointer());
-			__onexitbegin_m = ptr;
-			__onexitend_m = ptr;
+			IntPtr block = Marshal.AllocHGlobal(128);
+			void** encoded = (void**)EncodePointer(block.ToPointer());
+			__onexitbegin_m = encoded;
+			__onexitend_m = encoded;
 			__exit_list_size = 32U;
 			result = 1;
 		}
@@ -1255,13 +1251,12 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (BeginInitAcquire() == flag)
+		if (BeginInitAcquire())
 		{
-			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			void** ptr = (void**)EncodePointer(intPtr.ToPointer());
-			__onexitbegin_app_domain = ptr;
-			__onexitend_app_domain = ptr;
+			IntPtr block = Marshal.AllocHGlobal(128);
+			void** encoded = (void**)EncodePointer(block.ToPointer());
+			__onexitbegin_app_domain = encoded;
+			__onexitend_app_domain = encoded;
 			__exit_list_size_app_domain = 32U;
 		}
 		return 1;
@@ -1269,7 +1264,7 @@ internal partial class Module1
 
 	internal static void ThrowNestedException(Exception innerException, Exception nestedException)
 	{
-		throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException(CrtImplementationDetails.ModuleLoadException.Nested, innerException, nestedException);
 	}
 
 	internal static void ThrowModuleLoadError(string errorMessage)
@@ -1293,8 +1288,7 @@ internal partial class Module1
 	[SecuritySafeCritical]
 	internal static unsafe Guid ToGuid(_GUID* guid)
 	{
-		Guid result = new Guid((uint)(*(int*)guid), *(ushort*)((nint)guid + 4), *(ushort*)((nint)guid + 6), *(byte*)((nint)guid + 8), *(byte*)((nint)guid + 9), *(byte*)((nint)guid + 10), *(byte*)((nint)guid + 11), *(byte*)((nint)guid + 12), *(byte*)((nint)guid + 13), *(byte*)((nint)guid + 14), *(byte*)((nint)guid + 15));
-		return result;
+		return new Guid(*(uint*)guid, *(ushort*)((nint)guid + 4), *(ushort*)((nint)guid + 6), *(byte*)((nint)guid + 8), *(byte*)((nint)guid + 9), *(byte*)((nint)guid + 10), *(byte*)((nint)guid + 11), *(byte*)((nint)guid + 12), *(byte*)((nint)guid + 13), *(byte*)((nint)guid + 14), *(byte*)((nint)guid + 15));
 	}
 
 	/// <summary>
@@ -1303,8 +1297,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool __scrt_is_safe_for_managed_code()
 	{
-		uint num = __scrt_native_dllmain_reason;
-		switch (num)
+		switch (__scrt_native_dllmain_reason)
 		{
 		case 0U:
 		case 1U:
@@ -1421,9 +1414,9 @@ internal partial class Module1
 		// caller that brings ActiveDomainCount to 0 goes on to CleanupAfterLastDomain.
 		if (ExitRegistered != 0 && Interlocked.Exchange(ref ExitRunning, 1) == 0)
 		{
-			bool flag = Interlocked.Decrement(ref ActiveDomainCount) == 0;
+			bool lastDomain = Interlocked.Decrement(ref ActiveDomainCount) == 0;
 			RunAppExitCallback();
-			if (flag)
+			if (lastDomain)
 			{
 				CleanupAfterLastDomain();
 			}
@@ -1439,9 +1432,9 @@ internal partial class Module1
 		{
 			// An exception from this cleanup is rethrown wrapped together with the load failure
 			// that led here, so neither one is lost.
-			bool flag = Interlocked.Decrement(ref ActiveDomainCount) == 0;
+			bool lastDomain = Interlocked.Decrement(ref ActiveDomainCount) == 0;
 			RunAppExitCallback();
-			if (flag)
+			if (lastDomain)
 			{
 				CleanupAfterLastDomain();
 			}
@@ -1470,7 +1463,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* blob)
 	{
-		bool flag = false;
+		bool domainCounted = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
@@ -1482,16 +1475,17 @@ internal partial class Module1
 			finally
 			{
 				// Done in the finally of an empty try inside a constrained region, so a thread
-				// abort cannot fall between the increment and setting flag. The catch uses flag to
-				// decide whether ActiveDomainCount has to be undone through HandleUnloadException.
+				// abort cannot fall between the increment and setting domainCounted. The catch uses
+				// domainCounted to decide whether ActiveDomainCount has to be undone through
+				// HandleUnloadException.
 				Interlocked.Increment(ref ActiveDomainCount);
-				flag = true;
+				domainCounted = true;
 			}
 			RunStartupStages(blob);
 		}
 		catch (Exception ex)
 		{
-			if (flag)
+			if (domainCounted)
 			{
 				HandleUnloadException(blob, ex);
 			}
@@ -1507,8 +1501,7 @@ internal partial class Module1
 	[SecuritySafeCritical]
 	internal static unsafe string GetHandleMessage(HandleSlot* blob)
 	{
-		nint nint = new IntPtr(*(int*)blob);
-		GCHandle gcHandle = (GCHandle)nint;
+		GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)blob);
 		return (string)gcHandle.Target;
 	}
 
@@ -1516,8 +1509,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static unsafe HandleSlot* SetHandleMessage(HandleSlot* blob, string message)
 	{
-		nint nint = new IntPtr(*(int*)blob);
-		GCHandle gcHandle = (GCHandle)nint;
+		GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)blob);
 		gcHandle.Target = message;
 		return blob;
 	}
@@ -1529,8 +1521,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static unsafe void FreeHandle(HandleSlot* blob)
 	{
-		nint nint = new IntPtr(*(int*)blob);
-		GCHandle gcHandle = (GCHandle)nint;
+		GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)blob);
 		gcHandle.Free();
 		*(int*)blob = 0;
 	}
@@ -1543,8 +1534,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe HandleSlot* AllocateHandle(HandleSlot* blob)
 	{
-		IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-		*(int*)blob = (int)intPtr.ToPointer();
+		IntPtr handle = (IntPtr)GCHandle.Alloc(null);
+		*(int*)blob = (int)handle.ToPointer();
 		return blob;
 	}
 
