@@ -30,8 +30,7 @@ namespace CrtImplementationDetails
     protected ModuleLoadExceptionHandlerException(SerializationInfo info, StreamingContext context) : base(info, context)
     {
       // Must match the key written in GetObjectData, or GetValue throws while deserializing.
-      string key = "NestedException";
-      NestedException = (Exception)info.GetValue(key, typeof(Exception));
+      NestedException = (Exception)info.GetValue("NestedException", typeof(Exception));
 
       GC.KeepAlive(this);
     }
@@ -89,11 +88,9 @@ namespace CrtImplementationDetails
     public override void GetObjectData(SerializationInfo info, StreamingContext context)
     {
       base.GetObjectData(info, context);
-      Exception nested;
-      nested = NestedException;
       // A null nested exception is stored as null under the key the serialization constructor
       // reads.
-      info.AddValue("NestedException", (object)nested, typeof(Exception));
+      info.AddValue("NestedException", NestedException, typeof(Exception));
       GC.KeepAlive(this);
     }
   };

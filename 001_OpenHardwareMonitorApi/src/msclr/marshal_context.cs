@@ -55,8 +55,7 @@ namespace msclr
       /// </summary>
       unsafe public UnicodeStringMarshaler(char** _to_object, string _from_object)
       {
-        IntPtr buffer = Marshal.StringToHGlobalUni(_from_object);
-        _ip = buffer;
+        _ip = Marshal.StringToHGlobalUni(_from_object);
         *_to_object = (char*)_ip.ToPointer();
         GC.KeepAlive(this);
       }
