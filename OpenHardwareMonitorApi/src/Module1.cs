@@ -214,7 +214,7 @@ internal partial class Module1
 	/// Always returns true.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool GetMaxGpuCoreLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* gpumem_usage)
+	internal static unsafe bool GetMaxGpuCoreLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* gpu_usage)
 	{
 		float max = 0f;
 		for (int i = 0; i < hardware.Sensors.Length; i++)
@@ -224,7 +224,7 @@ internal partial class Module1
 				float value = (float)Convert.ToDouble(hardware.Sensors[i].Value);
 				if (hardware.Sensors[i].Name == "GPU Core")
 				{
-					*gpumem_usage = value;
+					*gpu_usage = value;
 					return true;
 				}
 				if (value > max)
@@ -233,7 +233,7 @@ internal partial class Module1
 				}
 			}
 		}
-		*gpumem_usage = max;
+		*gpu_usage = max;
 		return true;
 	}
 
@@ -241,7 +241,7 @@ internal partial class Module1
 	/// Stores 0 and still returns true when no "GPU Memory" load sensor exists.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool GetGpuMemoryLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* gpu_usage)
+	internal static unsafe bool GetGpuMemoryLoad(OpenHardwareMonitorApi.COpenHardwareMonitor* monitor, IHardware hardware, float* gpumem_usage)
 	{
 		for (int i = 0; i < hardware.Sensors.Length; i++)
 		{
@@ -250,12 +250,12 @@ internal partial class Module1
 				float value = (float)Convert.ToDouble(hardware.Sensors[i].Value);
 				if (hardware.Sensors[i].Name == "GPU Memory")
 				{
-					*gpu_usage = value;
+					*gpumem_usage = value;
 					return true;
 				}
 			}
 		}
-		*gpu_usage = 0f;
+		*gpumem_usage = 0f;
 		return true;
 	}
 
@@ -880,8 +880,8 @@ internal partial class Module1
 
 	/// <summary>
 	/// Grows capacity by half, capped at the maximum element count and never below _Newsize.
-	/// Example: capacity 10 gives 15; a request for 20 gives 20. The test num &gt; max - num/2
-	/// stops num + num/2 from overflowing.
+	/// Example: capacity 10 gives 15; a request for 20 gives 20. The test capacity &gt; max -
+	/// capacity/2 stops capacity + capacity/2 from overflowing.
 	/// </summary>
 	internal static unsafe uint GetFloatVectorGrowth(std.FloatVector* vector, uint _Newsize)
 	{
@@ -1407,7 +1407,7 @@ internal partial class Module1
 	[SecurityCritical]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[PrePrepareMethod]
-	internal static void OnDomainUnload(object A_0, EventArgs A_1)
+	internal static void OnDomainUnload(object source, EventArgs arguments)
 	{
 		// Runs only once exit work has been registered. The exchange lets only the first caller
 		// through, even if unload is raised more than once or from several threads. Only the
